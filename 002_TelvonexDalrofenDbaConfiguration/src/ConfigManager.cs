@@ -394,7 +394,7 @@ public class ConfigManager
                     dbConfig?.Broker, fourGL, primary, num,
                     hasSecondary, secondaryReserve, dbConfig?.SqlBroker?.MaxBrokerServers ?? secondaryMpb, 1),
                 SqlBrokerConfig = (!hasSecondary || sql <= 0) ? null : BuildBrokerConfig(
-                    dbConfig?.SqlBroker, sql, BrokerType.Sql, null,
+                    dbConfig?.SqlBroker, sql, BrokerType.SQL, null,
                     hasSecondary, secondaryReserve: 5,
                     secondaryMpb: secondaryMpb, secondaryMa: secondaryMa),
             };
@@ -504,7 +504,7 @@ public class ConfigManager
     private static BrokerType ParseServerType(string? type) => type?.ToUpperInvariant() switch
     {
         "4GL" => BrokerType.FourGL,
-        "SQL" => BrokerType.Sql,
+        "SQL" => BrokerType.SQL,
         "BOTH" => BrokerType.Both,
         _ => BrokerType.Both,
     };
@@ -525,7 +525,7 @@ public class ConfigManager
             ? ServerCalculator.Calculate(userCount.Value, hasSecondary, secondaryReserve, secondaryMpb, secondaryMa)
             : null;
 
-        var isSecondary = serverType == BrokerType.Sql;
+        var isSecondary = serverType == BrokerType.SQL;
 
         return new BrokerConfig
         {

@@ -79,7 +79,7 @@ public static class EnvironmentOverrides
             {
                 effective.DlcPath = configured.DlcPath;
                 // Recording the source lets callers tell a configured DLC from a discovered one.
-                effective.DlcDiscoverySource = DiscoverySource.Config;
+                effective.DlcDiscoverySource = DiscoverySource.Configured;
             }
             else
             {
@@ -95,7 +95,7 @@ public static class EnvironmentOverrides
             if (IsUsableDirectory(configured.DalrofenRoot, dirOk))
             {
                 effective.DalrofenRoot = configured.DalrofenRoot;
-                effective.DalrofenRootDiscoverySource = DiscoverySource.Config;
+                effective.DalrofenRootDiscoverySource = DiscoverySource.Configured;
             }
             else
             {

@@ -106,7 +106,7 @@ public static class BackupPrecondition
     ///   <item>Every database has a backup no older than the maximum age →
     ///   satisfied.</item>
     ///   <item>Any database has no backup, or a stale one →
-    ///   <see cref="BackupVerdict.Unmet"/>: run the backup, then retry.</item>
+    ///   <see cref="BackupVerdict.Missing"/>: run the backup, then retry.</item>
     /// </list>
     /// </summary>
     public static BackupDecision Decide(
@@ -128,7 +128,7 @@ public static class BackupPrecondition
         // Unmet. An age equal to the maximum still counts as fresh: 24 passes and 24.01 does not.
         var fresh = standing.All(s => s.AgeHours is { } age && age <= maxAgeHours);
         return new BackupDecision(
-            fresh ? BackupVerdict.Satisfied : BackupVerdict.Unmet, gated, standing, maxAgeHours);
+            fresh ? BackupVerdict.Satisfied : BackupVerdict.Missing, gated, standing, maxAgeHours);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ public sealed record CommandHelpEntry(
     string Path,
     string Summary,
     string Usage,
-    bool Mutating = false,
+    bool HasMutation = false,
     IReadOnlyList<HelpOption>? Options = null,
     IReadOnlyList<string>? Notes = null,
     IReadOnlyList<string>? Aliases = null)

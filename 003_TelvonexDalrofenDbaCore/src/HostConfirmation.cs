@@ -6,6 +6,6 @@ namespace Telvonex.Dalrofen.Dba.Core;
 /// </summary>
 public sealed record HostConfirmation(HostConfirmationVerdict Verdict, string ThisHost, string Named)
 {
-    /// <summary>Proceed for both a valid token and an operator-named host.</summary>
-    public bool MayProceed => Verdict is HostConfirmationVerdict.Valid or HostConfirmationVerdict.AcceptOperatorNamed;
+    /// <summary>Proceed when no confirmation is required or the named host is this one.</summary>
+    public bool MayProceed => Verdict is HostConfirmationVerdict.NotRequired or HostConfirmationVerdict.Confirmed;
 }

@@ -53,7 +53,7 @@ public static class BrokerHostProbe {
             ProgresSession.Outcome o = await ProgresSession.RunAsync(
                 t,
                 script,
-                perAttempt: perAttempt ?? TimeSpan.FromSeconds(10),
+                timeout: perAttempt ?? TimeSpan.FromSeconds(10),
                 ct: ct);
 
             // A run that completes but reports a blocking error still counts as a refusal; only a

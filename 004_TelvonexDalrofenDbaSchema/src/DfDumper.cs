@@ -1,4 +1,3 @@
-using Telvonex.Dalrofen.Dba.OpenEdge;
 
 namespace Telvonex.Dalrofen.Dba.Schema;
 

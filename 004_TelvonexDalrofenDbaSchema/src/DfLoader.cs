@@ -53,9 +53,9 @@ public static class DfLoader
     // A single-user load runs longer, so it gets a longer window.
     var run = await ProgresSession.RunAsync(target,
       "RUN prodict/load_df.p (INPUT SESSION:PARAMETER).\nQUIT.\n",
-      params_: source,
-      workdir: discardDir,
-      defaultTimeout: TimeSpan.FromSeconds(singleUser ? 120 : 60),
+      param: source,
+      workingDirectory: discardDir,
+      timeout: TimeSpan.FromSeconds(singleUser ? 120 : 60),
       singleUser: singleUser,
       ct: ct);
 

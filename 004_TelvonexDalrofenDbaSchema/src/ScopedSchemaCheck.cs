@@ -1,5 +1,4 @@
 using System.Data;
-using Telvonex.Dalrofen.Dba.Compare;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,4 +1,3 @@
-using Telvonex.Dalrofen.Dba.Compare;
 using Telvonex.Dalrofen.Dba.Core.Models;
 
 namespace Telvonex.Dalrofen.Dba.Schema;

@@ -73,10 +73,10 @@ public sealed class DashboardCollector
                 .SelectMany(d => d.SqlBrokerConfig is not null
                     ? new[]
                     {
-                        (d.Name, BrokerType.Native),
-                        (d.Name, BrokerType.Sql92),
+                        (d.Name, BrokerType.FourGL),
+                        (d.Name, BrokerType.SQL),
                     }
-                    : new[] { (d.Name, BrokerType.Native) })
+                    : new[] { (d.Name, BrokerType.FourGL) })
                 .ToHashSet();
             // Ports for databases outside the cluster, or broker types not expected for a
             // database, are dropped. A managed database with no listener found simply has no row
@@ -148,7 +148,7 @@ public sealed class DashboardCollector
         {
             // Only the Native broker gates the probe; a database whose SQL-92 broker is open but
             // Native is closed is still reported unreachable without a connection attempt.
-            var nativeOpen = ports.Any(p => p.DatabaseName == db.Name && p.BrokerType == BrokerType.Native && p.IsOpen);
+            var nativeOpen = ports.Any(p => p.DatabaseName == db.Name && p.BrokerType == BrokerType.FourGL && p.IsOpen);
             results.Add(nativeOpen
                 ? await svc.CheckAsync(db.Name)
                 : new DatabaseHealth { DatabaseName = db.Name, Reachable = false, Error = "broker not listening" });

@@ -28,7 +28,7 @@ public sealed record DashboardSnapshot(
         host, DateTime.Now, error, [], [], [], [], [], [], 7);
 
     public IEnumerable<PortStatus> DownPrimaries =>
-        Ports.Where(p => p.BrokerType == BrokerType.Primary && !p.IsOpen);
+        Ports.Where(p => p.BrokerType == BrokerType.FourGL && !p.IsOpen);
 
     /// <summary>
     /// 0 healthy, 1 when anything is down or degraded. A backup with no known age

@@ -159,13 +159,13 @@ public sealed class EnvironmentResolver
         if (!string.IsNullOrWhiteSpace(confirmed.DlcPath))
         {
             env.DlcPath = confirmed.DlcPath;
-            env.DlcDiscoverySource = DiscoverySource.UserConfirmed;
+            env.DlcDiscoverySource = DiscoverySource.Manual;
         }
 
         if (!string.IsNullOrWhiteSpace(confirmed.DalrofenRoot))
         {
             env.DalrofenRoot = confirmed.DalrofenRoot;
-            env.DalrofenRootDiscoverySource = DiscoverySource.UserConfirmed;
+            env.DalrofenRootDiscoverySource = DiscoverySource.Manual;
         }
 
         if (!string.IsNullOrWhiteSpace(confirmed.DbDataPath))

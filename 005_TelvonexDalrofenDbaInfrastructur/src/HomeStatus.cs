@@ -135,7 +135,7 @@ public static class HomeStatusBuilder
 
         // A tunnel having a port is not the database being up, so this row
         // counts only the databases' own ports.
-        var databases = snap.Ports.Where(p => p.BrokerType == BrokerType.Database).ToList();
+        var databases = snap.Ports.Where(p => p.BrokerType == BrokerType.FourGL).ToList();
         var dbUp = databases.Count(p => p.IsOpen);
         rows.Add(new StatusRow("Databases", $"{dbUp} of {databases.Count} running", dbUp < databases.Count));
 

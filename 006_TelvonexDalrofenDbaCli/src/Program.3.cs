@@ -263,7 +263,7 @@ internal partial class Program
         }
 
         AnsiConsole.WriteLine();
-        AnsiConsole.MarkupLine(entry.Mutating
+        AnsiConsole.MarkupLine(entry.HasMutation
             ? "[yellow]Previews by default — nothing changes until --execute (-x) is added.[/]"
             : "[grey]Read-only unless a subcommand says otherwise.[/]");
         AnsiConsole.MarkupLine("[grey]Also: --quiet/-q, --log-file <path|dir>, --no-log. Help never touches a database.[/]");

@@ -281,7 +281,7 @@ public class ShortcutPlanner
             {
                 // The script sets up its own environment, so no arguments are passed.
                 return new ShortcutDefinition(name, live, Arguments: "", WorkingDirectory: exeDir,
-                    Description: description, Kind: ShortcutKind.Database, Folder: DatabaseFolder);
+                    Description: description, Kind: ShortcutKind.Dba, SubFolder: DatabaseFolder);
             }
 
             var devWrapper = Path.Combine(exeDir, "shortcuts", legacyWrapper);
@@ -291,12 +291,12 @@ public class ShortcutPlanner
             {
                 // No wrapper available — last-resort direct invocation of the executable.
                 return new ShortcutDefinition(name, exePath, Arguments: args, WorkingDirectory: exeDir,
-                    Description: description, Kind: ShortcutKind.Database, Folder: DatabaseFolder);
+                    Description: description, Kind: ShortcutKind.Dba, SubFolder: DatabaseFolder);
             }
             // Like the setup script, the wrapper gets no arguments. Only the direct-executable
             // fallback passes the command-line verb.
             return new ShortcutDefinition(name, devWrapper, Arguments: "", WorkingDirectory: exeDir,
-                Description: description, Kind: ShortcutKind.Database, Folder: DatabaseFolder);
+                Description: description, Kind: ShortcutKind.Dba, SubFolder: DatabaseFolder);
         }
 
         // Each row gives the name, the wrapper under exe-dir/shortcuts, the script under

@@ -475,14 +475,14 @@ public class BackupService
                 if (!wasRunning.TryGetValue(dbName, out var types))
                     continue;
 
-                if (types.Contains(BrokerType.Progress))
+                if (types.Contains(BrokerType.FourGL))
                 {
                     var progressStart = await _procMgr.StartPrimaryAsync(dbName);
                     if (!progressStart.Success && !progressStart.AlreadyRunning)
                         _logger.LogError("Failed to restart {Db} primary after the copy: {Error}", dbName, progressStart.ErrorMessage);
                 }
 
-                if (types.Contains(BrokerType.Sql))
+                if (types.Contains(BrokerType.SQL))
                 {
                     // When both brokers were running, Progress is started first. The pause gives
                     // it time before the SQL broker starts.

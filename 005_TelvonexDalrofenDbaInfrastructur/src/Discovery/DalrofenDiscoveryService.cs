@@ -40,7 +40,7 @@ public class DalrofenDiscoveryService
         if (!string.IsNullOrWhiteSpace(oeDlcPath))
         {
             environment.DlcPath = oeDlcPath;
-            environment.DlcDiscoverySource = DiscoverySource.HintedConfigValue;
+            environment.DlcDiscoverySource = DiscoverySource.Configured;
         }
 
         // Backup sits beside the data folder, e.g. C:\promundb\live gives C:\promundb\backup.
@@ -68,7 +68,7 @@ public class DalrofenDiscoveryService
             if (IsDalrofenRoot(dirToCheck))
             {
                 _logger.LogDebug("Found dalrofen root at current/parent dir: {Path}", dirToCheck);
-                return (true, dirToCheck, DiscoverySource.RepoMarker);
+                return (true, dirToCheck, DiscoverySource.MarkerFile);
             }
         }
 

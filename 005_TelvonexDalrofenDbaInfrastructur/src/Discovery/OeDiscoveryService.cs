@@ -39,7 +39,7 @@ public class OeDiscoveryService
         {
             candidates.Add(new OeDiscoveryCandidate
             {
-                DlcPath = dlc, Source = DiscoverySource.Environment, SourceDetail = "%DLC% environment variable"
+                DlcPath = dlc, Source = DiscoverySource.EnvironmentVariable, SourceDetail = "%DLC% environment variable"
             });
         }
 

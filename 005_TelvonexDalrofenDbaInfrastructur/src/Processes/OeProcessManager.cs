@@ -167,7 +167,7 @@ public class OeProcessManager
                 DatabaseName = dbName,
                 ProcessId = proc.Id,
                 Port = db.FourGLPort,
-                BrokerType = BrokerType.Primary,
+                BrokerType = BrokerType.FourGL,
                 StartedAt = DateTime.UtcNow,
             };
 
@@ -230,7 +230,7 @@ public class OeProcessManager
                 DatabaseName = dbName,
                 ProcessId = proc.Id,
                 Port = db.SqlPort,
-                BrokerType = BrokerType.Sql,
+                BrokerType = BrokerType.SQL,
                 StartedAt = DateTime.UtcNow
             };
 
@@ -310,7 +310,7 @@ public class OeProcessManager
         // The label only feeds the log lines, and a null type counts as a full stop, labelled
         // "brokers".
         var label = fullStop ? "brokers"
-                  : brokerType == Core.Models.BrokerType.Sql ? "SQL broker"
+                  : brokerType == Core.Models.BrokerType.SQL ? "SQL broker"
                   : "4GL broker";
 
         // STEP 1 — the shutdown itself (L9). Always attempted, and any failure is recorded
@@ -506,8 +506,8 @@ public class OeProcessManager
         // only the 4GL port appears.
         var checks = _cluster.StartupOrder()
             .SelectMany(db => db.SqlBrokerConfig is not null && db.SqlPort > 0
-                ? new (string, int, BrokerType)[] { (db.Name, db.FourGLPort, BrokerType.Primary), (db.Name, db.SqlPort, BrokerType.Sql) }
-                : new (string, int, BrokerType)[] { (db.Name, db.FourGLPort, BrokerType.Primary) })
+                ? new (string, int, BrokerType)[] { (db.Name, db.FourGLPort, BrokerType.FourGL), (db.Name, db.SqlPort, BrokerType.SQL) }
+                : new (string, int, BrokerType)[] { (db.Name, db.FourGLPort, BrokerType.FourGL) })
             .ToList();
 
         var tasks = checks.Select(async t =>

@@ -57,7 +57,7 @@ internal static class BackupGate
         // 24 is the age limit in hours; a backup taken 30 hours ago counts as stale and opens the
         // prompt.
         var decision = BackupPrecondition.Decide(command, sub, standing, 24d);
-        if (decision.Verdict == BackupVerdict.Backed)
+        if (decision.Verdict == BackupVerdict.Satisfied)
         {
             AnsiConsole.MarkupLine("[green]✓[/] [grey]Backed up " + Markup.Escape(BackupPrecondition.DescribeAge(decision.WorstAgeHours)) + " — a copy of the current data exists.[/]");
             return Outcome.Proceed;
@@ -178,7 +178,7 @@ internal static class BackupGate
         // Running means an open Progress broker port whose name matches ignoring case. Every other
         // target, including one whose port is open under another broker type, falls into stopped
         // and gets a file-level copy.
-        var running = targets.Where(db => ports.Any(p => p.IsOpen && p.BrokerType == BrokerType.Progress && string.Equals(p.DatabaseName, db, StringComparison.OrdinalIgnoreCase))).ToArray();
+        var running = targets.Where(db => ports.Any(p => p.IsOpen && p.BrokerType == BrokerType.FourGL && string.Equals(p.DatabaseName, db, StringComparison.OrdinalIgnoreCase))).ToArray();
         // The case-insensitive Except keeps each database in exactly one group, so none is backed
         // up twice or skipped over a casing difference.
         var stopped = targets.Except(running, StringComparer.OrdinalIgnoreCase).ToArray();

@@ -253,7 +253,7 @@ internal static class CommandHelpers
 
         // The reassurance line is shown only when there is no warning, so a warning on a
         // non-disruptive action is never paired with a "safe" claim.
-        if (brief.Impact == Telvonex.Dalrofen.Dba.Core.Menu.ActionImpact.NonDisruptive && brief.Warning is null)
+        if (brief.Impact == Telvonex.Dalrofen.Dba.Core.Menu.ActionImpact.SafeWhileWorking && brief.Warning is null)
             AnsiConsole.MarkupLine("[green]Safe to run while people are working — nobody needs to log out.[/]");
 
         if (brief.Cost is not null)
@@ -289,7 +289,7 @@ internal static class CommandHelpers
         string yes = brief.Impact switch
         {
             Telvonex.Dalrofen.Dba.Core.Menu.ActionImpact.Disruptive => "Yes, go ahead (people will be disconnected)",
-            Telvonex.Dalrofen.Dba.Core.Menu.ActionImpact.Irreversible => "Yes, go ahead (this cannot be undone)",
+            Telvonex.Dalrofen.Dba.Core.Menu.ActionImpact.Destructive => "Yes, go ahead (this cannot be undone)",
             _ => "Yes, go ahead",
         };
 

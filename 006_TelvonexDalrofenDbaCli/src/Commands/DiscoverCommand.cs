@@ -151,7 +151,7 @@ internal sealed class DiscoverCommand : ICommandHandler
         // The source reported for DLC follows the same choice as bestDlc. A pinned path is
         // labelled Configuration even when the ranking also found it under another source.
         env.DlcDiscoverySource = pinned
-            ? DiscoverySource.Configuration
+            ? DiscoverySource.Configured
             : ossResult.BestCandidate?.Source ?? DiscoverySource.Unknown;
 
         var dalrofenTable = new Table()

@@ -163,8 +163,8 @@ internal sealed class StartCommand : ICommandHandler
 
             foreach (var db in cluster.StartupOrder())
             {
-                var primaryOpen = portStatuses.FirstOrDefault(s => s.DatabaseName == db.Name && s.BrokerType == BrokerType.Primary)?.IsOpen ?? false;
-                var secondaryOpen = portStatuses.FirstOrDefault(s => s.DatabaseName == db.Name && s.BrokerType == BrokerType.Secondary)?.IsOpen ?? false;
+                var primaryOpen = portStatuses.FirstOrDefault(s => s.DatabaseName == db.Name && s.BrokerType == BrokerType.FourGL)?.IsOpen ?? false;
+                var secondaryOpen = portStatuses.FirstOrDefault(s => s.DatabaseName == db.Name && s.BrokerType == BrokerType.SQL)?.IsOpen ?? false;
                 var hasSecondary = db.SqlBrokerConfig is not null;
 
                 // UP needs the primary open, plus the secondary open when one is configured. A
@@ -184,8 +184,8 @@ internal sealed class StartCommand : ICommandHandler
 
             var expectedPorts = cluster.StartupOrder()
                 .SelectMany(d => d.SqlBrokerConfig is not null
-                    ? new[] { (d.Name, BrokerType.Primary), (d.Name, BrokerType.Secondary) }
-                    : new[] { (d.Name, BrokerType.Primary) })
+                    ? new[] { (d.Name, BrokerType.FourGL), (d.Name, BrokerType.SQL) }
+                    : new[] { (d.Name, BrokerType.FourGL) })
                 .ToList();
             // Only statuses matching an expected (name, broker type) pair are counted. An open
             // port for a broker that is not configured, or for a database outside the startup

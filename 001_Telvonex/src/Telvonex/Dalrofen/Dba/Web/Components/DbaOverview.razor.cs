@@ -95,7 +95,7 @@ public partial class DbaOverview
         // types shows "unknown".
         var primary = s.Ports.FirstOrDefault(p =>
             string.Equals(p.DatabaseName, db, StringComparison.OrdinalIgnoreCase)
-            && p.BrokerType == BrokerType.Primary);
+            && p.BrokerType == BrokerType.FourGL);
         if (primary is null) return Pill("unknown", Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Default);
         return primary.IsOpen
             ? Pill("yes · " + primary.Port, Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Success)

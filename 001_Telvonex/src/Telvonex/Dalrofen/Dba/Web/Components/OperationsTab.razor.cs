@@ -44,8 +44,8 @@ public class OperationsTab : ComponentBase
     private static readonly ActionImpact[] Impacts =
     [
         ActionImpact.ReadOnly,
-        ActionImpact.Online,
-        ActionImpact.Offline,
+        ActionImpact.SafeWhileWorking,
+        ActionImpact.Disruptive,
         ActionImpact.Destructive
     ];
 
@@ -257,8 +257,8 @@ public class OperationsTab : ComponentBase
     private static (string Text, BadgeVariant Variant) ImpactBadge(ActionImpact impact) => impact switch
     {
         ActionImpact.ReadOnly => ("nothing changes", BadgeVariant.Neutral),
-        ActionImpact.Online => ("safe while people work", BadgeVariant.Success),
-        ActionImpact.Offline => ("disconnects users", BadgeVariant.Warning),
+        ActionImpact.SafeWhileWorking => ("safe while people work", BadgeVariant.Success),
+        ActionImpact.Disruptive => ("disconnects users", BadgeVariant.Warning),
         ActionImpact.Destructive => ("cannot be undone", BadgeVariant.Error),
         _ => (string.Empty, BadgeVariant.Neutral)
     };
@@ -267,8 +267,8 @@ public class OperationsTab : ComponentBase
     private static string ImpactDescription(ActionImpact impact) => impact switch
     {
         ActionImpact.ReadOnly => "reads only; run it whenever.",
-        ActionImpact.Online => "changes something, but nobody is disconnected.",
-        ActionImpact.Offline => "people are disconnected, or cannot work until it finishes.",
+        ActionImpact.SafeWhileWorking => "changes something, but nobody is disconnected.",
+        ActionImpact.Disruptive => "people are disconnected, or cannot work until it finishes.",
         ActionImpact.Destructive => "overwrites or deletes data that cannot be got back.",
         _ => string.Empty
     };
