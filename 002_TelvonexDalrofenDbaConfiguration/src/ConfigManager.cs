@@ -488,10 +488,10 @@ public class ConfigManager
             foreach (var (dbName, dbCfg) in Config.Cluster.Databases)
             {
                 // Ports are compared as written in config, separately for 4GL and SQL. A 4GL and a
-                // SQL port may share a number.
-                if (!portsUsed.Add(dbCfg.FourGLPort))
+                // SQL port may share a number. 0 (or below) means "use the default" and is skipped.
+                if (dbCfg.FourGLPort > 0 && !portsUsed.Add(dbCfg.FourGLPort))
                     issues.Add($"Duplicate 4GL port {dbCfg.FourGLPort} for database '{dbName}'.");
-                if (!sqlPortsUsed.Add(dbCfg.SqlPort))
+                if (dbCfg.SqlPort > 0 && !sqlPortsUsed.Add(dbCfg.SqlPort))
                     issues.Add($"Duplicate SQL port {dbCfg.SqlPort} for database '{dbName}'.");
             }
         }

@@ -17,25 +17,25 @@ public class DatabaseClusterConfig
     public int Users { get; set; } = 30;
 
     /// <summary>Include a broker server as the second server in each pair.</summary>
-    [JsonPropertyName("secondary_broker")]
+    [JsonPropertyName("secondaryBroker")]
     public bool SecondaryBroker { get; set; } = true;
 
     /// <summary>
     /// Optional server type for the primary server; null when not configured.
     /// </summary>
-    [JsonPropertyName("primary_server_type")]
+    [JsonPropertyName("primaryServerType")]
     public string? PrimaryServerType { get; set; }
 
     /// <summary>Broker reserve connection count per DB pair.</summary>
-    [JsonPropertyName("secondary_reserve")]
+    [JsonPropertyName("secondaryReserve")]
     public int SecondaryReserve { get; set; } = 5;
 
     /// <summary>Broker -Mpb value.</summary>
-    [JsonPropertyName("secondary_mpb")]
+    [JsonPropertyName("secondaryMpb")]
     public int SecondaryMpb { get; set; } = 5;
 
     /// <summary>Broker -Ma value.</summary>
-    [JsonPropertyName("secondary_ma")]
+    [JsonPropertyName("secondaryMa")]
     public int SecondaryMa { get; set; } = 1;
 
     /// <summary>Per-database definitions keyed by database name.</summary>
@@ -53,15 +53,15 @@ public class DatabaseConfig
     public string Description { get; set; } = string.Empty;
 
     /// <summary>4GL client port.</summary>
-    [JsonPropertyName("4gl_port")]
+    [JsonPropertyName("fourGLPort")]
     public int FourGLPort { get; set; }
 
     /// <summary>SQL/ODBC access port.</summary>
-    [JsonPropertyName("sql_port")]
+    [JsonPropertyName("sqlPort")]
     public int SqlPort { get; set; }
 
     /// <summary>Direct path to this database's .db file.</summary>
-    [JsonPropertyName("db_path")]
+    [JsonPropertyName("dbPath")]
     public string? DbPath { get; set; }
 
     /// <summary>Override for global Users (maps to -n).</summary>
@@ -73,11 +73,11 @@ public class DatabaseConfig
     public BrokerConfigData? Broker { get; set; }
 
     /// <summary>Broker parameters for SQL traffic.</summary>
-    [JsonPropertyName("sql_broker")]
+    [JsonPropertyName("sqlBroker")]
     public BrokerConfigData? SqlBroker { get; set; }
 
     /// <summary>Per-database server type override.</summary>
-    [JsonPropertyName("primary_server_type")]
+    [JsonPropertyName("primaryServerType")]
     public string? PrimaryServerType { get; set; }
 
     /// <summary>Manual sequence override for staged startups.</summary>
@@ -93,74 +93,74 @@ public class BrokerConfigData
     /// <summary>
     /// Every broker field is nullable: null means the key was absent from the JSON.
     /// </summary>
-    [JsonPropertyName("max_users")]
+    [JsonPropertyName("maxUsers")]
     public int? MaxUsers { get; set; }
 
     /// <summary>
     /// These sizes are plain integers; no range is checked here, so zero or negative values are
     /// read as given.
     /// </summary>
-    [JsonPropertyName("max_servers")]
+    [JsonPropertyName("maxServers")]
     public int? MaxServers { get; set; }
 
-    [JsonPropertyName("max_broker_servers")]
+    [JsonPropertyName("maxBrokerServers")]
     public int? MaxBrokerServers { get; set; }
 
-    [JsonPropertyName("max_clients_per_server")]
+    [JsonPropertyName("maxClientsPerServer")]
     public int? MaxClientsPerServer { get; set; }
 
-    [JsonPropertyName("server_increment")]
+    [JsonPropertyName("serverIncrement")]
     public int? ServerIncrement { get; set; }
 
     /// <summary>
     /// Units for these sizes are not set by this class.
     /// </summary>
-    [JsonPropertyName("buffer_pool_size")]
+    [JsonPropertyName("bufferPoolSize")]
     public int? BufferPoolSize { get; set; }
 
-    [JsonPropertyName("lock_table_size")]
+    [JsonPropertyName("lockTableSize")]
     public int? LockTableSize { get; set; }
 
-    [JsonPropertyName("spin_count")]
+    [JsonPropertyName("spinCount")]
     public int? SpinCount { get; set; }
 
-    [JsonPropertyName("table_range_size")]
+    [JsonPropertyName("tableRangeSize")]
     public int? TableRangeSize { get; set; }
 
-    [JsonPropertyName("index_range_size")]
+    [JsonPropertyName("indexRangeSize")]
     public int? IndexRangeSize { get; set; }
 
-    [JsonPropertyName("bi_bufs")]
+    [JsonPropertyName("biBufs")]
     public int? BiBufs { get; set; }
 
-    [JsonPropertyName("app_memory")]
+    [JsonPropertyName("appMemory")]
     public int? AppMemory { get; set; }
 
-    [JsonPropertyName("procedure_cache")]
+    [JsonPropertyName("procedureCache")]
     public int? ProcedureCache { get; set; }
 
     /// <summary>
     /// The code-page fields are free text strings and are read without any check.
     /// </summary>
-    [JsonPropertyName("temp_directory")]
+    [JsonPropertyName("tempDirectory")]
     public string? TempDirectory { get; set; }
 
-    [JsonPropertyName("cp_internal")]
+    [JsonPropertyName("cpInternal")]
     public string? CpInternal { get; set; }
 
-    [JsonPropertyName("cp_stream")]
+    [JsonPropertyName("cpStream")]
     public string? CpStream { get; set; }
 
-    [JsonPropertyName("cp_coll")]
+    [JsonPropertyName("cpColl")]
     public string? CpColl { get; set; }
 
-    [JsonPropertyName("cp_case")]
+    [JsonPropertyName("cpCase")]
     public string? CpCase { get; set; }
 
     /// <summary>
-    /// A per-broker server type; it sits alongside the per-database and cluster primary_server_type
+    /// A per-broker server type; it sits alongside the per-database and cluster primaryServerType
     /// settings, and this class alone sets no precedence among them.
     /// </summary>
-    [JsonPropertyName("server_type")]
+    [JsonPropertyName("serverType")]
     public string? ServerType { get; set; }
 }

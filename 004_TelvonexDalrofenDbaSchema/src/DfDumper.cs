@@ -5,7 +5,9 @@ namespace Telvonex.Dalrofen.Dba.Schema;
 /// and baseline for "what changed since".</summary>
 public static class DfDumper
 {
-    public static async Task<Result> DumpAsync(OpenEdgeTarget target, string outputDfPath, CancellationToken ct = default)
+    /// <param name="singleUser">Open the database files single-user instead of going through its
+    /// broker; possible only while the database is stopped.</param>
+    public static async Task<Result> DumpAsync(OpenEdgeTarget target, string outputDfPath, bool singleUser = false, CancellationToken ct = default)
     {
         var full = Path.GetFullPath(outputDfPath);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
@@ -18,7 +20,7 @@ public static class DfDumper
         // order would double the escapes just added.
         var quoted = full.Replace("~", "~~").Replace("\"", "~\"");
         var source = script.Replace("\"full\"", "\"" + quoted + "\"");
-        var outcome = await ProgresSession.RunAsync(target, source, timeout: TimeSpan.FromSeconds(120), ct: ct);
+        var outcome = await ProgresSession.RunAsync(target, source, timeout: TimeSpan.FromSeconds(120), singleUser: singleUser, ct: ct);
 
         if (outcome.BlockingError is { } blocking)
             return new Result(false, full, blocking, outcome.Output);

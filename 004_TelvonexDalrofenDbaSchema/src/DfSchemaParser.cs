@@ -318,8 +318,8 @@ public class DfSchemaParser
             int detailEnd = nextIndexOrTable.Success ? indexStart + match.Length + nextIndexOrTable.Index : block.Length;
             var detailBlock = block[indexStart..detailEnd];
 
-            // Extract index fields from subsequent lines within detailBlock
-            var fieldMatches = Regex.Matches(detailBlock, @"""([^""]+)""\s*(?=\r?\n|$)", RegexOptions.IgnoreCase);
+            // Extract index fields from the INDEX-FIELD lines within detailBlock
+            var fieldMatches = Regex.Matches(detailBlock, @"INDEX-FIELD\s+""([^""]+)""", RegexOptions.IgnoreCase);
 
             string? indexArea = null;
             var areaMatch = Regex.Match(detailBlock, @"AREA\s+""([^""]*)""", RegexOptions.IgnoreCase);
@@ -329,9 +329,8 @@ public class DfSchemaParser
             foreach (Match fieldMatch in fieldMatches)
             {
                 var fieldName = fieldMatch.Groups[1].Value;
-                // Skip the index name itself, skip area value, and ignore duplicates or items already in the list
-                if (!fieldName.Equals(index.Name, StringComparison.OrdinalIgnoreCase) &&
-                    !fieldName.Equals(indexArea ?? "", StringComparison.OrdinalIgnoreCase) &&
+                // Skip the area value, and ignore duplicates or items already in the list
+                if (!fieldName.Equals(indexArea ?? "", StringComparison.OrdinalIgnoreCase) &&
                     !index.Fields.Contains(fieldName))
                 {
                     index.Fields.Add(fieldName);

@@ -37,7 +37,8 @@ public class MigrationGenerator
             // from the parsed definition.
             var rawTables = rawReference.GetValueOrDefault(dbName);
             var applyDf = GenerateApplyDf(dbName, dbDiffs, referenceSchema, rawTables);
-            if (!string.IsNullOrWhiteSpace(applyDf.Trim()))
+            // Only a database with something to apply gets an apply.df.
+            if (dbDiffs.Any(d => d.GeneratesApply))
                 await File.WriteAllTextAsync(applyPath, applyDf, System.Text.Encoding.Latin1);
 
             // Per-table .df: one slice per changed table, under tables/*.df.

@@ -108,14 +108,14 @@ public sealed class DashboardCollector
             return new DashboardSnapshot(
                 Environment.MachineName,
                 DateTime.Now,
-                ErrorMessage: null,
+                Error: null,
                 Ports: ports,
                 Structures: structures,
                 Backups: backups,
-                AiMonitors: aiStates,
+                AiStates: aiStates,
                 Volumes: volumes,
-                Healths: healths,
-                KeepDaily: ResolveKeepDaily(configManager));
+                Health: healths,
+                BackupStaleAfterDays: ResolveKeepDaily(configManager));
         }
         catch (Exception ex)
         {

@@ -8,4 +8,4 @@ namespace Telvonex.Dalrofen.Dba.Infrastructure;
 /// <see cref="ScheduledTaskInfo"/> facts plus the action-kind classification derived from the registered
 /// command line. Built by <see cref="BackupReportCollector"/>.
 /// </summary>
-public sealed record ScheduledJobStatus(ScheduledTaskInfo Task, ScheduledJobKind Kind);
+public sealed record ScheduledJobStatus(ScheduledTaskInfo Task, ScheduledJobKind? Kind);

@@ -10,7 +10,7 @@ using Spectre.Console;
 
 namespace Telvonex.Dalrofen.Dba.Cli;
 
-static partial class Program
+partial class Program
 {
     // ===================================================================
     // Schema commands
@@ -100,7 +100,7 @@ static partial class Program
         {
             // With --refresh, the live diff runs only under --execute. A false result stops the
             // command before any plan is built.
-            if (!await RefreshMigrationAsync(services, env, args, version, dbs, live: !dryRun))
+            if (!await RefreshMigrationAsync(services, env, args, version, dbs, execute: !dryRun))
                 return 1;
             // Dry-run: the preview below reads the apply.df that is on disk, so
             // report what is there now rather than pretending the live diff the
@@ -295,7 +295,7 @@ static partial class Program
                 OfflineSchemaApplyLive.Create(
                     env, cluster, services.GetRequiredService<OeProcessManager>(), services.GetRequiredService<BackupService>(),
                     applyUser, applyPassword),
-                log: msg => AnsiConsole.MarkupLine("[grey]" + Markup.Escape(msg) + "[/]"));
+                progress: msg => AnsiConsole.MarkupLine("[grey]" + Markup.Escape(msg) + "[/]"));
 
             // Every database in the offline run reuses the one resolved user and password, and
             // each request carries --disconnect.
@@ -303,7 +303,7 @@ static partial class Program
                 p.Db, p.ApplyPath, version,
                 ComputeChecksum(p.ApplyPath),
                 $"dalrofen-dba offline {Environment.UserName}@{Environment.MachineName}",
-                Disconnect: disconnect)).ToList();
+                DisconnectActive: disconnect)).ToList();
 
             var outcomes = await offlineApply.RunAsync(requests, skipBackup);
 
@@ -346,8 +346,8 @@ static partial class Program
         else foreach (var plan in ready)
         {
             AnsiConsole.MarkupLine($"[cyan]Applying {plan.Db}...[/]");
-            var (success, output) = await ApplySingleDatabaseAsync(
-                env, cluster, plan.Db, plan.ApplyPath, applyUser, applyPassword);
+            var (success, output) = await ApplyDfAsync(
+                cluster, plan.Db, env, applyUser, applyPassword, plan.ApplyPath);
             // On failure this stays empty, and nothing is recorded or stamped for that database.
             string outputPath = success ? ComputeChecksum(plan.ApplyPath) : "";
             var tables = selectedTables.Length > 0 ? $" ({plan.Matched!.Count} table(s))" : "";

@@ -1,20 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
-using Telvonex.Dalrofen.Dba.Cli.Ui;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
-using Telvonex.Dalrofen.Dba.Infrastructure.Broker;
 using Telvonex.Dalrofen.Dba.Infrastructure.Firewall;
 using Telvonex.Dalrofen.Dba.Infrastructure.Licensing;
 using Telvonex.Dalrofen.Dba.Infrastructure.Odbc;
-using Telvonex.Dalrofen.Dba.Infrastructure.Process;
 using Telvonex.Dalrofen.Dba.Infrastructure.Schema;
-using Telvonex.Dalrofen.Dba.Core.Abstractions;
 using Telvonex.Dalrofen.Dba.Schema;
-using Telvonex.Dalrofen.Dba.Options;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -56,12 +51,13 @@ partial class Program
     foreach (var db in cluster.StartupOrder())
     {
         var dbName = db.Name;
-        // The probe runs against each database in cluster startup order. A local connection is
-        // preferred only when ConnectionPlan reports a probe is available for this node.
-        var inDb = await VersionProbe.ProbeAsync(dbName,
-            await CommandHelpers.OpenDatabaseAsync(dbName, services,
-                preferLocal: Dalrofen.Dba.Schema.ConnectionPlan.ProbeAvailable(
-                    db, cluster.NodeName)));
+        // The stamp is read from each database in cluster startup order and told against this
+        // build's revision; a stamp that cannot be read says why instead.
+        var read = await SchemaVersionStamp.ReadAsync(
+            TargetFor(env, dbName, db.FourGLPort, stampUser, stampPassword));
+        var inDb = (read.Error is null
+            ? revision.StatusOf(dbName, read.Entries).Text
+            : "stamp unreadable: " + read.Error).EscapeMarkup();
         var entry = await tracker.GetVersionAsync(dbName);
 
         // A database with no tracker entry still gets a row, showing dashes, so every database in

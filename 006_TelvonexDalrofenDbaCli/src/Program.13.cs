@@ -5,7 +5,6 @@ using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
-using Telvonex.Dalrofen.Dba.Infrastructure.Status;
 using Microsoft.Extensions.DependencyInjection;
 using Spectre.Console;
 
@@ -351,14 +350,14 @@ internal partial class Program
             code = 1;
         }
 
-        // Any non-zero exit is Failed; a zero exit is NoChanges only when the core left a summary
-        // starting with the exact ordinal text "Already up to date", otherwise Completed. A null
-        // summary on success therefore counts as Completed.
+        // Any non-zero exit is Failed; a zero exit is NothingToDo only when the core left a summary
+        // starting with the exact ordinal text "Already up to date", otherwise Succeeded. A null
+        // summary on success therefore counts as Succeeded.
         var state = code != 0
             ? Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.State.Failed
             : _updateSummary?.StartsWith("Already up to date", StringComparison.Ordinal) == true
-                ? Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.State.NoChanges
-                : Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.State.Completed;
+                ? Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.State.NothingToDo
+                : Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.State.Succeeded;
         await Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.WriteOutcomeAsync(
             new Telvonex.Dalrofen.Dba.Schema.SchemaUpdateRequests.Outcome(
                 state,

@@ -1,17 +1,13 @@
 using System.Diagnostics.CodeAnalysis;
 using Telvonex.Observability;
-using Telvonex.Observability.Hosting;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
-using Telvonex.Dalrofen.Dba.Infrastructure.Diagnostics;
-using Telvonex.Dalrofen.Dba.Infrastructure.Download;
 using Telvonex.Dalrofen.Dba.Infrastructure.Maintenance;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 using Telvonex.Dalrofen.Dba.Infrastructure.Schema;
-using Telvonex.Dalrofen.Dba.Infrastructure.Validation;
 using Telvonex.Dalrofen.Dba.Schema;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -166,6 +162,23 @@ internal partial class Program
                 : new RevisionStatus(RevisionState.Unverifiable, null, "stamp unreadable: " + read.Error);
         }
 
+        var migrationsDir = Path.Combine(env.WorkRoot, "migrations");
+        var appliedBy = $"dalrofen-dba update {Environment.UserName}@{Environment.MachineName}";
+
+        var (user, password) = await services.GetRequiredService<CredentialResolver>().ResolveAsync();
+        var offlinePorts = OfflineSchemaApplyLive.Create(
+            env, cluster,
+            services.GetRequiredService<OeProcessManager>(),
+            services.GetRequiredService<BackupService>(),
+            user, password);
+        // The lease is created inside OpenWindow so that RecordServices can reach it afterwards.
+        var run = new SchemaUpdateRun
+        {
+            revisionOf = revisionOf, migrationsDir = migrationsDir, version = version, appliedBy = appliedBy,
+            disconnect = disconnect, existing = existing, offlinePorts = offlinePorts, services = services,
+            env = env, reference = reference, cluster = cluster, revision = revision, user = user, password = password,
+        };
+
         AnsiConsole.WriteLine();
         AnsiConsole.MarkupLine($"[bold]Compared with the reference ({revision.ToString().EscapeMarkup()}):[/]");
         // A database with work shows its changes; one without shows only its stamp status, with a
@@ -185,7 +198,8 @@ internal partial class Program
                 var status = revisionOf[dbp.Db];
                 AnsiConsole.MarkupLine(status.State == RevisionState.Current
                     ? $"  [green]✓[/] [cyan]{dbp.Db}[/] — up to date · {status.Text.EscapeMarkup()}"
-                    : $"  [green]✓[/] [cyan]{dbp.Db}[/] — up to date · [yellow]{status.Text.EscapeMarkup()}[/] [grey](--execute stamps rev {revision.Number})[/]");
+                    : $"  [green]✓[/] [cyan]{dbp.Db}[/] — up to date · [yellow]{status.Text.EscapeMarkup()}[/]"
+                      + (run.IsBehind(dbp.Db) ? $" [grey](--execute stamps rev {revision.Number})[/]" : ""));
             }
         }
         AnsiConsole.WriteLine();
@@ -204,11 +218,10 @@ internal partial class Program
         //    is still stamped up to it.
         if (!plan.HasWork)
         {
-            // Only Behind databases are stamped here; Current and Unverifiable ones are left
-            // alone.
+            // Every database that is not Current is stamped here (Unstamped, BeforeRevisions,
+            // Behind); Current and Unverifiable ones are left alone.
             var unstamped = dbs
-                .Where(db => revisionOf.TryGetValue(db, out var st) &&
-                             st.State == RevisionState.Behind)
+                .Where(run.IsBehind)
                 .ToList();
 
             if (unstamped.Count == 0)
@@ -295,20 +308,12 @@ internal partial class Program
         if (!await WriteApplyFilesAsync(services, env, version, databasesWithWork, comparison, reference))
             return 1;
 
-        var migrationsDir = Path.Combine(env.WorkRoot, "migrations");
-        var appliedBy = $"dalrofen-dba update {Environment.UserName}@{Environment.MachineName}";
-
         // Databases whose apply.df was not written are dropped without notice. Only an empty list
         // stops the run.
         var requests = databasesWithWork
-            .Select(db => (Db: db, Apply: Path.Combine(migrationsDir, $"{db}-apply.df")))
-            .Where(t => File.Exists(t.Apply))
-            .Select(t => new OfflineSchemaApply.Request(
-                t.Db,
-                t.Apply,
-                Path.Combine(env.WorkRoot, "backup", $"{t.Db}-pre-update.zip"),
-                Path.Combine(env.WorkRoot, "tmp", $"{t.Db}-update.df"),
-                arbitrator: true))
+            .Select(run.ApplyTarget)
+            .Where(t => File.Exists(t.Item2))
+            .Select(run.ToRequest)
             .ToList();
 
         if (requests.Count == 0)
@@ -318,51 +323,17 @@ internal partial class Program
         }
 
         // 9. Run the update through its ports, under a maintenance lease.
-        var (user, password) = await services.GetRequiredService<CredentialResolver>().ResolveAsync();
-        var offlinePorts = OfflineSchemaApplyLive.Create(
-            env, cluster,
-            services.GetRequiredService<OeProcessManager>(),
-            services.GetRequiredService<BackupService>(),
-            user, password);
-        // The lease is created inside OpenWindow so that RecordServices can reach it afterwards.
-        // If the window never opened, RecordServices does nothing.
-        MaintenanceWindowLease? lease = null;
         var result = await new SchemaUpdate(
             new SchemaUpdate.Ports
             {
                 Backup = offlinePorts.Backup,
-                OpenWindow = async services =>
-                {
-                    lease = new MaintenanceWindowLease();
-                    try
-                    {
-                        var (opened, reason) = await lease.OpenAsync(
-                            "schema update", $"{ObservabilityProduct} schema update", services);
-                        // A lease that was not confirmed but was acknowledged still reports
-                        // failure. The text differs so the operator knows open services already
-                        // saw the notice.
-                        return opened
-                            ? (true, "open")
-                            : lease.Acknowledged
-                                ? (false, $"shared state was not confirmed, but open services were notified — {reason}")
-                                : (false, reason);
-                    }
-                    catch (Exception exception)
-                    {
-                        return (false, "could not open the maintenance window — " + exception.Message);
-                    }
-                },
-                RecordServices = services =>
-                {
-                    if (lease is not null)
-                        lease.RecordServices(services);
-                    return Task.CompletedTask;
-                },
+                OpenWindow = run.OpenWindowAsync,
+                RecordServices = run.RecordStoppedAsync,
                 StopService = WindowsServiceManager.StopAsync,
                 StartService = WindowsServiceManager.StartAsync,
-                Apply = offlinePorts.Apply,
-                Recheck = offlinePorts.Recheck,
-                StampRevision = offlinePorts.StampRevision,
+                Apply = run.ApplyOfflineAsync,
+                Recheck = run.RecheckAsync,
+                StampRevision = run.StampAsync,
                 CloseWindow = () => Task.FromResult(
                     MaintenanceWindowStore.TryClear(null, out var reason)
                         ? (true, "closed")

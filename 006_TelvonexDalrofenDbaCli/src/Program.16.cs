@@ -1,24 +1,12 @@
 using Telvonex.Observability;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
-using Telvonex.Dalrofen.Dba.Cli.Output;
 using Telvonex.Dalrofen.Dba.Configuration;
-using Telvonex.Dalrofen.Dba.Core.Logging;
 using Telvonex.Dalrofen.Dba.Infrastructure;
-using Telvonex.Dalrofen.Dba.Infrastructure.DbUtilities;
-using Telvonex.Dalrofen.Dba.Infrastructure.Links;
-using Telvonex.Dalrofen.Dba.Infrastructure.LogAnalysis;
-using Telvonex.Dalrofen.Dba.Infrastructure.Bootstrap;
-using Telvonex.Dalrofen.Dba.Infrastructure.AdminService;
-using Telvonex.Dalrofen.Dba.Infrastructure.Proexe;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
-using Telvonex.Dalrofen.Dba.Infrastructure.Promssbran;
-using Telvonex.Dalrofen.Dba.Infrastructure.Ssh;
 using Telvonex.Dalrofen.Dba.Infrastructure.Scheduling;
 using Telvonex.Dalrofen.Dba.Infrastructure.Structure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Support;
 using Telvonex.Dalrofen.Dba.Infrastructure.Telemetry;
-using Telvonex.Dalrofen.Dba.Infrastructure.Updates;
-using Telvonex.Dalrofen.Dba.Infrastructure.WebDownload;
 using Telvonex.Dalrofen.Dba.Core;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -351,7 +339,7 @@ internal partial class Program
         sb.AppendLine(status.Headline);
         sb.AppendLine();
         foreach (var concern in status.Concerns)
-            sb.AppendLine($"  {(concern.Level == ConcernLevel.Bad ? "PROBLEM" : "warning")}: {concern.Summary}");
+            sb.AppendLine($"  {(concern.Level == ConcernLevel.Problem ? "PROBLEM" : "warning")}: {concern.Summary}");
         // A blank line separates the concerns from the rows only when there were concerns, so an
         // empty list leaves no gap.
         if (status.Concerns.Count > 0) sb.AppendLine();

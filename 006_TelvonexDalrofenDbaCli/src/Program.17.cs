@@ -1,6 +1,5 @@
 using System.Linq;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
-using Telvonex.Dalrofen.Dba.Infrastructure.Deployment;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Observability;
 using Microsoft.Extensions.Configuration;

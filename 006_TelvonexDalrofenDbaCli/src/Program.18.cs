@@ -12,10 +12,10 @@ internal partial class Program
     private sealed partial class SchemaUpdateRun
     {
         /// <summary>
-        /// A database counts as behind whenever its revision state is anything other than the
-        /// default value.
+        /// A database counts as behind, and is stamped, whenever its stamp is readable and not
+        /// Current: Unstamped, BeforeRevisions or Behind. An Unverifiable one is left alone.
         /// </summary>
-        internal bool IsBehind(string d) => revisionOf[d].State != default;
+        internal bool IsBehind(string d) => revisionOf[d].State is not (RevisionState.Current or RevisionState.Unverifiable);
 
         internal (string, string) ApplyTarget(string db) =>
             (db, Path.Combine(migrationsDir, db, "apply.df"));
@@ -38,7 +38,7 @@ internal partial class Program
             string? error = null;
             // A stale window is cleared only when one exists. A failed delete aborts before any
             // service is stopped.
-            if (existing is not null && !MaintenanceWindowStore.TryDeleteStale(null, ref error))
+            if (existing is not null && !MaintenanceWindowStore.TryDeleteStale(out error))
                 return (false, "could not clear a stale window: " + error);
 
             // Creation fails if another window appeared after the stale check, and the run then
@@ -83,6 +83,14 @@ internal partial class Program
         internal Task<(bool, string)> StampAsync(IReadOnlyList<string> stampDbs) =>
             StampRevisionAsync(env, cluster, revision, stampDbs, user, password);
     }
+
+    /// <summary>Progress of a schema update, one grey line per step.</summary>
+    private static void WriteUpdateLog(string message) =>
+        AnsiConsole.MarkupLine("[grey]" + Markup.Escape(message) + "[/]");
+
+    /// <summary>Progress of the offline apply inside a schema update, one grey line per step.</summary>
+    private static void WriteApplyProgress(string message) =>
+        AnsiConsole.MarkupLine("[grey]  " + Markup.Escape(message) + "[/]");
 
     private static async Task<(bool, string)> ApplyDfAsync(
         DatabaseCluster cluster,

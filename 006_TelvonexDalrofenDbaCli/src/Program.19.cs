@@ -10,7 +10,7 @@ namespace Telvonex.Dalrofen.Dba.Cli;
 
 internal partial class Program
 {
-    public static async Task<int> MaintenanceAsync(string[] args, IServiceProvider services)
+    public static async Task<int> MaintenanceStartAsync(IServiceProvider services, string[] args)
     {
         var dryRun = CommandHelpers.IsDryRun(args);
 
@@ -121,7 +121,7 @@ internal partial class Program
                     var backup = await AnsiConsole.Status()
                         .Spinner(Spinner.Known.Dots)
                         .StartAsync("Backing up the running databases (probkup)…",
-                            _ => backups.RunAsync(new BackupRequest(up)));
+                            _ => backups.RunOnlineBackupAsync(up.ToArray()));
 
                     if (!backup.Succeeded)
                     {
@@ -140,7 +140,7 @@ internal partial class Program
                     var coldBackup = await AnsiConsole.Status()
                         .Spinner(Spinner.Known.Dots)
                         .StartAsync("Copying the stopped databases (cold backup)…",
-                            _ => backups.CopyStoppedAsync(new BackupRequest(down)));
+                            _ => backups.RunOfflineBackupAsync(down.ToArray()));
 
                     if (!coldBackup.Succeeded)
                     {

@@ -192,7 +192,7 @@ partial class Program
     /// <summary>
     /// True when this machine is the Dalrofen database host. The test is deliberately cheap and offline:
     /// the host's data directory — <c>environment.db_data_path</c> in the loaded config — either exists
-    /// here or the folder of any database configured with an explicit <c>db_path</c> does. Two checks
+    /// here or the folder of any database configured with an explicit <c>dbPath</c> does. Two checks
     /// because <c>DataDirectory</c> assumes <c>db_data_path</c> holds the database folders — it doesn't
     /// once the folders are configured individually. True when nothing is set, which preserves the
     /// pre-gate behaviour exactly on a fresh or un-deployed install (the wizard still has to run locally).
@@ -212,14 +212,14 @@ partial class Program
         }
 
         // No profile resolved yet (brand-new client folder), so the root may not be right — but a
-        // database the user has already wired up with an explicit db_path still grounds the check.
+        // database the user has already wired up with an explicit dbPath still grounds the check.
         var explicitDbRoots = (configManager.Config.Cluster?.Databases?.Values ?? Enumerable.Empty<Telvonex.Dalrofen.Dba.Configuration.DatabaseConfig>())
             .Select(d => d.DbPath)
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Select(p => Path.GetDirectoryName(p))
             .Where(d => !string.IsNullOrWhiteSpace(d))
             .Distinct(StringComparer.OrdinalIgnoreCase);
-        // Empty when no database sets db_path, so a configured but absent data root with no
+        // Empty when no database sets dbPath, so a configured but absent data root with no
         // explicit paths returns false.
         return explicitDbRoots.Any(Directory.Exists);
     }
@@ -501,12 +501,13 @@ partial class Program
     /// list, plus <c>start</c>/<c>restart</c>: an announced window whose databases still refuse
     /// connections is exactly what the window is for). Reads pass by design; <c>backup</c>'s
     /// read-half verbs (verify/cleanup/config/schema) pass because none of them move data.
+    /// The verb is the first word of the joined subcommand phrase ("verify x" → "verify").
     /// </summary>
     private static bool BlocksOnMaintenanceWindow(string command, string? subCommand) => command switch
     {
         "start" or "start-db" or "restart" or "restore" or "restart-db" => true,
-        "backup" => subCommand is not ("verify" or "cleanup" or "config" or "schema"),
-        "ai" => subCommand is "enable" or "switch" or "archive",
+        "backup" => subCommand?.Split(' ')[0] is not ("verify" or "cleanup" or "config" or "schema"),
+        "ai" => subCommand?.Split(' ')[0] is "enable" or "switch" or "archive",
         _ => false,
     };
 
@@ -549,8 +550,8 @@ partial class Program
         var snapshot = await CollectDashboardSnapshotAsync(services, includeLive);
         // Both calls read the clock separately, so verdict and exit code can in principle straddle
         // a time boundary.
-        DashboardView.RenderVerdict(HomeStatusBuilder.Build(snapshot, DateTime.UtcNow), compact: false);
-        DashboardView.Render(snapshot, compact: false, 0);
+        DashboardView.RenderVerdict(HomeStatusBuilder.Build(snapshot, DateTime.UtcNow), showPaths: false);
+        DashboardView.Render(snapshot, showKeys: false, 0);
         // The exit code comes from the snapshot's verdict, so a non-zero dashboard also triggers
         // the event-log record for unattended runs.
         return snapshot.SuggestedExitCode(DateTime.UtcNow);
@@ -562,7 +563,7 @@ partial class Program
     /// </summary>
     internal static async Task<DashboardSnapshot> CollectDashboardSnapshotAsync(
         IServiceProvider services,
-        bool includeLive)
+        bool includeLive = false)
     {
         var discovery = await CommandHelpers.ResolveEnvironmentAsync(services);
         if (discovery is null)

@@ -9,7 +9,7 @@ namespace Telvonex.Dalrofen.Dba.Cli;
 
 internal partial class Program
 {
-    private static async Task<int> RunStatusAsync(IServiceProvider services)
+    private static async Task<int> MaintenanceStatusAsync(IServiceProvider services)
     {
         var env = await CommandHelpers.ResolveEnvironmentAsync(services);
         if (env == null) return 1;
@@ -42,7 +42,7 @@ internal partial class Program
             table.AddRow(
                 db.Name.EscapeMarkup(),
                 portUp ? $"[green]{db.FourGLPort} up[/]" : $"[red]{db.FourGLPort} down[/]",
-                holder.State == DbHolderState.None ? "[grey]not in use[/]" : $"[yellow]{holder.Describe().EscapeMarkup()}[/]",
+                holder.State == DbHolderState.NoHolder ? "[grey]not in use[/]" : $"[yellow]{holder.Describe().EscapeMarkup()}[/]",
                 lease != null && lease.Databases.Contains(db.Name, StringComparer.OrdinalIgnoreCase) ? "yes" : "[grey]—[/]");
         }
         AnsiConsole.Write(table);
@@ -62,7 +62,7 @@ internal partial class Program
         return 0;
     }
 
-    private static async Task<int> RunProfileAsync(string[] args, IServiceProvider services)
+    private static async Task<int> RunProfileAsync(IServiceProvider services, string[] args)
     {
         // The first argument not starting with '-' is the action, so flags may come before it;
         // with no such argument the action is "list". Note that a flag's value also counts, so

@@ -1,22 +1,14 @@
 using System.Text.Json;
-using Telvonex.Observability.Abstractions;
-using Telvonex.Observability.Hosting;
+using System.Text.Json.Nodes;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Configuration.Generators;
-using Telvonex.Dalrofen.Dba.Configuration.Validators;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
-using Telvonex.Dalrofen.Dba.Infrastructure.Brokers;
-using Telvonex.Dalrofen.Dba.Infrastructure.Client;
-using Telvonex.Dalrofen.Dba.Infrastructure.Databases;
-using Telvonex.Dalrofen.Dba.Infrastructure.Environment;
 using Telvonex.Dalrofen.Dba.Infrastructure.Firewall;
 using Telvonex.Dalrofen.Dba.Infrastructure.Health;
 using Telvonex.Dalrofen.Dba.Infrastructure.Odbc;
-using Telvonex.Dalrofen.Dba.Infrastructure.Ports;
-using Telvonex.Dalrofen.Dba.Infrastructure.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -440,4 +432,259 @@ internal partial class Program
         AnsiConsole.MarkupLine("  3. Run [bold cyan]dalrofen-dba status[/] to verify brokers are running");
         return 0;
     }
+    /// <summary>
+    /// setup wizard — the guided first setup of a host: sizing → generate → credential → shortcuts
+    /// → ports → firewall → keygen. Every step previews first (<see cref="PreviewThenExecuteAsync"/>)
+    /// and can be skipped; nothing runs that the operator has not seen.
+    /// </summary>
+    private static async Task<int> SetupWizardAsync(IServiceProvider services, string[] args)
+    {
+        if (Console.IsInputRedirected || !AnsiConsole.Profile.Capabilities.Interactive)
+        {
+            AnsiConsole.MarkupLine("[red]setup wizard needs an interactive terminal.[/]");
+            AnsiConsole.MarkupLine("[grey]Run the steps one by one instead: setup generate, creds set, setup shortcuts, setup ports reserve, setup firewall add, setup keygen.[/]");
+            return 1;
+        }
+
+        // Ask for Administrator once, up front, so the ports and firewall steps do not each raise a
+        // prompt. With --no-elevate the elevated steps simply fail on their own.
+        if (OperatingSystem.IsWindows() && !args.Contains("--no-elevate") && !CommandHelpers.IsElevated())
+        {
+            var rc = CommandHelpers.EnsureElevated("setup wizard", ["setup", "wizard", .. args]);
+            if (rc != null) return rc.Value;
+        }
+
+        var environment = await CommandHelpers.ResolveEnvironmentAsync(services);
+        if (environment is null) return 1;
+        var configManager = services.GetRequiredService<ConfigManager>();
+
+        AnsiConsole.Write(new Rule("[bold cyan]Setup Wizard[/]").RuleStyle("grey"));
+        WizardNotice("Each step shows a preview first and then asks before anything changes. Any step can be skipped.");
+        if (!OperatingSystem.IsWindows())
+            WizardNotice("Not on Windows: the ports and firewall steps need Administrator on the Windows host and are refused here.");
+
+        const int steps = 7;
+        bool Offer(int n, string what) =>
+            AnsiConsole.Confirm($"[bold]Step {n}/{steps}[/] — {Markup.Escape(what)}?", true);
+
+        // 1. Sizing: the licensed user count and the secondary broker drive -n/-Mn/-Mpb/-Ma.
+        var sizing = new List<string>();
+        if (Offer(1, "Size the brokers (licensed users, secondary SQL broker)"))
+        {
+            var current = configManager.Config.Cluster?.Users ?? 30;
+            while (true)
+            {
+                var raw = AnsiConsole.Ask("Licensed concurrent users", current.ToString());
+                var error = "";
+                var users = ParsePreview("--users", raw, 1, ref error);
+                if (users is > ServerCalculator.MaxTotalUsers)
+                    error = $"--users {users} is above the licensed maximum of {ServerCalculator.MaxTotalUsers}.";
+                if (error.Length == 0) { sizing.AddRange(["--users", users!.Value.ToString()]); break; }
+                AnsiConsole.MarkupLine($"[red]{Markup.Escape(error)}[/]");
+            }
+            var secondary = AnsiConsole.Confirm("Run a secondary SQL broker for integrations?",
+                configManager.Config.Cluster?.SecondaryBroker ?? true);
+            sizing.AddRange(["--secondary", secondary ? "on" : "off"]);
+            WizardNotice("The sizing is applied by the next step and saved to the site overlay when it executes.");
+        }
+
+        // 2. Generate the client .pf/.ini/.bat files into the site, remembering the sizing.
+        if (Offer(2, "Generate the client configuration files") &&
+            !await PreviewThenExecuteAsync(["setup", "generate", "--output", environment.DalrofenRoot, .. sizing],
+                sizing.Count > 0 ? ["--save"] : null))
+            return 1;
+
+        // 3. The database credential. 'creds set' writes at once, so the preview is the status.
+        if (Offer(3, "Store the database credential"))
+        {
+            await RunCommandAsync(["creds", "status"]);
+            if (AnsiConsole.Confirm("Set the credential now?", false)
+                && await RunCommandAsync(["creds", "set"]) != 0
+                && !AnsiConsole.Confirm("[red]That step reported a problem.[/] Continue the wizard anyway?", false))
+                return 1;
+        }
+
+        // 4-7. The rest preview and execute alike.
+        if (Offer(4, "Create the desktop shortcuts") && !await PreviewThenExecuteAsync(["setup", "shortcuts"]))
+            return 1;
+        if (Offer(5, "Reserve the broker ports from WinNAT") && !await PreviewThenExecuteAsync(["setup", "ports", "reserve"]))
+            return 1;
+        if (Offer(6, "Open the broker ports in Windows Firewall") && !await PreviewThenExecuteAsync(["setup", "firewall", "add"]))
+            return 1;
+        if (Offer(7, "Generate the licence validation key") && !await PreviewThenExecuteAsync(["setup", "keygen"], ["--deploy"]))
+            return 1;
+
+        AnsiConsole.WriteLine();
+        AnsiConsole.MarkupLine("[green]✓ Setup wizard finished.[/]");
+        WizardNotice("Next: 'dalrofen-dba setup validate', then 'dalrofen-dba start --execute'.");
+        return 0;
+    }
+
+    /// <summary>
+    /// setup validate — the configuration checks (<see cref="ConfigManager.Validate"/>), the
+    /// resolved environment's checks (<see cref="DalrofenEnvironment.Validate"/>) and the cluster's
+    /// config issues. Exit 1 when anything is reported.
+    /// </summary>
+    private static async Task<int> SetupValidateAsync(IServiceProvider services)
+    {
+        var configManager = services.GetRequiredService<ConfigManager>();
+        // Resolving loads the configuration; an unresolved environment is itself reported below.
+        var environment = await CommandHelpers.ResolveEnvironmentAsync(services);
+        if (configManager.LoadedFrom is null) await configManager.LoadAsync();
+
+        AnsiConsole.Write(new Rule("[bold cyan]Setup — Validate[/]").RuleStyle("grey"));
+
+        var issues = configManager.Validate();
+        if (environment is not null)
+            issues.AddRange(environment.Validate());
+        issues.AddRange(CommandHelpers.ResolveCluster(services).ConfigIssues);
+
+        if (issues.Count == 0)
+        {
+            AnsiConsole.MarkupLine("[green]✓ Configuration is valid.[/]");
+            return environment is null ? 1 : 0;
+        }
+
+        foreach (var issue in issues.Distinct())
+            AnsiConsole.MarkupLine($"  [red]✗[/] {Markup.Escape(issue)}");
+        AnsiConsole.MarkupLine($"[red]{issues.Distinct().Count()} issue(s) found.[/] [grey]'setup config path' shows which files are in use.[/]");
+        return 1;
+    }
+
+    /// <summary>
+    /// Applies the broker sizing flags of <c>setup generate</c> to the in-memory configuration and
+    /// collects them as a cluster overlay for <c>--save</c> (null when no flag was given). A bad
+    /// value, or more users than the licence cap, returns false with <paramref name="error"/> set
+    /// and changes nothing.
+    /// </summary>
+    internal static bool ApplyBrokerFlagOverrides(ConfigManager configManager, string[] args, out JsonObject? overlay, out string error)
+    {
+        overlay = null;
+        var cluster = new JsonObject();
+        error = ReadBrokerFlags(args, cluster) ?? "";
+        if (error.Length > 0 || cluster.Count == 0) return error.Length == 0;
+
+        // Every value is valid: apply them together.
+        var config = configManager.Config.Cluster ??= new DatabaseClusterConfig();
+        if (cluster["users"] is { } u) config.Users = u.GetValue<int>();
+        if (cluster["primaryServerType"] is { } t) config.PrimaryServerType = t.GetValue<string>();
+        if (cluster["secondaryBroker"] is { } b) config.SecondaryBroker = b.GetValue<bool>();
+        if (cluster["secondaryReserve"] is { } r) config.SecondaryReserve = r.GetValue<int>();
+        if (cluster["secondaryMpb"] is { } m) config.SecondaryMpb = m.GetValue<int>();
+        if (cluster["secondaryMa"] is { } a) config.SecondaryMa = a.GetValue<int>();
+
+        overlay = new JsonObject { ["cluster"] = cluster };
+        return true;
+    }
+
+    /// <summary>Reads the sizing flags into <paramref name="cluster"/> under the overlay's keys; returns the first problem, or null.</summary>
+    private static string? ReadBrokerFlags(string[] args, JsonObject cluster)
+    {
+        var error = "";
+
+        // A flag given without a value is an error, not a silent default.
+        string? Value(string flag, string? shortFlag = null)
+        {
+            var value = CommandHelpers.ParseFlag(args, flag, shortFlag);
+            if (value is null && (args.Contains(flag) || (shortFlag != null && args.Contains(shortFlag))))
+                error = $"{flag} needs a value.";
+            return value;
+        }
+
+        bool Number(string flag, string? shortFlag, int min, string key)
+        {
+            var raw = Value(flag, shortFlag);
+            if (raw is null) return error.Length == 0;
+            var parsed = ParsePreview(flag, raw, min, ref error);
+            if (parsed is null) return false;
+            cluster[key] = parsed.Value;
+            return true;
+        }
+
+        if (!Number("--users", "-u", 1, "users")) return error;
+        // The licence caps concurrent users; more is refused, never silently trimmed.
+        if (cluster["users"]?.GetValue<int>() is int users && users > ServerCalculator.MaxTotalUsers)
+            return $"--users {users} is above the licensed maximum of {ServerCalculator.MaxTotalUsers} concurrent users.";
+
+        var primaryType = Value("--primary-type")?.ToUpperInvariant();
+        if (error.Length > 0) return error;
+        if (primaryType is not null)
+        {
+            if (primaryType is not ("BOTH" or "4GL" or "SQL"))
+                return $"Invalid --primary-type value '{primaryType}'. Use BOTH, 4GL or SQL.";
+            cluster["primaryServerType"] = primaryType;
+        }
+
+        var secondary = Value("--secondary")?.ToLowerInvariant();
+        if (error.Length > 0) return error;
+        if (secondary is not null)
+        {
+            if (secondary is not ("on" or "off"))
+                return $"Invalid --secondary value '{secondary}'. Use on or off.";
+            cluster["secondaryBroker"] = secondary == "on";
+        }
+        if (args.Contains("--no-secondary")) cluster["secondaryBroker"] = false;
+
+        if (!Number("--secondary-reserve", null, 0, "secondaryReserve")
+            || !Number("--secondary-mpb", null, 1, "secondaryMpb")
+            || !Number("--secondary-ma", null, 1, "secondaryMa"))
+            return error;
+        return null;
+    }
+
+    /// <summary>The broker sizing each database will be generated with, and any sizing issue.</summary>
+    private static void ShowBrokerSizing(DatabaseCluster cluster, ConfigManager configManager)
+    {
+        var c = configManager.Config.Cluster ?? new DatabaseClusterConfig();
+        var plan = ServerCalculator.Calculate(c.Users, c.SecondaryBroker, c.SecondaryReserve, c.SecondaryMpb, c.SecondaryMa);
+        AnsiConsole.MarkupLine($"[grey]Sizing:[/] {Markup.Escape(plan.Explanation)}");
+
+        var table = new Table()
+            .AddColumn("Database").AddColumn("Type").AddColumn("Port").AddColumn("-n")
+            .AddColumn("-Mn").AddColumn("-Mpb").AddColumn("-Ma").AddColumn("Secondary (port -Mpb/-Ma)");
+        foreach (var db in cluster.StartupOrder())
+        {
+            var p = db.BrokerConfig;
+            var s = db.SqlBrokerConfig;
+            table.AddRow(db.Name, p.ServerType.ToServerTypeArg(), db.FourGLPort.ToString(), p.MaxUsers.ToString(),
+                p.MaxServers.ToString(), p.MaxBrokerServers.ToString(), p.MaxClientsPerServer.ToString(),
+                s is null ? "[grey]off[/]" : $"{db.SqlPort} {s.MaxBrokerServers}/{s.MaxClientsPerServer}");
+        }
+        AnsiConsole.Write(table);
+
+        // The same sizing rules 'setup validate' applies (reserve vs -Mpb × -Ma, -Mn cover).
+        foreach (var issue in configManager.Validate().Where(i => i.Contains("-Mpb") || i.Contains("-Mn")))
+            AnsiConsole.MarkupLine($"[yellow]⚠ {Markup.Escape(issue)}[/]");
+    }
+
+    /// <summary>
+    /// <c>--save</c>: merges the broker flags into the site overlay. Nothing to save is not a
+    /// failure; access denied is reported plainly and returns false.
+    /// </summary>
+    private static async Task<bool> TrySaveBrokerOverlayAsync(IServiceProvider services, ConfigManager configManager, JsonObject? overlay)
+    {
+        if (overlay is null)
+        {
+            AnsiConsole.MarkupLine("[grey]--save: no broker flags were given — nothing to remember.[/]");
+            return true;
+        }
+
+        var path = SiteStatePaths.LocalOverlayPath();
+        try
+        {
+            await configManager.SaveLocalOverlayAsync(overlay);
+            AnsiConsole.MarkupLine($"[green]✓ Broker flags saved to {path.EscapeMarkup()}[/]");
+            return true;
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            AnsiConsole.MarkupLine($"[red]✗ Cannot write the site overlay at {path.EscapeMarkup()}[/]");
+            AnsiConsole.MarkupLine("[grey]Access denied — re-run this command from an elevated shell.[/]");
+            AnsiConsole.MarkupLine($"[grey]({Markup.Escape(ex.Message)})[/]");
+            return false;
+        }
+    }
+
+    /// <summary>A UNC path or a drive mapped to a network share.</summary>
+    private static bool IsNetworkPath(string path) => NetworkPath.IsNetwork(path);
 }

@@ -1,18 +1,11 @@
 using Telvonex.Observability;
-using Telvonex.Observability.Hosting;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
-using Telvonex.Dalrofen.Dba.Infrastructure.Databases;
 using Telvonex.Dalrofen.Dba.Infrastructure.Firewall;
 using Telvonex.Dalrofen.Dba.Infrastructure.Odbc;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
-using Telvonex.Dalrofen.Dba.Infrastructure.Services;
-using Telvonex.Dalrofen.Dba.Schema.Audit;
-using Telvonex.Dalrofen.Dba.Schema.Monitoring;
-using Telvonex.Dalrofen.Dba.Schema.Queries;
-using Telvonex.Dalrofen.Dba.Schema.Repair;
 using Microsoft.Extensions.DependencyInjection;
 using Spectre.Console;
 

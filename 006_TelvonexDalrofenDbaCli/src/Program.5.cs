@@ -5,6 +5,7 @@ using Telvonex.Dalrofen.Dba.Configuration.Generators;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
+using Telvonex.Dalrofen.Dba.Infrastructure.Licensing;
 using Telvonex.Dalrofen.Dba.Infrastructure.Shortcuts;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 
@@ -214,8 +215,8 @@ internal partial class Program
         // each one separately.
         var sqlCreds = await creds.ResolveAsync();
 
-        var username = CommandHelpers.ParseFlag(args, "--user", "-u") ?? sqlCreds.username;
-        var password = CommandHelpers.ParseFlag(args, "--password", "-p") ?? sqlCreds.password;
+        var username = CommandHelpers.ParseFlag(args, "--user", "-u") ?? sqlCreds.User;
+        var password = CommandHelpers.ParseFlag(args, "--password", "-p") ?? sqlCreds.Password;
         var keepSource = args.Any(a => a == "--keep-source");
         var deploy = args.Any(a => a == "--deploy");
 

@@ -4,16 +4,9 @@ using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
-using Telvonex.Dalrofen.Dba.Infrastructure.Data;
-using Telvonex.Dalrofen.Dba.Infrastructure.Detection;
-using Telvonex.Dalrofen.Dba.Infrastructure.Hosting;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 using Telvonex.Dalrofen.Dba.Infrastructure.Scheduling;
 using Telvonex.Dalrofen.Dba.Infrastructure.Security;
-using Telvonex.Dalrofen.Dba.Infrastructure.Services;
-using Telvonex.Dalrofen.Dba.Infrastructure.Terminal;
-using Telvonex.Dalrofen.Dba.Infrastructure.Wire;
-using Telvonex.Dalrofen.Dba.Schema.Apply;
 using Telvonex.Observability.Abstractions;
 using Telvonex.Observability.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -104,9 +97,9 @@ internal partial class Program
 
         AnsiConsole.WriteLine();
 
-        // Refused means a host was named and it differs from this machine; every other
+        // WrongHost means a host was named and it differs from this machine; every other
         // non-proceeding verdict is treated as "no host named".
-        if (verdict.Verdict == HostConfirmationVerdict.Refused)
+        if (verdict.Verdict == HostConfirmationVerdict.WrongHost)
         {
             AnsiConsole.MarkupLine($"[red]✗ This command names {verdict.Named.EscapeMarkup()}, but this machine is {verdict.ThisHost.EscapeMarkup()}.[/]");
             AnsiConsole.MarkupLine("[grey]Refusing — it was written for a different host. Nothing was changed.[/]");

@@ -1,20 +1,8 @@
 using System.Text;
-using Telvonex.Observability.Hosting;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
-using Telvonex.Dalrofen.Dba.Cli.Diagnostics;
-using Telvonex.Dalrofen.Dba.Core.Logging;
 using Telvonex.Dalrofen.Dba.Core.Models;
-using Telvonex.Dalrofen.Dba.Core.Observability;
-using Telvonex.Dalrofen.Dba.Infrastructure.Cluster;
-using Telvonex.Dalrofen.Dba.Infrastructure.Database;
-using Telvonex.Dalrofen.Dba.Infrastructure.Host;
-using Telvonex.Dalrofen.Dba.Infrastructure.Integrations;
-using Telvonex.Dalrofen.Dba.Infrastructure.Logging;
-using Telvonex.Dalrofen.Dba.Infrastructure.Network;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
-using Telvonex.Dalrofen.Dba.Infrastructure.Registration;
 using Telvonex.Dalrofen.Dba.Infrastructure.Schema;
-using Telvonex.Dalrofen.Dba.Infrastructure.Storage;
 using Telvonex.Dalrofen.Dba.Schema;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -286,10 +274,10 @@ internal partial class Program
             TargetFor(env, dbName, inst.FourGLPort, credentials.Value.User, credentials.Value.Password),
             version, checksum,
             $"dalrofen-dba record {Environment.UserName}@{Environment.MachineName}");
-        AnsiConsole.MarkupLine(stamped.Recorded
+        AnsiConsole.MarkupLine(stamped.ok
             ? $"[green]✓ Stamped '{version}' in the {dbName} database.[/]"
-            : $"[red]✗ Not stamped in the database: {stamped.Detail.EscapeMarkup()}[/]");
-        return stamped.Recorded ? 0 : 1;
+            : $"[red]✗ Not stamped in the database: {stamped.detail.EscapeMarkup()}[/]");
+        return stamped.ok ? 0 : 1;
     }
 
     /// <summary>

@@ -16,8 +16,6 @@ partial class Program
 
     static string? _updateSummary;
 
-    internal const string ObservabilityProduct = "dalrofen-dba";
-
     // ------------------------------------------------------------------
     //  after-image: ai <status|enable|switch|archive>
     //
@@ -504,7 +502,7 @@ partial class Program
                 .Spinner(Spinner.Known.Dots)
                 .StartAsync(
                     $"Verifying {t.DbName} ({CommandHelpers.FormatBytes(info.Length)}, up to {limit.TotalMinutes:0} min)…",
-                    _ => backupSvc.VerifyBackupAsync(t.Path));
+                    _ => backupSvc.VerifyAsync(t.DbName, t.Path));
 
             // Any state other than Verified or Failed is shown as inconclusive. Only the
             // Inconclusive state itself is counted toward the exit code 2 case.

@@ -1,4 +1,5 @@
 using Spectre.Console;
+using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;

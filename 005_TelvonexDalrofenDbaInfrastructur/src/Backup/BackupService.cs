@@ -336,7 +336,7 @@ public class BackupService
     {
         var job = new BackupJob
         {
-            Type = BackupType.OfflineBackup,
+            Type = BackupType.Offline,
             DatabaseNames = databaseNames ?? _cluster.Databases.Keys.ToArray(),
             DestinationPath = destinationPath ?? _env.BackupPath,
             StartedAt = DateTime.UtcNow

@@ -24,7 +24,8 @@ public class OeProcessManager
 
     /// <summary>
     /// Classifies how the database is held from the exit code of
-    /// <c>proutil … -C holder</c> (0 = multi-user, 3 = single-user).
+    /// <c>proutil … -C holder</c> (OpenEdge's codes: 0 = no holder, 14 = single-user or a utility,
+    /// 16 = a multi-user broker; see <see cref="DbHolderProbe.FromExitCode"/>).
     ///
     /// <para>This is the hard guard around starting a broker: starting a server against a
     /// database held in single-user would fail at best and lose the open session's work at

@@ -35,7 +35,7 @@ namespace Telvonex.Dalrofen.Dba.Infrastructure.Schema
 
             // Any holder state other than stopped counts as running.
             async Task<bool> IsRunning(string db) =>
-                (await procs.GetHolderStateAsync(db)).State != ProcessState.Stopped;
+                (await procs.GetHolderStateAsync(db)).State != DbHolderState.NoHolder;
 
             return new OfflineSchemaApply.Ports
             {

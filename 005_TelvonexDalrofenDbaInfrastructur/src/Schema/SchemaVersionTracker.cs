@@ -19,11 +19,11 @@ namespace Telvonex.Dalrofen.Dba.Infrastructure.Schema;
 ///     Version / Checksum / AppliedAt — recorded via RecordAsync
 ///
 /// Freshness rules (per database):
-///   - No entry or no applied version                 → NotApplied
-///   - Applied version differs from the given version → NotApplied
-///   - Either checksum missing, or nothing generated  → UnknownChecksum
-///   - Applied checksum == given checksum             → UpToDate
-///   - Applied checksum differs                       → RepairMode
+///   - No entry or no applied version                 → Untracked
+///   - Applied version differs from the given version → Untracked
+///   - Either checksum missing, or nothing generated  → ContentUnknown
+///   - Applied checksum == given checksum             → Current
+///   - Applied checksum differs                       → Changed (repair)
 /// </summary>
 public class SchemaVersionTracker
 {
@@ -112,30 +112,30 @@ public class SchemaVersionTracker
         string applyChecksum)
     {
         // Order matters: version is checked before checksums, so a version mismatch reports
-        // NotApplied even when checksums are missing.
+        // Untracked even when checksums are missing.
         MigrationEntry? entry = await GetVersionAsync(dbName);
 
         if (entry is null || string.IsNullOrEmpty(entry.Version))
-            return ApplyFreshness.NotApplied;
+            return ApplyFreshness.Untracked;
 
         // Applied version must match the given version.
         if (!string.Equals(entry.Version, version, StringComparison.OrdinalIgnoreCase))
-            return ApplyFreshness.NotApplied;
+            return ApplyFreshness.Untracked;
 
         // Empty checksums = unknown for that side.
         if (string.IsNullOrEmpty(entry.Checksum) || string.IsNullOrEmpty(applyChecksum))
-            return ApplyFreshness.UnknownChecksum;
+            return ApplyFreshness.ContentUnknown;
 
         // No generated side recorded yet.
         if (string.IsNullOrEmpty(entry.GeneratedVersion))
-            return ApplyFreshness.UnknownChecksum;
+            return ApplyFreshness.ContentUnknown;
 
         // Applied checksum matches the current apply file.
         if (string.Equals(applyChecksum, entry.Checksum, StringComparison.OrdinalIgnoreCase))
-            return ApplyFreshness.UpToDate;
+            return ApplyFreshness.Current;
 
         // Same version, different checksum: the apply file drifted.
-        return ApplyFreshness.RepairMode;
+        return ApplyFreshness.Changed;
     }
 
     /// <summary>

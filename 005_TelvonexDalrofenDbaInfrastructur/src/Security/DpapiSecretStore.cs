@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace Telvonex.Dalrofen.Dba.Infrastructure.Security;
 
 /// <summary>
-/// Stores runbook login credentials encrypted at rest using Windows DPAPI (CurrentUser scope), with
+/// Stores runbook login credentials encrypted at rest using Windows DPAPI (LocalMachine scope, so scheduled runs under another account can read it), with
 /// an additional app-scoped entropy blob. The file format is a JSON map of per-site records
 /// (sites[siteId] = {user,password}), serialized and DPAPI-encrypted as a whole.
 /// </summary>
@@ -158,11 +158,11 @@ public sealed class DpapiSecretStore : IProtectedSecretStore
 
     [SupportedOSPlatform("windows")]
     private static byte[] Encrypt(string json) =>
-        ProtectedData.Protect(Encoding.UTF8.GetBytes(json), Entropy, DataProtectionScope.CurrentUser);
+        ProtectedData.Protect(Encoding.UTF8.GetBytes(json), Entropy, DataProtectionScope.LocalMachine);
 
     [SupportedOSPlatform("windows")]
     private static string Decrypt(byte[] cipher) =>
-        Encoding.UTF8.GetString(ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser));
+        Encoding.UTF8.GetString(ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.LocalMachine));
 
     private sealed class Entry
     {

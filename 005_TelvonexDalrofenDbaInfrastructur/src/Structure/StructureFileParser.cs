@@ -52,14 +52,14 @@ public static class StructureFileParser
             return null;
 
         // The first character is the extent type, case-insensitive; any other letter is kept as
-        // Unknown, not rejected.
+        // Other, not rejected.
         var type = char.ToLowerInvariant(line[0]) switch
         {
             'b' => ExtentType.BeforeImage,
             'd' => ExtentType.Data,
-            'a' => ExtentType.Align,
-            't' => ExtentType.Temp,
-            _ => ExtentType.Unknown
+            'a' => ExtentType.AfterImage,
+            't' => ExtentType.TransactionLog,
+            _ => ExtentType.Other
         };
 
         // Whitespace after the type letter is optional, so "d"area"" and "d "area"" read the same.

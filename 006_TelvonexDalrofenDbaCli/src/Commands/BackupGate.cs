@@ -5,7 +5,6 @@ using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Infrastructure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
-using Telvonex.Dalrofen.Dba.Schema.Engine;
 using Microsoft.Extensions.DependencyInjection;
 using Spectre.Console;
 
@@ -130,7 +129,7 @@ internal static class BackupGate
 
         // The accept label is worded after the change kind and is compared as a string below, so
         // the text shown and the text compared must stay the same value.
-        var accept = gated.Kind == ChangeKind.Delete
+        var accept = gated.Kind == ChangeKind.Destructive
             ? "Continue anyway — I accept losing the current data"
             : "Continue anyway — I accept there is no way back";
 

@@ -154,7 +154,7 @@ internal static class CommandHelpers
     /// with '-' is not taken, so "--from -5" yields null; negative numbers cannot be passed this
     /// way. The first match wins, and a bare flag at the end also yields null.
     /// </summary>
-    public static string? ParseFlag(string[] args, string longName, string? shortName)
+    public static string? ParseFlag(string[] args, string longName, string? shortName = null)
     {
         for (int i = 0; i < args.Length; i++)
         {
@@ -320,8 +320,10 @@ internal static class CommandHelpers
     /// Credentials for the database login. If none is stored and we are interactive, we ask —
     /// but the answer is used only for this run and is never saved to a file.
     /// </summary>
-    public static async Task<(string user, string password)?> RequireCredentialsAsync(
-        IServiceProvider services, string? siteId, string action, bool allowPrompt = true)
+    /// <param name="offerToConfigure">Whether a missing login may be asked for on an interactive console.</param>
+    /// <param name="requireCredentials">Stated by callers that cannot go on without a login; a login is always required here.</param>
+    public static async Task<(string User, string Password)?> RequireCredentialsAsync(
+        IServiceProvider services, string? siteId = null, string command = "this command", bool offerToConfigure = true, bool requireCredentials = true)
     {
         CredentialResolver resolver = services.GetRequiredService<CredentialResolver>();
         // Both branches make the same call; null means no specific site.
@@ -336,11 +338,11 @@ internal static class CommandHelpers
             return (user, password);
         }
 
-        // Scripted runs, or callers passing allowPrompt false, go straight to the missing-password
+        // Scripted runs, or callers passing offerToConfigure false, go straight to the missing-password
         // message and get null.
-        if (allowPrompt && CanPrompt())
+        if (offerToConfigure && CanPrompt())
         {
-            AnsiConsole.MarkupLine($"[yellow]No database login is stored on this server, and {action.EscapeMarkup()} needs one.[/]");
+            AnsiConsole.MarkupLine($"[yellow]No database login is stored on this server, and {command.EscapeMarkup()} needs one.[/]");
             AnsiConsole.MarkupLine("[grey]Enter the Telvonex database login. It is used for this run only and is not saved.[/]");
 
             // The resolved user is offered as the default so Enter keeps it.
@@ -361,12 +363,12 @@ internal static class CommandHelpers
             return null;
         }
 
-        AnsiConsole.MarkupLine($"[red]✗ {CredentialResolver.MissingPasswordMessage(action).EscapeMarkup()}[/]");
+        AnsiConsole.MarkupLine($"[red]✗ {CredentialResolver.MissingPasswordMessage(command).EscapeMarkup()}[/]");
         return null;
     }
 
     /// <summary>Prompting needs an interactive console and no suppression; scripted runs never block on input.</summary>
-    private static bool CanPrompt() =>
+    internal static bool CanPrompt() =>
         !PromptsSuppressed && !Console.IsInputRedirected && AnsiConsole.Profile.Capabilities.Interactive;
 
     /// <summary>

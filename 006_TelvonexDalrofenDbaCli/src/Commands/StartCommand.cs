@@ -1,4 +1,3 @@
-using Telvonex.Dalrofen.Dba.Cli.CommandHandling;
 using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;

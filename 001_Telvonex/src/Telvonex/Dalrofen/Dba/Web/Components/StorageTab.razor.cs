@@ -7,7 +7,6 @@ using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Structure;
-using Telvonex.Dalrofen.Dba.Web.Components.Dashboard;
 using Microsoft.AspNetCore.Components;
 using System.Collections.Generic;
 using System.Linq;
