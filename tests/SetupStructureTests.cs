@@ -129,6 +129,22 @@ public class SetupStructureTests : IDisposable
         Assert.Equal(8192, sizes["data"]);
     }
 
+    [Fact]
+    public async Task Planning_an_extension_leaves_the_live_st_as_it_was()
+    {
+        await using var site = new StandInSite("inc");
+        var st = site.DbPath("inc") + ".st";
+        File.AppendAllText(st, "# kept by hand" + Environment.NewLine);
+        var before = File.ReadAllText(st);
+        var svc = new StructureService(Microsoft.Extensions.Logging.Abstractions.NullLogger<StructureService>.Instance,
+            site.Env, site.Cluster);
+
+        var (plan, error) = await svc.PlanExtendAsync("inc", "Data", 1024, false, null);
+
+        Assert.True(plan != null, error);
+        Assert.Equal(before, File.ReadAllText(st));
+    }
+
     // ── netsh: firewall rules and port exclusion ranges ─────────────────
 
     [Fact]

@@ -49,7 +49,7 @@ public sealed record RestorePlan(
 /// <para>A <c>.bkp</c> file applies to a database when its stem is exactly the
 /// database name (its time is the file's own), or when it is
 /// <c>&lt;db&gt;_YYYYMMDD_HHMMSS.bkp</c> (its time is the one in the name, read
-/// as UTC). Other <c>.bkp</c> files are listed as ignored.</para>
+/// as the local time the backup wrote it in). Other <c>.bkp</c> files are listed as ignored.</para>
 /// </summary>
 public static class RestorePlanner
 {
@@ -87,7 +87,7 @@ public static class RestorePlanner
                         stem[(db.Length + 1)..],
                         "yyyyMMdd_HHmmss",
                         System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AssumeUniversal
+                        System.Globalization.DateTimeStyles.AssumeLocal
                             | System.Globalization.DateTimeStyles.AdjustToUniversal,
                         out var parsed))
                 {

@@ -116,6 +116,17 @@ internal static class InteractiveMenu
         return [.. words];
     }
 
+    /// <summary>Asks for one of <paramref name="actions"/>; null when the operator goes back.</summary>
+    private static MenuAction? Pick(string title, IEnumerable<MenuAction> actions)
+    {
+        var back = new MenuAction("back", Back, "");
+        var picked = AnsiConsole.Prompt(new SelectionPrompt<MenuAction>()
+            .Title($"[bold]{Markup.Escape(title)}[/]")
+            .UseConverter(a => ReferenceEquals(a, back) ? Back : Markup.Escape(a.Label))
+            .AddChoices([.. actions, back]));
+        return ReferenceEquals(picked, back) ? null : picked;
+    }
+
     /// <summary>The screens of one menu session, over the delegates <see cref="RunAsync"/> was handed.</summary>
     private sealed class Session(
         Func<string[], Task<int>> run,
@@ -128,10 +139,7 @@ internal static class InteractiveMenu
         {
             while (true)
             {
-                var picked = AnsiConsole.Prompt(new SelectionPrompt<MenuAction?>()
-                    .Title($"[bold]{Markup.Escape(section.Label)}[/]")
-                    .UseConverter(a => a is null ? Back : Markup.Escape(a.Label))
-                    .AddChoices([.. section.Actions, null]));
+                var picked = Pick(section.Label, section.Actions);
                 if (picked is null) return;
                 await RunActionAsync(picked);
             }
@@ -175,10 +183,7 @@ internal static class InteractiveMenu
             var briefingId = action.Id;
             if (ChoicesFor(action.Id) is { } choices)
             {
-                var picked = AnsiConsole.Prompt(new SelectionPrompt<MenuAction?>()
-                    .Title($"[bold]{Markup.Escape(action.Label)}[/]")
-                    .UseConverter(a => a is null ? Back : Markup.Escape(a.Label))
-                    .AddChoices([.. choices, null]));
+                var picked = Pick(action.Label, choices);
                 if (picked is null) return;
                 briefingId = action.Id + "-" + picked.Id;
                 action = picked;

@@ -44,11 +44,12 @@ partial class Program
         // accepted as well, for `schema apply crm_treasury`. Neither means
         // "every database in the cluster."
         var dbArg = CommandHelpers.ParseFlag(args, "--db", "-d");
-        // The --version value is excluded, so "--version v7 crm_ags" does not take "v7" as the
-        // database. The bare name is only used when --db is absent.
+        // The --version and --tables values are excluded, so "--version v7 crm_ags" does not take
+        // "v7" as the database. The bare name is only used when --db is absent.
+        var tablesValue = CommandHelpers.ParseFlag(args, "--tables", "-t");
         var bare = args.FirstOrDefault(a =>
             !a.StartsWith('-') &&
-            a != "--live" && a != "-l" && a != version &&
+            a != "--live" && a != "-l" && a != version && a != tablesValue &&
             a != "--execute" && a != "-x" && a != "--apply");
 
         string[] dbs;

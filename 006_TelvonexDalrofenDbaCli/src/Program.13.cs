@@ -1,6 +1,4 @@
 using System.Runtime.Versioning;
-using Telvonex.Observability.Abstractions;
-using Telvonex.Observability.Hosting;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core;

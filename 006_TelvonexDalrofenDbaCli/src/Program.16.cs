@@ -248,11 +248,11 @@ internal partial class Program
         await configManager.LoadAsync();
         var env = await CommandHelpers.ResolveEnvironmentAsync(services);
         var cluster = CommandHelpers.ResolveCluster(services);
-        // The output folder is chosen in this order: --output, then the environment's backup path,
-        // then a "support" folder under the state directory. The last one still works when no
-        // environment resolves.
+        // The output folder is chosen in this order: --output, then the environment's backup path
+        // when one is set (it defaults to empty), then a "support" folder under the state
+        // directory. The last one still works when no environment resolves.
         var destination = outDir
-            ?? env?.BackupPath
+            ?? (string.IsNullOrWhiteSpace(env?.BackupPath) ? null : env.BackupPath)
             ?? Path.Combine(SiteStatePaths.StateDir(), "support");
 
         var snapshot = await AnsiConsole.Status().Spinner(Spinner.Known.Dots)

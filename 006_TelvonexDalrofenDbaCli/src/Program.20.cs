@@ -99,7 +99,7 @@ internal partial class Program
             case "add" or "create":
                 {
                     var pName = CommandHelpers.ParseFlag(args, "--name", "-n");
-                    var pHost = CommandHelpers.ParseFlag(args, "--host", "-h");
+                    var pHost = CommandHelpers.ParseFlag(args, "--host");
                     var pUsers = CommandHelpers.ParseFlag(args, "--users", "-u") ?? "30";
                     if (string.IsNullOrWhiteSpace(pName))
                     {

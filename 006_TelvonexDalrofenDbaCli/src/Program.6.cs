@@ -7,8 +7,6 @@ using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 using Telvonex.Dalrofen.Dba.Infrastructure.Scheduling;
 using Telvonex.Dalrofen.Dba.Infrastructure.Security;
-using Telvonex.Observability.Abstractions;
-using Telvonex.Observability.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

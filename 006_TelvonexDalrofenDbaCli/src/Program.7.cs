@@ -214,8 +214,8 @@ internal partial class Program
                 var createResult = await schedulerService.CreateTaskAsync(
                     taskName, exePath, taskArguments, scheduleType, startTime, daysStr, runAs, runAsPassword);
 
-                // A failed create prints its reason but still falls through to return 0, so the
-                // exit code of install does not reflect whether the task was created.
+                // A failed create prints its reason and exits 1, so a script sees that no task
+                // was created.
                 if (createResult.Success)
                 {
                     // Name the account it will run under — that identity is what
@@ -231,6 +231,7 @@ internal partial class Program
                     // Show the scheduler's own error text when there is one.
                     if (!string.IsNullOrWhiteSpace(createResult.Error))
                         AnsiConsole.MarkupLine($"[grey]{Markup.Escape(createResult.Error)}[/]");
+                    return 1;
                 }
 
                 break;
@@ -333,7 +334,7 @@ internal partial class Program
         }
 
         // This is reached after every install, list or remove that did not return early, including
-        // a failed create or remove. An unrecognised action also ends here.
+        // a failed remove. An unrecognised action also ends here.
         return 0;
     }
     /// <summary>

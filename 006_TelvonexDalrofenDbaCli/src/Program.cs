@@ -78,7 +78,8 @@ partial class Program
             return db.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(d => d.ToLowerInvariant()).ToArray();
 
-        var first = args.FirstOrDefault(a => !a.StartsWith('-'));
+        // The values of the ai flags are skipped, so "--to <dir>" or "--extents 4" never name a database.
+        var first = CommandHelpers.FirstPositional(args, "--extents", "-e", "--size", "-s", "--dir", "--to", "-t");
         if (!string.IsNullOrWhiteSpace(first) && first != "all")
             return [first.ToLowerInvariant()];
 

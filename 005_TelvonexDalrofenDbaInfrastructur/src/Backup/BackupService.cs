@@ -107,11 +107,12 @@ public class BackupService
 
                     // The result of verification is recorded only as Verified. A Failed or
                     // Inconclusive outcome leaves Succeeded true, so a backup that does not verify
-                    // still counts as a successful backup.
+                    // still counts as a successful backup. Inconclusive (the broker still holds the
+                    // database right after an online backup) proves nothing, so it stays null.
                     if (verifyAfterBackup)
                     {
                         var v = await VerifyAsync(dbName, bkpFile);
-                        dbResult.Verified = v.IsVerified;
+                        dbResult.Verified = v.State == VerifyState.Inconclusive ? null : v.IsVerified;
                     }
 
                     results.Add(dbResult);
@@ -587,12 +588,15 @@ public class BackupService
             if (_procMgr is not null)
             {
                 // Runs whether the restore succeeded, failed or threw, so a stopped database is
-                // always brought back up. Unlike the offline backup, both the primary and SQL
-                // brokers are started even if only one was running before; the start results are
-                // not checked.
+                // always brought back up. Unlike the offline backup, the primary and (where one is
+                // configured) the SQL broker are started even if only one was running before; the
+                // start results are not checked.
                 var progressStart = await _procMgr.StartPrimaryAsync(dbName);
                 await Task.Delay(2000);
-                var sqlStart = await _procMgr.StartSqlAsync(dbName);
+                if (_cluster.Databases.GetValueOrDefault(dbName)?.SqlBrokerConfig is not null)
+                {
+                    var sqlStart = await _procMgr.StartSqlAsync(dbName);
+                }
             }
         }
     }

@@ -129,8 +129,9 @@ public class FirewallService
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             await process.WaitForExitAsync(cts.Token);
             var output = await stdout + await stderr;
+            // "No rules match" is a non-zero exit too, so a failure is only noted here; callers report it.
             if (process.ExitCode != 0)
-                _logger.LogWarning("netsh {Args} exited {Code}: {Output}", arguments, process.ExitCode, output.Trim());
+                _logger.LogDebug("netsh {Args} exited {Code}: {Output}", arguments, process.ExitCode, output.Trim());
             return (process.ExitCode == 0, output);
         }
         catch (Exception ex)

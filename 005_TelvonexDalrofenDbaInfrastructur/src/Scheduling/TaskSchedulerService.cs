@@ -183,8 +183,8 @@ public class TaskSchedulerService
                     // header lacks them.
                     return fallbackIndex < fields.Length ? fields[fallbackIndex] : "";
                 }
-                // Name keeps the full path schtasks prints, which RemoveTaskAsync accepts only
-                // when it begins with the prefix.
+                // Name keeps the full path schtasks prints ("\Dalrofen DBA - …"), which
+                // RemoveTaskAsync accepts as it is.
                 string name = Col("TaskName", 0);
                 string nextRun = Col("Next Run Time", 5);
                 string status = Col("Status", 6);
@@ -213,8 +213,9 @@ public class TaskSchedulerService
     /// </summary>
     public async Task<SchedulerResult> RemoveTaskAsync(string taskName)
     {
-        // Case-sensitive prefix test; a lowercase prefix gets the prefix added a second time.
-        string fullName = taskName.StartsWith(TaskNamePrefix)
+        // Case-sensitive prefix test, after the leading '\' that ListTasksAsync's names carry; a
+        // lowercase prefix gets the prefix added a second time.
+        string fullName = taskName.TrimStart('\\').StartsWith(TaskNamePrefix)
             ? taskName
             : TaskNamePrefix + " - " + taskName;
 

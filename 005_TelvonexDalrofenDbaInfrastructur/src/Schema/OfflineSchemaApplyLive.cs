@@ -147,9 +147,10 @@ namespace Telvonex.Dalrofen.Dba.Infrastructure.Schema
                     return (false, $"brokers were started but port {inst.FourGLPort} is not answering after {PortSettle.TotalSeconds:N0}s");
                 },
 
-                Load = (db, path) => DfLoader.LoadAsync(Target(db, Inst(db).FourGLPort), path),
+                // The brokers are down by now, so the load and the stamp open the database single-user.
+                Load = (db, path) => DfLoader.LoadAsync(Target(db, Inst(db).FourGLPort), path, singleUser: true),
                 Stamp = (db, version, checksum, by) =>
-                    SchemaVersionStamp.RecordAsync(Target(db, Inst(db).FourGLPort), version, checksum, by),
+                    SchemaVersionStamp.RecordAsync(Target(db, Inst(db).FourGLPort), version, checksum, by, singleUser: true),
             };
         }
     }

@@ -323,9 +323,12 @@ public class StructureService
     public async Task<Dictionary<string, int>> GetAreaBlockSizesAsync(string db)
     {
         // prostrct takes the database path without an extension. It runs from the database's data
-        // directory, so relative extent paths resolve there.
-        var (ok, _, output) = await RunProstrctAsync($"list \"{_cluster.DbPathFor(db, _env.DbDataPath)}\"",
+        // directory, so relative extent paths resolve there. prostrct list writes the structure to
+        // the file it is given, else over the live .st, so it gets a throwaway file here.
+        var listSt = Path.Combine(Path.GetTempPath(), $"dalrofen_list_{db}_{Guid.NewGuid():N}.st");
+        var (ok, _, output) = await RunProstrctAsync($"list \"{_cluster.DbPathFor(db, _env.DbDataPath)}\" \"{listSt}\"",
             DataDirFor(db), TimeSpan.FromSeconds(45));
+        File.Delete(listSt);
         // Output is split on '\n' only, so lines may still end in '\r'. Any failure yields an
         // empty case-insensitive map, and the caller then falls back to the first-pass plan.
         return ok ? ExtentPlanner.ParseBlockSizes(output.Split('\n')) : new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);

@@ -206,27 +206,29 @@ internal static class CommandHelpers
     /// <summary>
     /// Prints the resolver's notices (active profile, ignored stale settings, saved overlay) and
     /// returns the environment. Null means discovery is incomplete and the caller should stop; the
-    /// error is already printed.
+    /// error is already printed. With <paramref name="json"/> the notices go to stderr, so stdout
+    /// carries only the command's JSON.
     /// </summary>
-    public static async Task<DalrofenEnvironment?> ResolveEnvironmentAsync(IServiceProvider services)
+    public static async Task<DalrofenEnvironment?> ResolveEnvironmentAsync(IServiceProvider services, bool json = false)
     {
         EnvironmentResolver resolver = services.GetRequiredService<EnvironmentResolver>();
         EnvironmentResolution resolution = await resolver.ResolveAsync();
+        IAnsiConsole console = json ? AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(Console.Error) }) : AnsiConsole.Console;
 
         if (resolution.ActiveProfile is { } profile)
         {
             string host = string.IsNullOrWhiteSpace(profile.Host) ? "inherit" : profile.Host;
-            AnsiConsole.MarkupLine($"[grey]Active profile: [cyan]{profile.Name.EscapeMarkup()}[/] (users {profile.UserCount}, host {host.EscapeMarkup()})[/]");
+            console.MarkupLine($"[grey]Active profile: [cyan]{profile.Name.EscapeMarkup()}[/] (users {profile.UserCount}, host {host.EscapeMarkup()})[/]");
         }
 
         foreach (string stale in resolution.IgnoredConfiguredSettings ?? Array.Empty<string>())
-            AnsiConsole.MarkupLine($"[yellow]⚠[/] [grey]{stale.EscapeMarkup()} is not on this machine — using the discovered path.[/]");
+            console.MarkupLine($"[yellow]⚠[/] [grey]{stale.EscapeMarkup()} is not on this machine — using the discovered path.[/]");
 
         if (resolution.SavedOverlayPath is { } savedPath)
-            AnsiConsole.MarkupLine($"[grey]Discovered environment saved to {savedPath.EscapeMarkup()}.[/]");
+            console.MarkupLine($"[grey]Discovered environment saved to {savedPath.EscapeMarkup()}.[/]");
 
         if (resolution.Environment is null)
-            AnsiConsole.MarkupLine("[red]Environment not fully discovered. Run 'dalrofen-dba discover' first.[/]");
+            console.MarkupLine("[red]Environment not fully discovered. Run 'dalrofen-dba discover' first.[/]");
 
         return resolution.Environment;
     }

@@ -15,7 +15,7 @@ internal sealed class StatusCommand : ICommandHandler
     {
         var jsonOutput = args.Any(a => a == "--json" || a == "-j");
 
-        var env = await CommandHelpers.ResolveEnvironmentAsync(services);
+        var env = await CommandHelpers.ResolveEnvironmentAsync(services, jsonOutput);
         if (env is null) return 1;
 
         var cluster = CommandHelpers.ResolveCluster(services);
@@ -29,8 +29,8 @@ internal sealed class StatusCommand : ICommandHandler
             AnsiConsole.WriteLine();
         }
 
-        // Check all ports
-        var statuses = await AnsiConsole.Status().Spinner(Spectre.Console.Spinner.Known.Dots).StartAsync("Checking broker ports...", async _ =>
+        // Check all ports; no spinner with --json, whose stdout is the JSON alone.
+        var statuses = jsonOutput ? await procMgr.GetAllPortStatusAsync() : await AnsiConsole.Status().Spinner(Spectre.Console.Spinner.Known.Dots).StartAsync("Checking broker ports...", async _ =>
         {
             return await procMgr.GetAllPortStatusAsync();
         });

@@ -5,7 +5,7 @@
 #   <db>.lk   JSON while the database is held (multi-user brokers + sessions, single-user, utility)
 #   <db>.lg   the log, appended to by brokers and tools
 # Nothing is canned: every answer is computed from that state and the arguments.
-import contextlib, datetime, fcntl, hashlib, json, os, re, signal, sys, time
+import contextlib, datetime, fcntl, hashlib, json, os, re, sys
 
 BLOCK = 4096       # database block size
 BI_BLOCK = 8192    # before-image / after-image block size
@@ -96,7 +96,7 @@ def read_lk(db):
     # prune what died: a crashed broker/session leaves a stale lock that the next open clears
     lk["brokers"] = [b for b in lk.get("brokers", []) if alive(b["pid"])]
     lk["sessions"] = [s for s in lk.get("sessions", []) if alive(s["pid"])]
-    if lk.get("mode") == "multi-user" and not lk["brokers"]:
+    if not lk.get("mode") or (lk["mode"] == "multi-user" and not lk["brokers"]):
         return {}
     if lk.get("mode") in ("single-user", "utility") and not alive(lk.get("pid", 0)):
         return {}
@@ -284,7 +284,9 @@ HEAD = re.compile(r'^(ADD|UPDATE|DROP|RENAME)\s+(TABLE|FIELD|INDEX|SEQUENCE|PRIM
 def parse_df(text):
     """[(line, verb, kind, name, table, rest, [property lines])] — the statements of a .df."""
     stmts, cur = [], None
-    for n, raw in enumerate(text.replace("\r\n", "\n").split("\n"), 1):
+    # load_df skips /* ... */ comments (the banner MigrationGenerator writes); blanked, line numbers kept.
+    text = re.sub(r"/\*.*?\*/", lambda m: re.sub(r"[^\n]", " ", m[0]), text.replace("\r\n", "\n"), flags=re.S)
+    for n, raw in enumerate(text.split("\n"), 1):
         if raw.strip() == "." or raw.startswith("PSC"):
             break
         if not raw.strip():
