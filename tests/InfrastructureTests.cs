@@ -2,6 +2,8 @@ using Telvonex.Dalrofen.Dba.Core;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure;
 using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
+using Telvonex.Dalrofen.Dba.Infrastructure.Schema;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Telvonex.Dalrofen.Dba.Tests;
 
@@ -103,5 +105,60 @@ public class InfrastructureTests
 
         Assert.Equal((db, port, host, sql, server, users, serverType),
             (cmd.DatabaseName, cmd.Port, cmd.Host, cmd.IsSqlBroker, cmd.IsServerProcess, cmd.MaxUsers, cmd.ServerType));
+    }
+
+    [Theory]
+    [InlineData(false, "1.0", "abc", true, "1.0", "abc", ApplyFreshness.Untracked)]
+    [InlineData(true, "0.9", "abc", true, "1.0", "abc", ApplyFreshness.Untracked)]
+    [InlineData(true, "1.0", "abc", true, "1.0", "abc", ApplyFreshness.Current)]
+    [InlineData(true, "1.0", "abc", true, "1.0", "xyz", ApplyFreshness.Changed)]
+    [InlineData(true, "1.0", "", true, "1.0", "abc", ApplyFreshness.ContentUnknown)]
+    [InlineData(true, "1.0", "abc", false, "1.0", "abc", ApplyFreshness.ContentUnknown)]
+    public async Task Apply_freshness_speaks_the_vocabulary_the_schema_apply_decides_on(
+        bool applied, string appliedVersion, string appliedChecksum, bool generated,
+        string version, string checksum, ApplyFreshness expected)
+    {
+        var work = Path.Combine(Path.GetTempPath(), "dalrofen-standin-" + Guid.NewGuid().ToString("N")[..8]);
+        try
+        {
+            var tracker = new SchemaVersionTracker(NullLogger<SchemaVersionTracker>.Instance, new DalrofenEnvironment { WorkRoot = work });
+            if (generated) await tracker.RecordGeneratedAsync("inc", appliedVersion, appliedChecksum);
+            if (applied) await tracker.RecordAsync("inc", appliedVersion, appliedChecksum);
+
+            Assert.Equal(expected, await tracker.CheckFreshnessAsync("inc", version, checksum));
+        }
+        finally
+        {
+            try { Directory.Delete(work, recursive: true); } catch { }
+        }
+    }
+
+    [Fact]
+    public async Task Profiles_keep_one_active_profile_across_a_save_and_load()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "dalrofen-standin-" + Guid.NewGuid().ToString("N")[..8], "profiles.json");
+        try
+        {
+            var store = new ProfileStore(storePath: path);
+            store.AddOrUpdate(new DevProfile { Name = "test", Host = "a" });
+            store.AddOrUpdate(new DevProfile { Name = "Train" });
+            store.SetActive("test");
+            store.SetActive("train");
+            Assert.Equal("Train", Assert.Single(store.Profiles, p => p.IsActive).Name);
+            store.AddOrUpdate(new DevProfile { Name = "TEST", Host = "b" });
+            await store.SaveAsync();
+
+            var reloaded = new ProfileStore(storePath: path);
+            await reloaded.LoadAsync();
+            Assert.Equal(["TEST", "Train"], reloaded.Profiles.Select(p => p.Name));
+            Assert.Equal("b", reloaded.Get("test")!.Host);
+            Assert.Equal("Train", reloaded.GetActive()!.Name);
+            Assert.True(reloaded.Remove("train"));
+            Assert.Null(reloaded.GetActive());
+        }
+        finally
+        {
+            try { Directory.Delete(Path.GetDirectoryName(path)!, recursive: true); } catch { }
+        }
     }
 }

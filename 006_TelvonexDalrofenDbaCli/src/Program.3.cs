@@ -535,14 +535,16 @@ internal partial class Program
         AnsiConsole.Write(new Rule("[bold cyan]Setup — Validate[/]").RuleStyle("grey"));
 
         var issues = configManager.Validate();
-        if (environment is not null)
+        if (environment is null)
+            issues.Add("The environment could not be resolved — 'dalrofen-dba discover' shows what was found.");
+        else
             issues.AddRange(environment.Validate());
         issues.AddRange(CommandHelpers.ResolveCluster(services).ConfigIssues);
 
         if (issues.Count == 0)
         {
             AnsiConsole.MarkupLine("[green]✓ Configuration is valid.[/]");
-            return environment is null ? 1 : 0;
+            return 0;
         }
 
         foreach (var issue in issues.Distinct())

@@ -291,7 +291,7 @@ partial class Program
                     AnsiConsole.Write(new Rule("[bold cyan]ODBC — Create DSNs[/]").RuleStyle("grey"));
                     var results = odbcSvc.CreateAllDsns(odbcUser, odbcPw);
                     foreach (var r in results)
-                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName}" : $"  [red]✗[/] {r.DsnName}: {r.Error}");
+                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName}" : $"  [red]✗[/] {r.DsnName}: {Markup.Escape(r.Error ?? "")}");
                     break;
                 }
             // Test has no dry-run or elevation gate. It runs directly with the chosen account.
@@ -300,7 +300,7 @@ partial class Program
                     AnsiConsole.Write(new Rule("[bold cyan]ODBC — Test DSNs[/]").RuleStyle("grey"));
                     var results = await odbcSvc.TestAllDsnsAsync(odbcUser, odbcPw);
                     foreach (var r in results)
-                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName}" : $"  [red]✗[/] {r.DsnName}: {r.Error}");
+                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName}" : $"  [red]✗[/] {r.DsnName}: {Markup.Escape(r.Error ?? "")}");
                     break;
                 }
             case "remove":
@@ -316,7 +316,7 @@ partial class Program
                     AnsiConsole.Write(new Rule("[bold cyan]ODBC — Remove DSNs[/]").RuleStyle("grey"));
                     var results = odbcSvc.RemoveAllDsns();
                     foreach (var r in results)
-                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName} removed" : $"  [red]✗[/] {r.DsnName}: {r.Error}");
+                        AnsiConsole.MarkupLine(r.Success ? $"  [green]✓[/] {r.DsnName} removed" : $"  [red]✗[/] {r.DsnName}: {Markup.Escape(r.Error ?? "")}");
                     break;
                 }
             default:

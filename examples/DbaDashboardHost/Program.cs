@@ -4,6 +4,8 @@ using Telvonex.Dalrofen.Dba.Web;
 using Telvonex.Dalrofen.Dba.Web.Components;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves blazor.web.js from the build output in any environment, so `dotnet run` works as it is.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddDalrofenDbaDashboard(o => o.MasterConfigPath = builder.Configuration["Dba:MasterConfigPath"]);
 

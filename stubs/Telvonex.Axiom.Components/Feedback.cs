@@ -38,13 +38,11 @@ public class Skeleton : ComponentBase
     [Parameter] public string? Height { get; set; }
     [Parameter] public string? Width { get; set; }
     [Parameter] public string? Class { get; set; }
-    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object>? Attributes { get; set; }
 
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
-        var extra = Attributes is not null && Attributes.TryGetValue("class", out var c) ? c : null;
         b.OpenElement(0, "div");
-        b.AddAttribute(1, "class", $"skeleton {Class} {extra}".Trim());
+        b.AddAttribute(1, "class", $"skeleton {Class}".Trim());
         b.AddAttribute(2, "style", $"height:{Height};width:{Width}");
         b.CloseElement();
     }

@@ -35,6 +35,8 @@ public sealed class TelvonexExportFailureListener : EventListener
         {
             message = e.Message!;
         }
+        // The exporters append the whole exception; its first line says what failed.
+        message = message.Split('\n')[0].TrimEnd();
         lock (_seen)
         {
             if (!_seen.Add(message)) return;

@@ -8,7 +8,7 @@ namespace Telvonex.Observability;
 /// Resolves a process's <see cref="TelvonexObservabilityOptions"/>: the <c>TelvonexObservability</c>
 /// settings section (Enabled, Endpoint, ClientId, SiteId) over the machine's token file
 /// (<see cref="MachineObservabilitySettings.DefaultPath"/>). Export happens only when enabled, with a
-/// client token and an absolute endpoint; otherwise <see cref="TelvonexObservabilityOptions.ExportStatus"/>
+/// client token and an http(s) endpoint; otherwise <see cref="TelvonexObservabilityOptions.ExportStatus"/>
 /// says why not and the run goes on unreported.
 /// </summary>
 public static class TelvonexObservabilityResolver
@@ -43,8 +43,8 @@ public static class TelvonexObservabilityResolver
             options.ExportStatus = $"not exported — no client token in {machinePath}";
         else if (options.Endpoint is null)
             options.ExportStatus = $"not exported — no endpoint set ({SectionName}:Endpoint)";
-        else if (!Uri.TryCreate(options.Endpoint, UriKind.Absolute, out _))
-            options.ExportStatus = $"not exported — endpoint '{options.Endpoint}' is not an absolute address";
+        else if (!Uri.TryCreate(options.Endpoint, UriKind.Absolute, out Uri? uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            options.ExportStatus = $"not exported — endpoint '{options.Endpoint}' is not an http(s) address";
         else
         {
             options.Exporting = true;

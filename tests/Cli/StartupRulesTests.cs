@@ -129,7 +129,7 @@ public sealed class TelemetryResolverTests : IDisposable
     [InlineData("t0k", null, "http://127.0.0.1:4318", true, "exporting to http://127.0.0.1:4318")]
     [InlineData("t0k", "false", "http://127.0.0.1:4318", false, "Enabled is false")]
     [InlineData("t0k", null, null, false, "no endpoint")]
-    [InlineData("t0k", null, "collector:4318", false, "not an absolute address")]
+    [InlineData("t0k", null, "collector:4318", false, "not an http(s) address")]
     public void Exports_only_when_enabled_with_a_token_and_an_endpoint(
         string? token, string? enabled, string? endpoint, bool exporting, string status)
     {

@@ -7,14 +7,15 @@
 #
 # OpenEdge's SQL engine logs in with the same _User accounts, so each change is mirrored into the
 # SQL broker stand-in (stubs/sqlbroker) when it is running: the account becomes a PostgreSQL login
-# role with CONNECT on the database's PostgreSQL database. The stand-in's own roles are left alone.
+# role with CONNECT on the database's PostgreSQL database, dropped once no database has it. The
+# stand-in's own roles are left alone.
 import glob, os, subprocess
 import __main__
 from oestub import log, name_of, opened, pwhash
 
 SQL_DIR = os.environ.get("SQLBROKER_DIR", "/tmp/dalrofen-sqlbroker")
 SQL_PORT = os.environ.get("SQLBROKER_PORT", "54329")
-SQL_OWN_ROLES = ("dba", "postgres")
+SQL_OWN_ROLES = ("dba", "postgres", "sysprogress")
 
 
 def _fields(param, n):
@@ -79,6 +80,8 @@ def remove_user(s, src, param):
         _mirror(s.db, """
 SELECT format('REVOKE CONNECT ON DATABASE %I FROM %I', :'db', :'u')
  WHERE EXISTS (SELECT 1 FROM pg_roles WHERE rolname = :'u') AND EXISTS (SELECT 1 FROM pg_database WHERE datname = :'db') \\gexec
+SELECT format('DROP ROLE %I', :'u') WHERE EXISTS (SELECT 1 FROM pg_roles WHERE rolname = :'u') AND NOT EXISTS
+ (SELECT 1 FROM pg_database d, aclexplode(d.datacl) a JOIN pg_roles r ON r.oid = a.grantee WHERE r.rolname = :'u') \\gexec
 """, u=key)
     print("USER-REMOVED|" + uid)
 

@@ -110,7 +110,8 @@ public partial class BackupsTab
             ? "—"
             : value;
 
-    // A task that has never run reports N/A or 11/30/1999.
+    // A task that has never run reports N/A or 11/30/1999 as its last run time (and 267011,
+    // "has not yet run", as its last result), so the markup asks this before LastRunFailed.
     private static bool NeverRan(string? lastRun) =>
         string.IsNullOrWhiteSpace(lastRun) ||
         lastRun.Contains("N/A", StringComparison.OrdinalIgnoreCase) ||
