@@ -248,10 +248,11 @@ internal sealed class DiscoverCommand : ICommandHandler
 
         // An explicit --path replaces the default folders entirely rather than adding to them.
         // Commas and semicolons both split the list, and blank entries are dropped, so "a,,b"
-        // gives two folders.
+        // gives two folders. Relative folders are made absolute, so a saved dbPath does not depend
+        // on the directory a later run starts in.
         var folders = string.IsNullOrWhiteSpace(pathArg)
             ? DefaultScanFolders(configManager)
-            : pathArg.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            : pathArg.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Path.GetFullPath).ToList();
 
         AnsiConsole.Write(new Rule("[bold cyan]Dalrofen DBA — Database Discovery[/]").RuleStyle("grey"));
 
