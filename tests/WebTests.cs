@@ -76,15 +76,15 @@ public sealed class WebDashboardTests : IDisposable
 
         // Without live health the Storage tab asks for it; "Check live health" fills the area usage.
         cut.FindAll("[role=tab]")[2].Click();
-        Assert.Contains("Check live health", cut.Find(".tab-panel").TextContent);
+        cut.WaitForAssertion(() => Assert.Contains("Check live health", cut.Find(".tab-panel").TextContent), Collect);
         Press(cut, "Check live health");
         cut.WaitForAssertion(() => Assert.Contains("% of", cut.Find(".tab-panel").TextContent), Collect);
 
         // The other tabs show their own content.
         cut.FindAll("[role=tab]")[1].Click();
-        Assert.Contains("Backup history", cut.Find(".tab-panel").TextContent);
+        cut.WaitForAssertion(() => Assert.Contains("Backup history", cut.Find(".tab-panel").TextContent), Collect);
         cut.FindAll("[role=tab]")[3].Click();
-        Assert.Contains("Reading the risk", cut.Find(".tab-panel").TextContent);
+        cut.WaitForAssertion(() => Assert.Contains("Reading the risk", cut.Find(".tab-panel").TextContent), Collect);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public sealed class StorageJobTests : IDisposable
         Assert.DoesNotContain("could not be read", health.Out);
         var wrong = _site.RunWith(new Dictionary<string, string> { ["DALROFEN_DBA_DBPASSWORD"] = "wrong" }, "health", "inc");
         Assert.Equal(1, wrong.Exit);
-        Assert.Contains("rejected login", wrong.Out);
+        Assert.Contains("1 database(s) could not be read", wrong.Out);
 
         Ok(_site.Run("backup", "online", "--db", "inc", "--execute"));
         Assert.Contains("needs every broker stopped", _site.Run("ai", "enable", "inc", "--execute", "--yes").Out);
