@@ -125,7 +125,7 @@ public static class BackupPrecondition
             return new BackupDecision(BackupVerdict.Satisfied, gated, standing, maxAgeHours);
 
         // A missing age fails the pattern, so one database with no backup makes the whole verdict
-        // Unmet. An age equal to the maximum still counts as fresh: 24 passes and 24.01 does not.
+        // Missing. An age equal to the maximum still counts as fresh: 24 passes and 24.01 does not.
         var fresh = standing.All(s => s.AgeHours is { } age && age <= maxAgeHours);
         return new BackupDecision(
             fresh ? BackupVerdict.Satisfied : BackupVerdict.Missing, gated, standing, maxAgeHours);

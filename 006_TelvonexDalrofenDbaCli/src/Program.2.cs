@@ -191,9 +191,9 @@ partial class Program
 
     /// <summary>
     /// True when this machine is the Dalrofen database host. The test is deliberately cheap and offline:
-    /// the host's data directory — <c>environment.db_data_path</c> in the loaded config — either exists
+    /// the host's data directory — <c>environment.dbDataPath</c> in the loaded config — either exists
     /// here or the folder of any database configured with an explicit <c>dbPath</c> does. Two checks
-    /// because <c>DataDirectory</c> assumes <c>db_data_path</c> holds the database folders — it doesn't
+    /// because <c>DataDirectory</c> assumes <c>dbDataPath</c> holds the database folders — it doesn't
     /// once the folders are configured individually. True when nothing is set, which preserves the
     /// pre-gate behaviour exactly on a fresh or un-deployed install (the wizard still has to run locally).
     /// </summary>

@@ -332,6 +332,9 @@ partial class Program
             return 0;
         }
 
+        // A database that no longer differs gets no apply.df, so one an earlier run left for it goes
+        // first; otherwise it would be recorded below as generated and not yet applied.
+        MigrationRefreshScope.DeleteSelectedApplyFiles(Path.Combine(env.WorkRoot, "migrations"), comparison.DiffsByDatabase.Keys);
         var rawTableDf = await schemaLoader.LoadRawTableDfAsync(source);
         // The raw table .df for the source is passed along with the parsed reference for the
         // generator to use.

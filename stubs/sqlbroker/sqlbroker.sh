@@ -6,7 +6,7 @@
 #
 # The OpenEdge rules it keeps: SQL logins are the database's _User accounts (the OpenEdge
 # stand-in's user programs mirror their add/remove/password changes here, see
-# stubs/openedge/progres_users.py), `GRANT DBA TO "x"` / `REVOKE DBA FROM "x"` give and take
+# stubs/openedge/lib/progs_users.py), `GRANT DBA TO "x"` / `REVOKE DBA FROM "x"` give and take
 # membership of the `dba` role, and only a SQL DBA (sysprogress by name, or a member of `dba`)
 # completes an ODBC login; any other account is refused at login.
 #

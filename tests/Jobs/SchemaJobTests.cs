@@ -49,6 +49,8 @@ public sealed class SchemaJobTests
         var migrations = Path.Combine(site.Root, "configs", "migrations");
         Assert.Equal(["exd", "inc"], Directory.GetFiles(migrations, "apply.df", SearchOption.AllDirectories)
             .Select(f => Path.GetFileName(Path.GetDirectoryName(f))).Order());
+        // --tables without a database: its value is no database name, so every database is meant.
+        Assert.Contains("Would apply to 2 database(s)", site.Run("schema", "apply", "--tables", "SchemaVersion").Out);
 
         // apply online into a running inc (after the missing-backup refusal), offline into exd.
         Assert.Equal(0, site.Run("start", "inc", "--execute").Exit);
@@ -64,6 +66,9 @@ public sealed class SchemaJobTests
         Assert.Contains("Stop — brokers stopped", offline.Out);
         Assert.Contains("Start — brokers started", offline.Out);
         Assert.Equal("0", Row(site.Run("schema", "compare", "--live", "--db", "inc,exd").Out, "Apply (safe to add)")[1]);
+        // migrate again: nothing is left to apply, so no apply.df of the first run stays behind as pending.
+        Assert.Contains("No changes to generate", site.Run("schema", "migrate", "--live", "--db", "inc,exd", "--execute").Out);
+        Assert.Empty(Directory.GetFiles(migrations, "apply.df", SearchOption.AllDirectories));
 
         // record stamps by hand; status reads the stamp from each database.
         Assert.Equal(1, site.Run("schema", "record", "inc").Exit);

@@ -95,13 +95,15 @@ public static class WindowsPortReservations
         return (ok, log.ToString().TrimEnd());
     }
 
-    /// <summary>Deletes the persistent single-port exclusion of each port.</summary>
+    /// <summary>Deletes the persistent single-port exclusion of each port, bouncing WinNAT like <see cref="ReservePorts"/>.</summary>
     public static (bool Success, string Summary) ReleasePorts(IEnumerable<int> ports)
     {
         var log = new StringBuilder();
         var ok = true;
+        Run("net", "stop winnat", log);
         foreach (var port in ports.Where(p => p > 0).Distinct())
             ok &= Run("netsh", $"int ipv4 delete excludedportrange protocol=tcp startport={port} numberofports=1 store=persistent", log);
+        Run("net", "start winnat", log);
         return (ok, log.ToString().TrimEnd());
     }
 
