@@ -182,7 +182,7 @@ public sealed class TaskListTests : IDisposable
             "\"HostName\",\"TaskName\",\"Next Run Time\",\"Status\",\"Last Run Time\",\"Last Result\",\"Task To Run\",\"Run As User\"\r\n" +
             "\"DB01\",\"\\Dalrofen DBA - Daily Backup\",\"3/11/2026 2:00:00 AM\",\"Ready\",\"3/10/2026 2:00:01 AM\",\"1\",\"\"\"C:\\dba\\dalrofen-dba.exe\"\" backup online, then \"\"x\"\"\",\"SYSTEM\"\r\n" +
             "\"DB01\",\"\\Microsoft\\Windows\\Defrag\",\"N/A\",\"Ready\",\"N/A\",\"0\",\"defrag.exe\",\"SYSTEM\"\r\n" +
-            "\"DB01\",\"\\Dalrofen DBA - AI Switch\",\"3/10/2026 1:00:00 PM\",\"Ready\",\"N/A\",\"N/A\",\"x\",\"svc_dba\"\r\n");
+            "\"DB01\",\"\\Dalrofen DBA - AI Switch\",\"3/10/2026 1:00:00 PM\",\"Ready\",\"N/A\",\"267011\",\"x\",\"svc_dba\"\r\n");
         Environment.SetEnvironmentVariable("PATH", _dir + Path.PathSeparator + _path);
     }
 

@@ -383,11 +383,11 @@ public class ScheduledTaskInfo
     public string CommandLine { get; set; } = string.Empty;
 
     /// <summary>
-    /// True when the last result is neither empty, "0", nor contains "N/A"
-    /// (never ran).
+    /// True when the last result is neither empty, "0", nor contains "N/A" or 267011
+    /// (never ran: Task Scheduler's "has not yet run").
     /// </summary>
     public bool LastRunFailed =>
         !string.IsNullOrWhiteSpace(LastResult)
-            && LastResult.Trim() != "0"
+            && LastResult.Trim() is not ("0" or "267011")
             && !LastResult.Contains("N/A", StringComparison.OrdinalIgnoreCase);
 }
