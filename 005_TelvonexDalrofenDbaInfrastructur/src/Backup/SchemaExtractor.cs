@@ -69,16 +69,14 @@ public class SchemaExtractor
             return new DatabaseExtractResult { DatabaseName = db, Error = "not a database on this site" };
 
         var (user, password) = await _credentials.ResolveAsync();
-        var path = _cluster.DbPathFor(inst.Name, _env.DbDataPath);
-        var target = new OpenEdgeTarget(_env.DlcPath, inst.Name, ClientHost.Resolve(path, _cluster.Host),
-            inst.FourGLPort, user, password, path);
+        var target = ClientHost.TargetFor(_env, _cluster, inst, user, password);
 
         var dbDir = Path.Combine(outputDir, inst.Name);
         var dumpPath = Path.Combine(dbDir, inst.Name + ".df");
         var method = BrokerMethod;
         var dump = await DfDumper.DumpAsync(target, dumpPath);
         // The broker did not answer: a stopped database can still be read from its files.
-        if (!dump.Success && File.Exists(path + ".db"))
+        if (!dump.Success && File.Exists(target.PhysicalPath + ".db"))
         {
             _logger.LogInformation("{Db}: broker dump failed ({Detail}); reading single-user", inst.Name, dump.Detail);
             method = SingleUserMethod;

@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Telvonex.Dalrofen.Dba.Core.Models;
+using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 
 namespace Telvonex.Dalrofen.Dba.Infrastructure.Firewall;
 
@@ -111,33 +111,12 @@ public class FirewallService
         return rules;
     }
 
-    private async Task<(bool Success, string Output)> RunNetshAsync(string arguments)
+    private Task<(bool Success, string Output)> RunNetshAsync(string arguments) => Task.Run(() =>
     {
-        try
-        {
-            var psi = new ProcessStartInfo("netsh", arguments)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using var process = Process.Start(psi);
-            if (process == null) return (false, "could not start netsh");
-            var stdout = process.StandardOutput.ReadToEndAsync();
-            var stderr = process.StandardError.ReadToEndAsync();
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await process.WaitForExitAsync(cts.Token);
-            var output = await stdout + await stderr;
-            // "No rules match" is a non-zero exit too, so a failure is only noted here; callers report it.
-            if (process.ExitCode != 0)
-                _logger.LogDebug("netsh {Args} exited {Code}: {Output}", arguments, process.ExitCode, output.Trim());
-            return (process.ExitCode == 0, output);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Could not run netsh {Args}", arguments);
-            return (false, ex.Message);
-        }
-    }
+        var (ok, output) = WindowsPortReservations.RunNetsh(arguments);
+        // "No rules match" is a non-zero exit too, so a failure is only noted here; callers report it.
+        if (!ok)
+            _logger.LogDebug("netsh {Args} failed: {Output}", arguments, output.Trim());
+        return (ok, output);
+    });
 }

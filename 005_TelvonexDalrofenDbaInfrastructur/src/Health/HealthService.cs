@@ -71,9 +71,7 @@ public class HealthService
         try
         {
             var (user, password) = await _credentials.ResolveAsync();
-            var path = _cluster.DbPathFor(db, _env.DbDataPath);
-            var target = new OpenEdgeTarget(_env.DlcPath, db, ClientHost.Resolve(path, _cluster.Host),
-                instance.FourGLPort, user, password, path);
+            var target = ClientHost.TargetFor(_env, _cluster, instance, user, password);
             var outcome = await ProgresSession.RunAsync(target, Script, timeout: TimeSpan.FromSeconds(60));
             if (outcome.BlockingError is { } blocking)
             {

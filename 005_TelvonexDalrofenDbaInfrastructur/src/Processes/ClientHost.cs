@@ -1,4 +1,6 @@
 using Telvonex.Dalrofen.Dba.Core;
+using Telvonex.Dalrofen.Dba.Core.Models;
+using Telvonex.Dalrofen.Dba.Schema;
 
 namespace Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 
@@ -20,5 +22,15 @@ public static class ClientHost
             BrokerPortLocator.Serves(b, dbPath));
         if (running?.Host is { } host) return host;
         return string.IsNullOrWhiteSpace(fallback) ? MachineInfo.BestAddress : fallback;
+    }
+
+    /// <summary>
+    /// The 4GL connection to <paramref name="db"/> as <paramref name="user"/>: its files under the
+    /// data root, and the host its running broker answers on (else the cluster's).
+    /// </summary>
+    public static OpenEdgeTarget TargetFor(DalrofenEnvironment env, DatabaseCluster cluster, DatabaseInstance db, string user, string password)
+    {
+        var path = cluster.DbPathFor(db.Name, env.DbDataPath);
+        return new OpenEdgeTarget(env.DlcPath, db.Name, Resolve(path, cluster.Host), db.FourGLPort, user, password, path);
     }
 }

@@ -114,7 +114,8 @@ public static class WindowsPortReservations
         return ok;
     }
 
-    private static (bool Success, string Output) RunNetsh(string arguments) => RunTool("netsh", arguments);
+    /// <summary>Runs <c>netsh</c> with <paramref name="arguments"/>: exit code 0, and stdout then stderr.</summary>
+    internal static (bool Success, string Output) RunNetsh(string arguments) => RunTool("netsh", arguments);
 
     private static (bool Success, string Output) RunTool(string tool, string arguments)
     {

@@ -219,8 +219,7 @@ public sealed class UserAdminService
     {
         var instance = _cluster.Databases.GetValueOrDefault(db)
             ?? throw new InvalidOperationException($"'{db}' is not a database of this cluster");
-        var path = _cluster.DbPathFor(db, _env.DbDataPath);
-        return new OpenEdgeTarget(_env.DlcPath, db, ClientHost.Resolve(path, _cluster.Host), instance.FourGLPort, user, password, path);
+        return ClientHost.TargetFor(_env, _cluster, instance, user, password);
     }
 
     /// <summary>Runs a program; the error is set when it could not start, connect or finish.</summary>

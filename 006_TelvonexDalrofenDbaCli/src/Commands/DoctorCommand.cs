@@ -64,9 +64,7 @@ internal sealed class DoctorCommand : ICommandHandler
         var credentials = await CommandHelpers.RequireCredentialsAsync(services, null, "doctor receipting");
         if (credentials is null) return 1;
 
-        var dbPath = cluster.DbPathFor(db.Name, env.DbDataPath);
-        var target = new OpenEdgeTarget(env.DlcPath, db.Name, ClientHost.Resolve(dbPath, cluster.Host), db.FourGLPort,
-            credentials.Value.User, credentials.Value.Password, dbPath);
+        var target = ClientHost.TargetFor(env, cluster, db, credentials.Value.User, credentials.Value.Password);
 
         var report = new StringBuilder()
             .AppendLine($"dalrofen-dba doctor receipting — {DateTime.Now:yyyy-MM-dd HH:mm:ss} on {Environment.MachineName}")
