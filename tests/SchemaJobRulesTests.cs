@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Core.Models;
 using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
+using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
 using Telvonex.Dalrofen.Dba.Infrastructure.Schema;
 using Telvonex.Dalrofen.Dba.Schema;
 
@@ -162,8 +163,7 @@ public class SchemaJobRulesTests
     {
         var path = Path.Combine(site.Root, db + "-extra.df");
         await File.WriteAllTextAsync(path, df, Encoding.Latin1);
-        var target = new OpenEdgeTarget(site.Env.DlcPath, db, "127.0.0.1", site.Cluster.Databases[db].FourGLPort,
-            "dba", "dba-stand-in", site.DbPath(db));
+        var target = ClientHost.TargetFor(site.Env, site.Cluster, site.Cluster.Databases[db], "dba", "dba-stand-in");
         var load = await DfLoader.LoadAsync(target, path, singleUser: true);
         Assert.True(load.Success, load.Detail);
     }
@@ -204,8 +204,8 @@ public class SchemaJobRulesTests
 
         Assert.True(outcome.Applied, outcome.Summary);
         Assert.True(outcome.BrokersUp, outcome.Summary);
-        var read = await SchemaVersionStamp.ReadAsync(new OpenEdgeTarget(site.Env.DlcPath, "inc", "127.0.0.1",
-            site.Cluster.Databases["inc"].FourGLPort, "dba", "dba-stand-in", site.DbPath("inc")));
+        var read = await SchemaVersionStamp.ReadAsync(
+            ClientHost.TargetFor(site.Env, site.Cluster, site.Cluster.Databases["inc"], "dba", "dba-stand-in"));
         Assert.Equal("v6", Assert.Single(read.Entries).Version);
     }
 }

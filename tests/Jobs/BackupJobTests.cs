@@ -97,9 +97,9 @@ public sealed class BackupJobTests : IDisposable
         Assert.Contains("Dalrofen DBA - Daily Backup", preview.Out);
         Assert.Equal(1, _site.Run("schedule", "install", "--type", "nonsense").Exit);
 
-        CliSite.Exec("env", $"SCHTASKS_STUB_DIR=\"{Path.Combine(_site.State, "schtasks")}\" " +
-            $"\"{Path.Combine(CliSite.RepoRoot, "stubs", "windows", "schtasks")}\" " +
-            "/create /tn \"Dalrofen DBA - Daily Backup\" /tr x /sc daily /st 02:00 /ru SYSTEM /f", null);
+        StandInSite.Run("env", $"SCHTASKS_STUB_DIR=\"{Path.Combine(_site.State, "schtasks")}\" " +
+            $"\"{Path.Combine(StandInSite.RepoRoot, "stubs", "windows", "schtasks")}\" " +
+            "/create /tn \"Dalrofen DBA - Daily Backup\" /tr x /sc daily /st 02:00 /ru SYSTEM /f");
         Assert.Contains("Daily Backup", _site.Run("schedule", "list").Out);
     }
 }

@@ -22,14 +22,11 @@ public sealed class CliSite : IDisposable
     public string State => Path.Combine(Root, "state");
     public int PortBase { get; }
 
-    public static string RepoRoot { get; } = FindRepoRoot();
-
     public CliSite(string? extraArgs = null)
     {
         PortBase = FreePortBase();
-        var make = Path.Combine(RepoRoot, "stubs", "openedge", "make-site");
-        var (exit, output) = Exec("python3", $"\"{make}\" \"{Root}\" --port-base {PortBase} {extraArgs}", null);
-        if (exit != 0) throw new InvalidOperationException("make-site failed: " + output);
+        var make = Path.Combine(StandInSite.RepoRoot, "stubs", "openedge", "make-site");
+        StandInSite.Run("python3", $"\"{make}\" \"{Root}\" --port-base {PortBase} {extraArgs}");
         Directory.CreateDirectory(State);
         File.Copy(Path.Combine(Root, "config", "appsettings.json"), Overlay, overwrite: true);
     }
@@ -48,7 +45,7 @@ public sealed class CliSite : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["DALROFEN_DBA_DBUSER"] = "dba";
         psi.Environment["DALROFEN_DBA_DBPASSWORD"] = "dba-stand-in";
-        psi.Environment["PATH"] = Path.Combine(RepoRoot, "stubs", "windows") + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.Environment["PATH"] = Path.Combine(StandInSite.RepoRoot, "stubs", "windows") + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.Environment["NETSH_STUB_DIR"] = Path.Combine(State, "netsh");
         psi.Environment["SCHTASKS_STUB_DIR"] = Path.Combine(State, "schtasks");
         psi.Environment["DALROFEN_MAINTENANCE_DIR"] = Path.Combine(State, "maintenance");
@@ -80,16 +77,6 @@ public sealed class CliSite : IDisposable
         try { Directory.Delete(Root, true); } catch { }
     }
 
-    public static (int Exit, string Output) Exec(string exe, string args, string? cwd)
-    {
-        var psi = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd ?? "" };
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output + err.Result);
-    }
-
     private static int FreePortBase()
     {
         // Twelve ports from the base on (4GL at base+i, SQL at base+100+i) must be free.
@@ -106,10 +93,6 @@ public sealed class CliSite : IDisposable
         try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return true; }
         catch (SocketException) { return false; }
     }
-
-    /// <summary>The checkout this file was compiled from (the build output may live elsewhere).</summary>
-    private static string FindRepoRoot([System.Runtime.CompilerServices.CallerFilePath] string path = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, "..", ".."));
 }
 
 /// <summary>What one run of the program left: its exit code and both streams.</summary>

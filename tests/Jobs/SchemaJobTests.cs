@@ -8,7 +8,7 @@ namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 public sealed class SchemaJobTests
 {
     private static readonly string Reference =
-        Path.Combine(CliSite.RepoRoot, "004_TelvonexDalrofenDbaSchema", "schemas", "v6-multicurrency");
+        Path.Combine(StandInSite.RepoRoot, "004_TelvonexDalrofenDbaSchema", "schemas", "v6-multicurrency");
     private static readonly string ReferenceDf = Path.Combine(Reference, "databases", "inc", "SchemaVersion.df");
 
     [Fact]
@@ -16,8 +16,8 @@ public sealed class SchemaJobTests
     {
         // Four databases carry the reference's SchemaVersion table; inc and exd lack it.
         using var site = new CliSite($"--dbs dalrofen,rec,hrs,arc --df \"{ReferenceDf}\"");
-        var (made, output) = CliSite.Exec("python3",
-            $"\"{Path.Combine(CliSite.RepoRoot, "stubs", "openedge", "make-site")}\" \"{site.Root}\" --dbs inc,exd --port-base {site.PortBase}", null);
+        var (made, output) = StandInSite.Run("python3",
+            $"\"{Path.Combine(StandInSite.RepoRoot, "stubs", "openedge", "make-site")}\" \"{site.Root}\" --dbs inc,exd --port-base {site.PortBase}");
         Assert.True(made == 0, output);
 
         // compare reads stored .df files; --live reads the databases themselves.
@@ -88,7 +88,7 @@ public sealed class SchemaJobTests
         using var site = new CliSite("--dbs inc");
         var target = Path.Combine(site.Root, "checkout");
         Directory.CreateDirectory(Path.Combine(target, "db", "schema"));
-        CliSite.Exec("cp", $"-r \"{Reference}\" \"{Path.Combine(target, "db", "schema")}\"", null);
+        StandInSite.Run("cp", $"-r \"{Reference}\" \"{Path.Combine(target, "db", "schema")}\"");
         var tree = Path.Combine(target, "db", "schema", "v6-multicurrency");
         // The donor is inc's live schema as backup schema dumps it: the site's Parameter table.
         Assert.Equal(0, site.Run("backup", "schema", "inc", "--execute").Exit);

@@ -83,7 +83,7 @@ public sealed class StartupJobTests : IDisposable
     [Fact]
     public void A_scheduled_run_reports_to_the_configured_endpoint_only_with_the_machine_token()
     {
-        var port = FreePort();
+        var port = StandInSite.FreePort();
         using var collector = new HttpListener();
         collector.Prefixes.Add($"http://127.0.0.1:{port}/");
         collector.Start();
@@ -121,14 +121,5 @@ public sealed class StartupJobTests : IDisposable
                 Directory.Delete(Path.GetDirectoryName(machineFile)!);
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

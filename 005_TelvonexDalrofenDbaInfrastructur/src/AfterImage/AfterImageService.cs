@@ -85,7 +85,7 @@ public class AfterImageService
     /// Reads the extent blocks of <c>aimage extent list</c>: <c>Extent:</c> starts one, then
     /// <c>Status</c>, <c>Type</c>, <c>Path</c>, <c>Size</c> and <c>Used</c> (KB) and <c>Seqno</c>.
     /// </summary>
-    public static List<AiExtent> ParseExtentList(string output)
+    private static List<AiExtent> ParseExtentList(string output)
     {
         var extents = new List<AiExtent>();
         Dictionary<string, string>? current = null;

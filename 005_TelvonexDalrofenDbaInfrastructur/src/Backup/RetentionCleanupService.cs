@@ -53,33 +53,23 @@ public class RetentionCleanupService
         var all = targets.Union(known, StringComparer.OrdinalIgnoreCase).ToList();
         var files = new DirectoryInfo(dir).GetFiles("*.bkp").Select(f => (f.Name, f.Length, f.LastWriteTimeUtc));
         var cold = BackupFolder.ColdCopies(dir, all).Select(c => (c.Name, c.SizeBytes, c.TakenAtUtc));
-        // The rollup also counts "a_b_<stamp>.bkp" for "a" (dated by its file time). Such a file
-        // belongs to the longer name it matches, so it never stands in for a's own newest backup.
-        var groups = DashboardRollups.BackupsPerDb(files, all, cold).ToDictionary(
-            kv => kv.Key,
-            kv => (IReadOnlyList<BackupFile>)kv.Value.Where(b => b.IsColdCopy || !all.Any(o =>
-                o.Length > kv.Key.Length && o.StartsWith(kv.Key + "_", StringComparison.OrdinalIgnoreCase)
-                && (b.FileName.StartsWith(o + "_", StringComparison.OrdinalIgnoreCase)
-                    || b.FileName.Equals(o + ".bkp", StringComparison.OrdinalIgnoreCase)))).ToList(),
-            StringComparer.OrdinalIgnoreCase);
-
-        var kept = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (_, backups) in groups)
-            foreach (var b in Keep(backups))
-                kept.Add(PathOf(dir, b));
+        var groups = DashboardRollups.BackupsPerDb(files, all, cold);
 
         var toDelete = new List<BackupCandidate>();
         var toKeep = new List<BackupCandidate>();
         var lines = new List<string>();
         foreach (var db in targets)
         {
-            var mine = groups[db].Select(b => new BackupCandidate(PathOf(dir, b), db, b.WhenUtc, b.Bytes, b.IsColdCopy)).ToList();
-            var keep = mine.Where(c => kept.Contains(c.Path)).ToList();
-            var delete = mine.Except(keep).ToList();
-            toKeep.AddRange(keep);
-            // A file claimed by two databases (a prefix clash) is listed once.
-            toDelete.AddRange(delete.Where(c => !toDelete.Any(d => d.Path.Equals(c.Path, StringComparison.OrdinalIgnoreCase))));
-            lines.Add($"{Escape(db)}: {mine.Count} backup(s) — keep {keep.Count}, delete {delete.Count}");
+            // The rollup also counts "a_b_<stamp>.bkp" for "a" (dated by its file time). Such a file
+            // belongs to the longer name it matches, so it is never one of a's backups here.
+            var backups = groups[db].Where(b => b.IsColdCopy || !all.Any(o =>
+                o.Length > db.Length && o.StartsWith(db + "_", StringComparison.OrdinalIgnoreCase)
+                && (b.FileName.StartsWith(o + "_", StringComparison.OrdinalIgnoreCase)
+                    || b.FileName.Equals(o + ".bkp", StringComparison.OrdinalIgnoreCase)))).ToList();
+            var keep = Keep(backups);
+            foreach (var b in backups)
+                (keep.Contains(b) ? toKeep : toDelete).Add(new BackupCandidate(PathOf(dir, b), db, b.WhenUtc, b.Bytes, b.IsColdCopy));
+            lines.Add($"{Escape(db)}: {backups.Count} backup(s) — keep {keep.Count}, delete {backups.Count - keep.Count}");
         }
 
         lines.Add($"{toDelete.Count} to delete ({HomeStatusBuilder.FormatBytes(toDelete.Sum(c => c.Bytes))}), {toKeep.Count} kept.");
@@ -120,7 +110,7 @@ public class RetentionCleanupService
     });
 
     /// <summary>The backups of one database the policy keeps (newest first in, any order out).</summary>
-    private IEnumerable<BackupFile> Keep(IReadOnlyList<BackupFile> newestFirst)
+    private HashSet<BackupFile> Keep(IReadOnlyList<BackupFile> newestFirst)
     {
         var keep = new HashSet<BackupFile>();
         KeepNewestPer(newestFirst, _policy.KeepDaily, d => d.ToString("yyyyMMdd", CultureInfo.InvariantCulture), keep);

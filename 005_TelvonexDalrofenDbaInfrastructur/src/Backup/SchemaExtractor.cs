@@ -47,10 +47,12 @@ public class SchemaExtractor
         string outputDir, IReadOnlyCollection<string>? only = null, bool perTable = false)
     {
         var databases = new List<DatabaseExtractResult>();
+        // One credential serves every database, so it is resolved once for the run.
+        var login = await _credentials.ResolveAsync();
         foreach (var db in _cluster.StartupOrder()
                      .Where(d => only is null || only.Contains(d.Name, StringComparer.OrdinalIgnoreCase)))
         {
-            databases.Add(await ExtractDatabaseAsync(db.Name, outputDir, perTable));
+            databases.Add(await ExtractAsync(db, outputDir, perTable, login));
         }
 
         return new SchemaExtractResult
@@ -68,8 +70,13 @@ public class SchemaExtractor
         if (inst is null)
             return new DatabaseExtractResult { DatabaseName = db, Error = "not a database on this site" };
 
-        var (user, password) = await _credentials.ResolveAsync();
-        var target = ClientHost.TargetFor(_env, _cluster, inst, user, password);
+        return await ExtractAsync(inst, outputDir, perTable, await _credentials.ResolveAsync());
+    }
+
+    private async Task<DatabaseExtractResult> ExtractAsync(
+        DatabaseInstance inst, string outputDir, bool perTable, (string User, string Password) login)
+    {
+        var target = ClientHost.TargetFor(_env, _cluster, inst, login.User, login.Password);
 
         var dbDir = Path.Combine(outputDir, inst.Name);
         var dumpPath = Path.Combine(dbDir, inst.Name + ".df");
@@ -109,7 +116,7 @@ public class SchemaExtractor
     /// schema-version table (and names sequences with no table), so that table is added back when the
     /// dump holds it.
     /// </summary>
-    public static List<string> TablesOf(string dfContent)
+    private static List<string> TablesOf(string dfContent)
     {
         var tables = DfTableFilter.ListTables(dfContent).Where(t => t.Length > 0).ToList();
         if (DfTableFilter.ExtractTable(dfContent, DfTableFilter.AlwaysKeepTable).Length > 0)

@@ -95,7 +95,7 @@ public class HealthService
     }
 
     /// <summary>Fills <paramref name="health"/> from the <c>HEALTH|…</c> lines; other lines are ignored.</summary>
-    public static void Parse(string output, DatabaseHealth health)
+    private static void Parse(string output, DatabaseHealth health)
     {
         static long L(string s) => long.TryParse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
 

@@ -11,7 +11,7 @@ namespace Telvonex.Dalrofen.Dba.Infrastructure.Maintenance;
 public static class WindowsServiceManager
 {
     /// <summary>How long a stop or start may take before it is reported as failed.</summary>
-    public static TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
     /// <summary>Whether a service is installed, and whether it is running.</summary>
     public sealed record ServiceState(bool Exists, bool Running);

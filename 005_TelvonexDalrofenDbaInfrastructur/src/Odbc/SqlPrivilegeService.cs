@@ -53,7 +53,7 @@ public sealed class SqlPrivilegeService
         });
 
     /// <summary>A DSN connection string; the builder quotes values that hold separators.</summary>
-    internal static string ConnectionString(string db, string user, string password)
+    private static string ConnectionString(string db, string user, string password)
     {
         var builder = new OdbcConnectionStringBuilder { Dsn = DsnFor(db) };
         builder["UID"] = user;

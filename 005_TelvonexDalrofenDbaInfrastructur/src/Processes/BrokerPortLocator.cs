@@ -21,8 +21,7 @@ public static class BrokerPortLocator
         int? MaxUsers,
         int? MaxBrokerServers,
         int? MaxClientsPerServer,
-        string? ServerType,
-        string CommandLine);
+        string? ServerType);
 
     /// <summary>
     /// Every running broker: each process whose command line runs <c>_mprosrv</c> with a
@@ -96,8 +95,7 @@ public static class BrokerPortLocator
             MaxUsers: Number("-n"),
             MaxBrokerServers: Number("-Mpb"),
             MaxClientsPerServer: Number("-Ma"),
-            ServerType: serverType,
-            CommandLine: commandLine);
+            ServerType: serverType);
     }
 
     /// <summary>Splits a command line on blanks, keeping double-quoted parts together (quotes dropped).</summary>

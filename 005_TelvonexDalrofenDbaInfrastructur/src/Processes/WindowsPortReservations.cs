@@ -81,10 +81,12 @@ public static class WindowsPortReservations
         var log = new StringBuilder();
         var ok = true;
         Run("net", "stop winnat", log);
+        // Read once: each add below claims only its own (distinct) port, so no later answer changes.
+        var ranges = GetExcludedTcpRanges();
         foreach (var port in ports.Where(p => p > 0).Distinct())
         {
             // Already claimed ports are left as they are; adding them again would fail.
-            if (Classify(port, GetExcludedTcpRanges()) == ReservationKind.ReservedForDalrofen)
+            if (Classify(port, ranges) == ReservationKind.ReservedForDalrofen)
             {
                 log.AppendLine($"port {port}: already reserved");
                 continue;

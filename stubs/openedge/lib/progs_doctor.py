@@ -14,7 +14,7 @@ def _code(src):
 
 
 def run_file(session, src, param):
-    path = re.sub(r"~(.)", r"\1", RUN_FILE.fullmatch(_code(src))[1])
+    path = __main__.unabl(RUN_FILE.fullmatch(_code(src))[1])
     if not os.path.exists(path):
         die('** "%s" was not found. (293)' % path)
     inner = open(path, encoding="latin-1").read()
