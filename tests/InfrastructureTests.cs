@@ -14,7 +14,7 @@ public class InfrastructureTests
 
     private static DashboardSnapshot Snapshot(
         bool primaryUp = true, double backupAgeDays = 1, bool neverBackedUp = false,
-        int aiEmpty = 3, bool withHealth = true, long areaHiWater = 10)
+        int aiEmpty = 3, bool withHealth = true, long areaHiWater = 10, bool healthRead = true)
     {
         var ports = new List<PortStatus>
         {
@@ -34,7 +34,7 @@ public class InfrastructureTests
         };
         var health = new DatabaseHealth
         {
-            DatabaseName = "inc", Reachable = true,
+            DatabaseName = "inc", Reachable = healthRead,
             Areas = { new AreaUsage(7, "Data", 100, areaHiWater, 8192, CanGrow: false) },
         };
         return new DashboardSnapshot("host", Now, null, ports, [], backups, [ai], [],
@@ -46,6 +46,8 @@ public class InfrastructureTests
         { Snapshot(), "EVERYTHING IS RUNNING NORMALLY", [] },
         // No live health: the storage checks did not run, so the clear headline claims less.
         { Snapshot(withHealth: false), "DATABASES ARE RUNNING", [] },
+        // Health entries that were refused or unreachable read nothing either.
+        { Snapshot(healthRead: false), "DATABASES ARE RUNNING", [] },
         { Snapshot(primaryUp: false, neverBackedUp: true), "2 PROBLEMS NEED ATTENTION",
             ["Problem:EXD is not running", "Problem:EXD has never been backed up"] },
         // A stale backup is a warning, listed after the problem.

@@ -22,6 +22,7 @@ public sealed class WebDashboardTests : IDisposable
     private static readonly TimeSpan Collect = TimeSpan.FromSeconds(90);
     private readonly string _root = Path.Combine(Path.GetTempPath(), "dalrofen-web-" + Guid.NewGuid().ToString("N")[..8]);
     private readonly BunitContext _ctx = new();
+    private readonly Jobs.SiteFileAside _aside = new();
     private int _port;
 
     public void Dispose()
@@ -29,6 +30,7 @@ public sealed class WebDashboardTests : IDisposable
         StandInSite.Run(Path.Combine(StandInSite.RepoRoot, "stubs", "openedge", "bin", "_mprshut.exe"),
             $"-db \"{Path.Combine(_root, "data", "dalrofen")}\" -by");
         _ctx.Dispose();
+        _aside.Dispose();
         try { Directory.Delete(_root, recursive: true); } catch { }
     }
 

@@ -110,9 +110,9 @@ public static class HomeStatusBuilder
         // OrderBy is a stable sort, so problems come first while each level keeps its insertion
         // order: stopped databases, never backed up, full recovery log, storage, space.
         var ordered = concerns.OrderBy(c => c.Level == ConcernLevel.Problem ? 0 : 1).ToList();
-        // With no health data the storage checks could not run, so the summary is marked partial
-        // and the clear headline claims less.
-        var partial = snap.Health.Count == 0;
+        // With no database's health read (none collected, or every read refused or unreachable) the
+        // storage checks could not run, so the summary is marked partial and the clear headline claims less.
+        var partial = !snap.Health.Any(h => h.Reachable);
         return new HomeStatus(Headline(ordered, partial), ordered, BuildRows(snap, nowUtc, partial), partial);
     }
 

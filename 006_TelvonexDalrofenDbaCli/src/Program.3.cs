@@ -29,7 +29,7 @@ internal partial class Program
     {
         bool jsonOutput = args.Any(a => a == "--json" || a == "-j");
 
-        var environment = await CommandHelpers.ResolveEnvironmentAsync(services);
+        var environment = await CommandHelpers.ResolveEnvironmentAsync(services, jsonOutput);
         if (environment is null) return 1;
 
         // The probe opens a client connection per database, so the connection user's credentials
@@ -55,9 +55,7 @@ internal partial class Program
                 ? [positional]
                 : cluster.StartupOrder().Select(d => d.Name).ToArray();
 
-        AnsiConsole.Write(new Rule("[bold cyan]Database Health[/]").RuleStyle("grey"));
-
-        var results = await AnsiConsole.Status().Spinner(Spinner.Known.Dots).StartAsync("Reading virtual system tables…", async _ =>
+        async Task<List<DatabaseHealth>> ProbeAsync()
         {
             var list = new List<DatabaseHealth>();
             // Databases are probed one at a time, in target order, so the results line up with the
@@ -65,7 +63,12 @@ internal partial class Program
             foreach (var db in targets)
                 list.Add(await health.CheckAsync(db));
             return list;
-        });
+        }
+
+        // No rule or spinner with --json, whose stdout is the JSON alone.
+        if (!jsonOutput) AnsiConsole.Write(new Rule("[bold cyan]Database Health[/]").RuleStyle("grey"));
+        var results = jsonOutput ? await ProbeAsync()
+            : await AnsiConsole.Status().Spinner(Spinner.Known.Dots).StartAsync("Reading virtual system tables…", _ => ProbeAsync());
 
         // ── JSON for scripts ───────────────────
         if (jsonOutput)

@@ -36,12 +36,12 @@ public sealed class BackupJobTests : IDisposable
     {
         var preview = _site.Run("backup", "config");
         Ok(preview);
-        Assert.Contains("config/appsettings.local.json", preview.Out);
+        Assert.Contains("state/appsettings.local.json", preview.Out);
         Assert.Empty(Directory.GetFiles(_site.Backups, "*.zip"));
 
         Ok(_site.Run("backup", "config", "--execute"));
         using var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(_site.Backups, "dalrofen-config_*.zip")));
-        Assert.Contains("config/appsettings.local.json", zip.Entries.Select(e => e.FullName));
+        Assert.Contains("state/appsettings.local.json", zip.Entries.Select(e => e.FullName));
     }
 
     [Fact]
@@ -95,6 +95,8 @@ public sealed class BackupJobTests : IDisposable
         var preview = _site.Run("schedule", "install", "--type", "online", "--at", "02:00");
         Ok(preview);
         Assert.Contains("Dalrofen DBA - Daily Backup", preview.Out);
+        // The task starts the program itself, not the dotnet host.
+        Assert.Contains(Path.Combine(AppContext.BaseDirectory, "installed-tool", "dalrofen-dba") + " ", preview.Out);
         Assert.Equal(1, _site.Run("schedule", "install", "--type", "nonsense").Exit);
 
         StandInSite.Run("env", $"SCHTASKS_STUB_DIR=\"{Path.Combine(_site.State, "schtasks")}\" " +

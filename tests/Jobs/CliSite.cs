@@ -7,14 +7,16 @@ namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 
 /// <summary>
 /// A stand-in site for running <c>dalrofen-dba</c> the way a user does: lays the site out with
-/// stubs/openedge/make-site, hands its values to the program as the local overlay beside the
-/// shipped base config, and runs <c>dotnet dalrofen-dba.dll …</c> as a child process. Disposing
-/// stops the site's brokers and removes the overlay and the folder.
+/// stubs/openedge/make-site, hands its values to the program as the workstation-local site file in
+/// the state folder (where first-run setup leaves them, and where every <c>--save</c> merges), and runs
+/// the program's own executable as a child process, as stubs/dalrofen-dba does. Disposing stops the
+/// site's brokers, puts back whatever site file stood there before and removes the folder.
 /// </summary>
 public sealed class CliSite : IDisposable
 {
     private static readonly string ToolDir = Path.Combine(AppContext.BaseDirectory, "installed-tool");
-    private static readonly string Overlay = Path.Combine(ToolDir, "config", "appsettings.local.json");
+    public static string Overlay => SiteFileAside.Path;
+    private readonly SiteFileAside _aside = new();
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "dalrofen-job-" + Guid.NewGuid().ToString("N")[..8]);
     public string Data => Path.Combine(Root, "data");
@@ -36,12 +38,11 @@ public sealed class CliSite : IDisposable
 
     public CliResult RunWith(IDictionary<string, string>? env, params string[] args)
     {
-        var psi = new ProcessStartInfo("dotnet")
+        var psi = new ProcessStartInfo(Path.Combine(ToolDir, "dalrofen-dba"))
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
             UseShellExecute = false, WorkingDirectory = Root,
         };
-        psi.ArgumentList.Add(Path.Combine(ToolDir, "dalrofen-dba.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["DALROFEN_DBA_DBUSER"] = "dba";
         psi.Environment["DALROFEN_DBA_DBPASSWORD"] = "dba-stand-in";
@@ -73,7 +74,7 @@ public sealed class CliSite : IDisposable
             }
             catch { /* gone already */ }
         }
-        try { File.Delete(Overlay); } catch { }
+        _aside.Dispose();
         try { Directory.Delete(Root, true); } catch { }
     }
 
@@ -92,6 +93,28 @@ public sealed class CliSite : IDisposable
     {
         try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return true; }
         catch (SocketException) { return false; }
+    }
+}
+
+/// <summary>
+/// Sets the machine's workstation-local site file aside while a test uses its own site (one left by
+/// stubs/dalrofen-dba would otherwise be read instead); disposing puts back what stood there.
+/// </summary>
+public sealed class SiteFileAside : IDisposable
+{
+    public static readonly string Path = SiteStatePaths.LocalOverlayPath();
+    private readonly string? _before = File.Exists(Path) ? File.ReadAllText(Path) : null;
+
+    public SiteFileAside()
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+        File.Delete(Path);
+    }
+
+    public void Dispose()
+    {
+        if (_before is null) File.Delete(Path);
+        else File.WriteAllText(Path, _before);
     }
 }
 

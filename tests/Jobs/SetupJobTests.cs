@@ -1,5 +1,3 @@
-using Telvonex.Dalrofen.Dba.Core;
-
 namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 
 /// <summary>setup generate|wizard|validate|firewall|ports|config|shortcuts|keygen, run against a stand-in site.</summary>
@@ -24,24 +22,15 @@ public sealed class SetupJobTests : IDisposable
         Assert.Equal(1, tooMany.Exit);
         Assert.Contains("above the licensed maximum of 65", tooMany.Out);
 
-        // --save writes the machine-wide overlay, which shadows the site's: put back what was there.
-        var shared = SiteStatePaths.LocalOverlayPath();
-        var before = File.Exists(shared) ? File.ReadAllText(shared) : null;
         var output = Path.Combine(_site.Root, "out");
-        try
-        {
-            var run = _site.Run("setup", "generate", "--execute", "-o", output, "--users", "40", "--save");
-            Ok(run);
-            Assert.Contains("User count (40)", run.Out);
-            Assert.Contains("\"users\": 40", File.ReadAllText(shared));
-        }
-        finally
-        {
-            if (before is null) File.Delete(shared); else File.WriteAllText(shared, before);
-        }
+        var run = _site.Run("setup", "generate", "--execute", "-o", output, "--users", "40", "--save");
+        Ok(run);
+        Assert.Contains("User count (40)", run.Out);
+        Assert.Contains("\"users\": 40", File.ReadAllText(CliSite.Overlay));
+        Ok(_site.Run("setup", "validate"));
         var live = Path.Combine(output, "setup", "live");
         Assert.Contains($"-db inc -H 127.0.0.1 -S {_site.PortBase + 1} -N TCP", File.ReadAllText(Path.Combine(live, "prodev.pf")));
-        Assert.Contains("dalrofen-dba start --execute", File.ReadAllText(Path.Combine(live, "startall.bat")));
+        Assert.Contains("dalrofen-dba\" start --execute", File.ReadAllText(Path.Combine(live, "startall.bat")));
         Assert.True(File.Exists(Path.Combine(output, "setup", "dalrofen.ini")));
     }
 

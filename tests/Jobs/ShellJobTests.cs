@@ -1,26 +1,19 @@
 using System.Text.Json.Nodes;
-using Telvonex.Dalrofen.Dba.Core;
 
 namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 
 /// <summary>
 /// discover (environment, databases, scripts), logs, dashboard and config, run as a user runs them
-/// against a stand-in site. <c>discover databases --save</c> writes the machine-local overlay under
-/// CommonApplicationData; whatever stood there before is put back afterwards.
+/// against a stand-in site. <c>discover databases --save</c> merges into the site file that the harness
+/// hands over (<see cref="CliSite.Overlay"/>).
 /// </summary>
 [Collection("SiteState")]
 public sealed class ShellJobTests : IDisposable
 {
-    private static readonly string SharedOverlay = SiteStatePaths.LocalOverlayPath();
-    private readonly string? _overlayBefore = File.Exists(SharedOverlay) ? File.ReadAllText(SharedOverlay) : null;
     private readonly CliSite _site = new();
+    private readonly string _overlayBefore = File.ReadAllText(CliSite.Overlay);
 
-    public void Dispose()
-    {
-        if (_overlayBefore is null) File.Delete(SharedOverlay);
-        else File.WriteAllText(SharedOverlay, _overlayBefore);
-        _site.Dispose();
-    }
+    public void Dispose() => _site.Dispose();
 
     [Fact]
     public void Discover_shows_the_pinned_install_and_the_site_root_and_writes_nothing_already_configured()
@@ -30,7 +23,7 @@ public sealed class ShellJobTests : IDisposable
         Assert.Contains("DLC pinned via environment.dlcPath", r.Out);
         Assert.Contains(_site.Root, r.Out);
         Assert.Contains("All discovered paths are already in the configuration.", r.Out);
-        Assert.Equal(_overlayBefore, File.Exists(SharedOverlay) ? File.ReadAllText(SharedOverlay) : null);
+        Assert.Equal(_overlayBefore, File.ReadAllText(CliSite.Overlay));
     }
 
     [Fact]
@@ -54,16 +47,21 @@ public sealed class ShellJobTests : IDisposable
         Assert.Equal(0, preview.Exit);
         Assert.Contains("not configured here: payroll", preview.Out);
         Assert.Contains("Preview only", preview.Out);
-        Assert.Equal(_overlayBefore, File.Exists(SharedOverlay) ? File.ReadAllText(SharedOverlay) : null);
+        Assert.Equal(_overlayBefore, File.ReadAllText(CliSite.Overlay));
 
         // A folder given relative to where the user stands is saved as an absolute path.
         var save = _site.Run("discover", "databases", "--path", "other", "--from-script", script, "--save", "--yes");
         Assert.True(save.Exit == 0, save.All);
         Assert.Contains("Added 1 database(s)", save.Out);
-        var payroll = JsonNode.Parse(File.ReadAllText(SharedOverlay))!["cluster"]!["databases"]!["payroll"]!;
+        var payroll = JsonNode.Parse(File.ReadAllText(CliSite.Overlay))!["cluster"]!["databases"]!["payroll"]!;
         Assert.Equal(43999, (int)payroll["fourGLPort"]!);
         Assert.Equal(44099, (int)payroll["sqlPort"]!);
         Assert.Equal(Path.Combine(other, "payroll"), (string)payroll["dbPath"]!);
+
+        // The saved database joins the site's own: the next run reads both.
+        var status = _site.Run("status").Out;
+        Assert.Contains($"inc      │ FourGL │ {_site.PortBase + 1}", status);
+        Assert.Contains("payroll  │ FourGL │ 43999", status);
 
         var shown = _site.Run("config", "show").Out;
         Assert.Contains("\"payroll\": {", shown);

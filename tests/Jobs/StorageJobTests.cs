@@ -63,6 +63,10 @@ public sealed class StorageJobTests : IDisposable
         var health = _site.Run("health", "inc");
         Ok(health);
         Assert.DoesNotContain("could not be read", health.Out);
+        var json = _site.Run("health", "inc", "--json");
+        Ok(json);
+        var read = Assert.Single(System.Text.Json.Nodes.JsonNode.Parse(json.Out)!.AsArray())!;
+        Assert.Equal(("inc", true), ((string)read["database"]!, (bool)read["reachable"]!));
         var wrong = _site.RunWith(new Dictionary<string, string> { ["DALROFEN_DBA_DBPASSWORD"] = "wrong" }, "health", "inc");
         Assert.Equal(1, wrong.Exit);
         Assert.Contains("1 database(s) could not be read", wrong.Out);

@@ -112,9 +112,9 @@ internal static class DashboardView
     private static void RenderStorage(DashboardSnapshot snap, bool showKeys)
     {
         AnsiConsole.MarkupLine("[bold]Storage areas[/]");
-        // With no health data, this section asks for a stored password. The wording depends on
+        // With no database's health read, this section asks for a stored password. The wording depends on
         // whether interactive keys are showing: press H there, re-run with --live otherwise.
-        if (snap.Health.Count == 0)
+        if (!snap.Health.Any(h => h.Reachable))
         {
             AnsiConsole.MarkupLine(showKeys
                 ? "  [grey]Live metrics need a stored password — " + PasswordPath() + ". Then press H.[/]"
