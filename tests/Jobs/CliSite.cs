@@ -15,7 +15,6 @@ namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 public sealed class CliSite : IDisposable
 {
     private static readonly string ToolDir = Path.Combine(AppContext.BaseDirectory, "installed-tool");
-    public static string Overlay => SiteFileAside.Path;
     private readonly SiteFileAside _aside = new();
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "dalrofen-job-" + Guid.NewGuid().ToString("N")[..8]);
@@ -30,7 +29,7 @@ public sealed class CliSite : IDisposable
         var make = Path.Combine(StandInSite.RepoRoot, "stubs", "openedge", "make-site");
         StandInSite.Run("python3", $"\"{make}\" \"{Root}\" --port-base {PortBase} {extraArgs}");
         Directory.CreateDirectory(State);
-        File.Copy(Path.Combine(Root, "config", "appsettings.json"), Overlay, overwrite: true);
+        File.Copy(Path.Combine(Root, "config", "appsettings.json"), SiteFileAside.Path, overwrite: true);
     }
 
     /// <summary>Runs the program with the given words; stdin is empty, so nothing is prompted.</summary>

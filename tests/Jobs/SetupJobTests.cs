@@ -26,7 +26,7 @@ public sealed class SetupJobTests : IDisposable
         var run = _site.Run("setup", "generate", "--execute", "-o", output, "--users", "40", "--save");
         Ok(run);
         Assert.Contains("User count (40)", run.Out);
-        Assert.Contains("\"users\": 40", File.ReadAllText(CliSite.Overlay));
+        Assert.Contains("\"users\": 40", File.ReadAllText(SiteFileAside.Path));
         Ok(_site.Run("setup", "validate"));
         var live = Path.Combine(output, "setup", "live");
         Assert.Contains($"-db inc -H 127.0.0.1 -S {_site.PortBase + 1} -N TCP", File.ReadAllText(Path.Combine(live, "prodev.pf")));

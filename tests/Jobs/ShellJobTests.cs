@@ -5,13 +5,13 @@ namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 /// <summary>
 /// discover (environment, databases, scripts), logs, dashboard and config, run as a user runs them
 /// against a stand-in site. <c>discover databases --save</c> merges into the site file that the harness
-/// hands over (<see cref="CliSite.Overlay"/>).
+/// hands over (<see cref="SiteFileAside.Path"/>).
 /// </summary>
 [Collection("SiteState")]
 public sealed class ShellJobTests : IDisposable
 {
     private readonly CliSite _site = new();
-    private readonly string _overlayBefore = File.ReadAllText(CliSite.Overlay);
+    private readonly string _overlayBefore = File.ReadAllText(SiteFileAside.Path);
 
     public void Dispose() => _site.Dispose();
 
@@ -23,7 +23,7 @@ public sealed class ShellJobTests : IDisposable
         Assert.Contains("DLC pinned via environment.dlcPath", r.Out);
         Assert.Contains(_site.Root, r.Out);
         Assert.Contains("All discovered paths are already in the configuration.", r.Out);
-        Assert.Equal(_overlayBefore, File.ReadAllText(CliSite.Overlay));
+        Assert.Equal(_overlayBefore, File.ReadAllText(SiteFileAside.Path));
     }
 
     [Fact]
@@ -47,13 +47,13 @@ public sealed class ShellJobTests : IDisposable
         Assert.Equal(0, preview.Exit);
         Assert.Contains("not configured here: payroll", preview.Out);
         Assert.Contains("Preview only", preview.Out);
-        Assert.Equal(_overlayBefore, File.ReadAllText(CliSite.Overlay));
+        Assert.Equal(_overlayBefore, File.ReadAllText(SiteFileAside.Path));
 
         // A folder given relative to where the user stands is saved as an absolute path.
         var save = _site.Run("discover", "databases", "--path", "other", "--from-script", script, "--save", "--yes");
         Assert.True(save.Exit == 0, save.All);
         Assert.Contains("Added 1 database(s)", save.Out);
-        var payroll = JsonNode.Parse(File.ReadAllText(CliSite.Overlay))!["cluster"]!["databases"]!["payroll"]!;
+        var payroll = JsonNode.Parse(File.ReadAllText(SiteFileAside.Path))!["cluster"]!["databases"]!["payroll"]!;
         Assert.Equal(43999, (int)payroll["fourGLPort"]!);
         Assert.Equal(44099, (int)payroll["sqlPort"]!);
         Assert.Equal(Path.Combine(other, "payroll"), (string)payroll["dbPath"]!);
