@@ -44,6 +44,17 @@ public class CoreRulesTests
         Assert.Equal(30.0, d.WorstAgeHours);
     }
 
+    [Fact]
+    public void A_backup_belongs_to_the_longest_database_name_it_starts_with()
+    {
+        var when = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        var per = DashboardRollups.BackupsPerDb(
+            [("sales_hist_20260101_020000.bkp", 1L, when), ("sales_hist.bkp", 1L, when), ("sales_old.bkp", 1L, when)],
+            ["sales", "sales_hist"]);
+        Assert.Equal(["sales_old.bkp"], per["sales"].Select(f => f.FileName));
+        Assert.Equal(2, per["sales_hist"].Count);
+    }
+
     [Theory]
     [InlineData("help backup run", "backup run")]
     [InlineData("schema -h --live compare", "schema compare")]

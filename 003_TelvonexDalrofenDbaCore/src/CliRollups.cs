@@ -114,8 +114,8 @@ public static class DashboardRollups
             if (!fileName.EndsWith(".bkp", StringComparison.OrdinalIgnoreCase)) continue;
             var stem = fileName[..^".bkp".Length];
 
-            // Every database is tested against every file. A file can land under more than one
-            // database when one name plus "_" is a prefix of another file's stem.
+            // Every database is tested against every file. An undated "db_" match defers to a
+            // longer configured database name that also matches the stem.
             foreach (var db in dbs)
             {
                 var when = (DateTime?)null;
@@ -134,10 +134,14 @@ public static class DashboardRollups
                     // filename is the truth and the mtime (which OS copies reset) is not.
                     when = DateTime.SpecifyKind(parsed, DateTimeKind.Local).ToUniversalTime();
                 }
-                else if (stem.StartsWith(db + "_", StringComparison.OrdinalIgnoreCase))
+                else if (stem.StartsWith(db + "_", StringComparison.OrdinalIgnoreCase)
+                         && !dbs.Any(o => o.Length > db.Length
+                             && (stem.Equals(o, StringComparison.OrdinalIgnoreCase)
+                                 || stem.StartsWith(o + "_", StringComparison.OrdinalIgnoreCase))))
                 {
                     // The name starts with "db_" but the remainder does not parse as
-                    // yyyyMMdd_HHmmss. It still counts, dated by the file's own WhenUtc.
+                    // yyyyMMdd_HHmmss. It still counts, dated by the file's own WhenUtc,
+                    // unless a longer configured database name matches the stem.
                     when = whenUtc;
                 }
 
