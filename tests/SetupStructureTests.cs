@@ -213,7 +213,7 @@ public class SetupStructureTests : IDisposable
     [Fact]
     public void Support_bundle_redacts_secrets_and_leaves_credential_files_out()
     {
-        File.WriteAllText(P("appsettings.json"), """{ "db_password": "hunter2", "db_user": "dba" }""");
+        File.WriteAllText(P("appsettings.json"), """{ "db_password": "hunter2", "api_token": "first,second-half", "db_user": "dba" }""");
         File.WriteAllText(P("credentials.dat"), "encrypted");
         File.WriteAllText(P("inc.lg"), "started _mprosrv inc -U dba -P s3cret -S 50901\n");
 
@@ -226,7 +226,7 @@ public class SetupStructureTests : IDisposable
         var text = zip.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
         Assert.DoesNotContain("configuration/credentials.dat", text.Keys);
         Assert.False(result.Items.Single(i => i.Name.EndsWith("credentials.dat")).Included);
-        foreach (var secret in new[] { "hunter2", "s3cret", "topsecret" })
+        foreach (var secret in new[] { "hunter2", "second-half", "s3cret", "topsecret" })
             Assert.DoesNotContain(text.Values, t => t.Contains(secret));
         Assert.Contains("\"db_user\": \"dba\"", text["configuration/appsettings.json"]);
         Assert.Contains(SecretRedactor.Placeholder, text["database-logs/inc.lg"]);

@@ -27,7 +27,7 @@ public static class SecretRedactor
 
     /// <summary>JSON-like <c>"Name": "value"</c>, <c>Name=value</c>, <c>Name: value</c> with a secret-ish name.</summary>
     private static readonly Regex JsonLike = new(
-        @"(?<prefix>[""']?(?<name>[A-Za-z0-9_\-\.]*(?:password|passwd|pwd|secret|apikey|api_key|token|credential|connectionstring)[A-Za-z0-9_\-\.]*)[""']?\s*[:=]\s*)(?<quote>[""']?)(?<value>[^""',;\r\n}]*)(?<closequote>[""']?)",
+        @"(?<prefix>[""']?(?<name>[A-Za-z0-9_\-\.]*(?:password|passwd|pwd|secret|apikey|api_key|token|credential|connectionstring)[A-Za-z0-9_\-\.]*)[""']?\s*[:=]\s*)(?:(?<quote>"")(?<value>(?:\\.|[^""\\\r\n])*)(?<closequote>""?)|(?<quote>')(?<value>(?:\\.|[^'\\\r\n])*)(?<closequote>'?)|(?<quote>)(?<value>[^""',;\r\n}]*)(?<closequote>))",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>Command-line secret flags — e.g. <c>-P pass</c>, <c>--password pass</c>, <c>--dba-password pass</c>.</summary>
@@ -43,8 +43,9 @@ public static class SecretRedactor
             return text ?? "";
         }
 
-        // Pairs are redacted before command flags; a value stops at a quote, comma, semicolon,
-        // brace or line end, so "Password=a;b" keeps "b" visible after the placeholder.
+        // Pairs are redacted before command flags; a quoted value runs to its closing quote, while an
+        // unquoted value stops at a quote, comma, semicolon, brace or line end, so "Password=a;b"
+        // keeps "b" visible after the placeholder.
         var result = JsonLike.Replace(text, m =>
         {
             var value = m.Groups["value"].Value;
