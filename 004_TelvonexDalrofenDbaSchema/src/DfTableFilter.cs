@@ -130,6 +130,7 @@ public static class DfTableFilter
         var (_, segments) = Segments(dfContent);
         foreach (var (_, owner) in segments)
         {
+            if (owner.Length == 0) continue;
             if (owner.Equals(AlwaysKeepTable, StringComparison.OrdinalIgnoreCase)) continue;
             if (seen.Add(owner)) tables.Add(owner);
         }

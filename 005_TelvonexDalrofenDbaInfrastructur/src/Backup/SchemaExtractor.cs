@@ -113,12 +113,11 @@ public class SchemaExtractor
 
     /// <summary>
     /// The tables a dump defines, in order: <see cref="DfTableFilter.ListTables"/> leaves out the
-    /// schema-version table (and names sequences with no table), so that table is added back when the
-    /// dump holds it.
+    /// schema-version table, so that table is added back when the dump holds it.
     /// </summary>
     private static List<string> TablesOf(string dfContent)
     {
-        var tables = DfTableFilter.ListTables(dfContent).Where(t => t.Length > 0).ToList();
+        var tables = DfTableFilter.ListTables(dfContent).ToList();
         if (DfTableFilter.ExtractTable(dfContent, DfTableFilter.AlwaysKeepTable).Length > 0)
             tables.Add(DfTableFilter.AlwaysKeepTable);
         return tables;
