@@ -37,9 +37,9 @@ public static class FormatParser
         if (decMatch.Success)
         {
             int decimals = decMatch.Groups[1].Length;
-            // Only commas, minus signs, '>', 'z' and 'Z' are removed, so the dot still counts:
-            // "->>>>9.99" gives (5, 2).
-            int totalLen = format.Replace(",", "").Replace("-", "").Replace(">", "").Replace("z", "").Replace("Z", "").Length;
+            // Only commas and minus signs are removed, so the dot still counts:
+            // "->>>>9.99" gives (8, 2).
+            int totalLen = format.Replace(",", "").Replace("-", "").Length;
             return (totalLen, decimals);
         }
 
@@ -47,7 +47,7 @@ public static class FormatParser
         var charPairMatch = Regex.Match(format, @"^(\w+)\s*/\s*(\w+)$", RegexOptions.IgnoreCase);
         // Must run after the decimal check: "99.9/9" is not matched here because '.' is not a word
         // character.
-        if (charPairMatch.Success)
+        if (charPairMatch.Success && !Regex.IsMatch(format, @"^\d"))
             return (Math.Max(charPairMatch.Groups[1].Length, charPairMatch.Groups[2].Length), 0);
 
         // Date/separator formats (e.g., 99/99/9999, 99/999)
