@@ -329,8 +329,8 @@ public class MigrationGenerator
         sb.AppendLine($"ADD TABLE \"{table.Name}\"");
         // Unlike the stub and index fallbacks, this uses the table's own parsed Area.
         sb.AppendLine($"  AREA \"{table.Area}\"");
-        if (!string.IsNullOrWhiteSpace(table.Label)) sb.AppendLine($"  LABEL \"{table.Label}\"");
-        if (!string.IsNullOrWhiteSpace(table.Description)) sb.AppendLine($"  DESCRIPTION \"{table.Description}\"");
+        if (!string.IsNullOrWhiteSpace(table.Label)) sb.AppendLine($"  LABEL \"{DfQuote(table.Label)}\"");
+        if (!string.IsNullOrWhiteSpace(table.Description)) sb.AppendLine($"  DESCRIPTION \"{DfQuote(table.Description)}\"");
         sb.AppendLine();
 
         foreach (var field in table.Fields)
@@ -358,6 +358,8 @@ public class MigrationGenerator
         return tables?.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 
+    private static string DfQuote(string value) => value.Replace("\"", "\"\"");
+
     private static string GenerateAddField(FieldDefinition field, string tableName)
     {
         var sb = new System.Text.StringBuilder();
@@ -365,13 +367,13 @@ public class MigrationGenerator
         sb.AppendLine($"ADD FIELD \"{field.Name}\" OF \"{tableName}\" AS {field.DataType}");
 
         if (!string.IsNullOrWhiteSpace(field.Format))
-            sb.AppendLine($"  FORMAT \"{field.Format}\"");
+            sb.AppendLine($"  FORMAT \"{DfQuote(field.Format)}\"");
         if (!string.IsNullOrWhiteSpace(field.Initial))
-            sb.AppendLine($"  INITIAL \"{field.Initial}\"");
+            sb.AppendLine($"  INITIAL \"{DfQuote(field.Initial)}\"");
         if (!string.IsNullOrWhiteSpace(field.Label))
-            sb.AppendLine($"  LABEL \"{field.Label}\"");
+            sb.AppendLine($"  LABEL \"{DfQuote(field.Label)}\"");
         if (!string.IsNullOrWhiteSpace(field.ColumnLabel))
-            sb.AppendLine($"  COLUMN-LABEL \"{field.ColumnLabel}\"");
+            sb.AppendLine($"  COLUMN-LABEL \"{DfQuote(field.ColumnLabel)}\"");
         // A MaxWidth of zero or less is treated as unset and omitted.
         if (field.MaxWidth > 0)
             sb.AppendLine($"  MAX-WIDTH {field.MaxWidth}");
@@ -381,11 +383,11 @@ public class MigrationGenerator
         if (field.Mandatory)
             sb.AppendLine("  MANDATORY");
         if (!string.IsNullOrWhiteSpace(field.ValidationExpression))
-            sb.AppendLine($"  VALEXP \"{field.ValidationExpression}\"");
+            sb.AppendLine($"  VALEXP \"{DfQuote(field.ValidationExpression)}\"");
         if (!string.IsNullOrWhiteSpace(field.ValidationMessage))
-            sb.AppendLine($"  VALMSG \"{field.ValidationMessage}\"");
+            sb.AppendLine($"  VALMSG \"{DfQuote(field.ValidationMessage)}\"");
         if (!string.IsNullOrWhiteSpace(field.Help))
-            sb.AppendLine($"  HELP \"{field.Help}\"");
+            sb.AppendLine($"  HELP \"{DfQuote(field.Help)}\"");
 
         // CLOB/BLOB fields need LOB options
         if (field.DataType.Equals("clob", StringComparison.OrdinalIgnoreCase))
