@@ -38,7 +38,7 @@ public sealed record OpenEdgeTarget(
 
     /// <summary>The <c>-db ... -H ... -S ... -N TCP ...</c> connection arguments shared by the
     /// client-facing tools.</summary>
-    public string ConnectArgs => $"-db {DbOperand} -H {Host} -S {Port} -N TCP {CredentialArgs}".TrimEnd();
+    public string ConnectArgs => $"-db \"{DbOperand}\" -H {Host} -S {Port} -N TCP {CredentialArgs}".TrimEnd();
 }
 
 /// <summary>
@@ -94,7 +94,7 @@ public static class ProgresSession
             // Single-user mode opens the database directly with -1 and passes no host, port or
             // network arguments; credentials are still added when both are supplied.
             var conn = singleUser
-                ? $"-1 -db {target.DbOperand} {target.CredentialArgs}".TrimEnd()
+                ? $"-1 -db \"{target.DbOperand}\" {target.CredentialArgs}".TrimEnd()
                 : target.ConnectArgs;
             var argLine = $"{conn} -p \"{scriptPath}\" -b";
             // Embedded double quotes are backslash-escaped so the parameter stays a single quoted
@@ -137,7 +137,7 @@ public static class ProgresSession
             process.BeginErrorReadLine();
 
             // The wait ends at the caller's cancellation or at the execution limit, whichever
-            // comes first; only the limit is handled here.
+            // comes first; only the limit is reported as a timeout here.
             var limit = timeout ?? TimeSpan.FromSeconds(60);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The default limit is 60 seconds. Cancellation caused by the caller is rethrown
@@ -159,6 +159,11 @@ public static class ProgresSession
                 // Exit code -1 together with TimedOut marks this result, so Completed is false
                 // even if a real exit code was never seen.
                 return new Outcome(-1, partial, workDir, TimedOut: true, Timeout: limit);
+            }
+            catch (OperationCanceledException)
+            {
+                try { process.Kill(entireProcessTree: true); } catch { /* already gone */ }
+                throw;
             }
             // Drain the asynchronous output readers: WaitForExitAsync can complete before they
             // are done, and reading the buffer then yields partial output.
