@@ -67,13 +67,12 @@ public class SchemaLoader
 
         if (Directory.Exists(source))
         {
-            // JSON wins over .df here, and the JSON search is recursive while the .df search below
-            // covers only the top level, so one nested .json anywhere makes the whole folder a
-            // JSON source.
+            // JSON wins over .df here, and both searches are recursive, so one nested .json
+            // anywhere makes the whole folder a JSON source.
             var hasJson = Directory.GetFiles(source, "*.json", SearchOption.AllDirectories).Any();
             if (hasJson) return SchemaSourceType.JsonDirectory;
 
-            var hasDf = Directory.GetFiles(source, "*.df").Any();
+            var hasDf = Directory.GetFiles(source, "*.df", SearchOption.AllDirectories).Any();
             if (hasDf) return SchemaSourceType.DfDirectory;
         }
 
@@ -355,7 +354,7 @@ public class SchemaLoader
         }
         else
         {
-            var dbName = Path.GetFileName(dirPath);
+            var dbName = Path.GetFileName(dirPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             var tables = await DfSchemaParser.ParseDfDirectoryAsync(dirPath);
             if (tables.Count > 0)
                 result[dbName] = tables;
