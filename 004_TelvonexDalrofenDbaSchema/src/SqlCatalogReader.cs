@@ -66,8 +66,9 @@ public static class SqlCatalogReader
 
         // Strategy 2: probe each expected table individually.
         logger?.LogDebug("SYSPROGRESS catalog not available, falling back to per-table probing");
-        // Only reached when the catalog attempt threw; any rows it added before failing stay in
-        // result and are merged with the probe output.
+        // Only reached when the catalog attempt threw; any rows it added before failing are
+        // discarded so the probe output stands alone.
+        result = new LiveCatalog();
         await ProbeTablesAsync(connection, tablesToCheck, result, logger, ct);
         return result;
     }
