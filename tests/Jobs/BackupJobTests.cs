@@ -85,6 +85,11 @@ public sealed class BackupJobTests : IDisposable
             "--confirm-host", Environment.MachineName);
         Ok(all);
         Assert.Contains("1/1 database(s) restored", all.Out);
+
+        // An offline backup's cold-copy folder restores as well.
+        Ok(_site.Run("backup", "offline", "--db", "inc", "--execute", "--yes"));
+        Ok(_site.Run("restore", "inc", "--file", Path.Combine(_site.Backups, "inc"), "--execute", "--yes",
+            "--confirm-host", Environment.MachineName));
     }
 
     [Fact]

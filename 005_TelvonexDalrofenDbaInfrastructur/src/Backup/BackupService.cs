@@ -83,7 +83,7 @@ public class BackupService
                 _logger.LogInformation("Online backup: {Db} → {Bkp}", dbName, bkpFile);
 
                 var (exit, output, error) = await OeExec.RunAsync(
-                    _env, "probkup", $"online {dbPath}.db \"{bkpFile}\"", TimeSpan.FromMinutes(30));
+                    _env, "probkup", $"online \"{dbPath}.db\" \"{bkpFile}\"", TimeSpan.FromMinutes(30));
 
                 if (exit != 0)
                 {
@@ -558,7 +558,7 @@ public class BackupService
                 // Cold-copy directory → procopy
                 var (exit, output, error) = await OeExec.RunAsync(
                     _env, "procopy",
-                    $"\"{backupFilePath}\" \"{targetDb}\"",
+                    $"\"{Path.Combine(backupFilePath, Path.GetFileName(targetDb))}\" \"{targetDb}\"",
                     TimeSpan.FromMinutes(30),
                     stdin: "y\ny\n");
 
