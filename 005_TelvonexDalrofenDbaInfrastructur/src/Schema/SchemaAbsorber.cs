@@ -140,8 +140,11 @@ public class SchemaAbsorber
                 var block = DfTableFilter.ExtractTable(donorDf, change.Table);
                 // An empty extract writes no file, so the new table is silently absent.
                 if (!string.IsNullOrWhiteSpace(block))
+                {
+                    Directory.CreateDirectory(referenceDbDir);
                     File.WriteAllText(Path.Combine(referenceDbDir, change.Table + ".df"),
                         block.TrimEnd() + Environment.NewLine, Encoding.Latin1);
+                }
                 continue;
             }
 
