@@ -136,6 +136,27 @@ public class InfrastructureTests
     }
 
     [Fact]
+    public async Task A_migration_state_that_cannot_be_read_is_not_overwritten_by_a_record()
+    {
+        var work = Path.Combine(Path.GetTempPath(), "dalrofen-standin-" + Guid.NewGuid().ToString("N")[..8]);
+        try
+        {
+            Directory.CreateDirectory(work);
+            var path = Path.Combine(work, "migrations.json");
+            const string partial = "{ \"AppliedVersions\": { \"exd\": { \"Version\": \"1.0\"";
+            File.WriteAllText(path, partial);
+            var tracker = new SchemaVersionTracker(NullLogger<SchemaVersionTracker>.Instance, new DalrofenEnvironment { WorkRoot = work });
+
+            await Assert.ThrowsAnyAsync<Exception>(() => tracker.RecordAsync("inc", "1.0", "abc"));
+            Assert.Equal(partial, File.ReadAllText(path));
+        }
+        finally
+        {
+            try { Directory.Delete(work, recursive: true); } catch { }
+        }
+    }
+
+    [Fact]
     public async Task Profiles_keep_one_active_profile_across_a_save_and_load()
     {
         var path = Path.Combine(Path.GetTempPath(), "dalrofen-standin-" + Guid.NewGuid().ToString("N")[..8], "profiles.json");

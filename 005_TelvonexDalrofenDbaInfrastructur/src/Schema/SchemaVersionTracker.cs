@@ -55,8 +55,8 @@ public class SchemaVersionTracker
     /// </summary>
     public async Task<bool> ExistsAsync(string dbName)
     {
-        // Missing and unreadable state files both load as empty, so a corrupt migrations.json
-        // reports every database as absent rather than failing.
+        // A missing state file loads as empty; an unreadable one fails rather than reporting
+        // every database as absent.
         MigrationState state = await LoadMigrationStateAsync();
         return state.AppliedVersions.ContainsKey(dbName);
     }
@@ -176,11 +176,12 @@ public class SchemaVersionTracker
             // state.
             return JsonSerializer.Deserialize<MigrationState>(json) ?? new MigrationState();
         }
-        catch
+        catch (Exception ex)
         {
-            // Any read or parse error yields empty state; the next Record call then overwrites the
-            // file with only that one database.
-            return new MigrationState();
+            // A read or parse error is raised so no Record call overwrites the file with only
+            // that one database.
+            _logger.LogError(ex, "Failed to load migration state from {Path}", path);
+            throw;
         }
     }
 
@@ -194,8 +195,8 @@ public class SchemaVersionTracker
             Directory.CreateDirectory(dir);
 
         string json = JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true });
-        // Writes the whole file in place; an interrupted write leaves a partial file that loads as
-        // empty state.
+        // Writes the whole file in place; an interrupted write leaves a partial file that fails
+        // to load.
         await File.WriteAllTextAsync(path, json);
     }
 }
