@@ -66,7 +66,7 @@ public sealed class DpapiSecretStore : IProtectedSecretStore
     public void Set(string siteId, string user, string password) {
         if (!IsSupported) throw new PlatformNotSupportedException("Encrypted credential storage requires Windows (DPAPI).");
         EnsureMigrated(); // a fresh per-site Set() must not orphan a populated legacy store
-        var map = Load();
+        var map = Load(forWrite: true);
         // Null arguments are stored as empty strings, so Entry fields are never null on disk.
         map[Key(siteId)] = new Entry { User = user ?? "", Password = password ?? "" };
         Save(map);
@@ -117,11 +117,15 @@ public sealed class DpapiSecretStore : IProtectedSecretStore
 
     private static string? NullIfEmpty(string s) => string.IsNullOrEmpty(s) ? null : s;
 
-    private Dictionary<string, Entry> Load() {
+    /// <param name="forWrite">For Set: only the store at <see cref="StorePath"/> is read (a legacy one that
+    /// could not be migrated is left behind), and one that cannot be read throws instead of reading
+    /// as empty, so the save never overwrites it.</param>
+    private Dictionary<string, Entry> Load(bool forWrite = false) {
         var map = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
         if (!IsSupported) return map;
         // The new path is preferred; the legacy file is read only while the new one is absent.
-        var readFrom = SiteStatePaths.FirstExisting(_path, _legacyPath); // covers a not-yet-run migration
+        var readFrom = forWrite ? (File.Exists(_path) ? _path : null)
+            : SiteStatePaths.FirstExisting(_path, _legacyPath); // covers a not-yet-run migration
         if (readFrom is null) return map;
         try {
             var cipher = File.ReadAllBytes(readFrom);
@@ -130,7 +134,7 @@ public sealed class DpapiSecretStore : IProtectedSecretStore
             // The deserialized map is rebuilt with a case-insensitive comparer, which JSON
             // deserialization does not keep.
             return loaded != null ? new Dictionary<string, Entry>(loaded, StringComparer.OrdinalIgnoreCase) : map;
-        } catch (Exception ex) {
+        } catch (Exception ex) when (!forWrite) {
             _logger.LogWarning(ex, "Could not read encrypted credential store at {Path}; treating as empty", readFrom);
             return map;
         }
