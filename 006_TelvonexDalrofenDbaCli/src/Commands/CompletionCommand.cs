@@ -126,9 +126,10 @@ internal sealed class CompletionCommand : ICommandHandler
         sb.AppendLine($"    $cmds = @('{cmdNames}')");
         sb.AppendLine("    $globalFlags = @('--execute', '-x', '--quiet', '-q', '--json', '-j', '--all', '--from', '--confirm-host', '--skip-backup-check', '--log-file', '--no-log')");
         sb.AppendLine();
-        // Splitting on whitespace ignores quoting. When the cursor follows a space the last token
-        // is empty, and index -2 is the word just typed.
+        // Splitting on whitespace ignores quoting. When the cursor follows a space an empty token
+        // is appended as the last token, and index -2 is the word just typed.
         sb.AppendLine("    $tokens = $commandAst.ToString() -split '\\s+'");
+        sb.AppendLine("    if ($wordToComplete -eq '') { $tokens += '' }");
         // With fewer than three tokens there is no previous argument, so the default branch offers
         // commands and global flags.
         sb.AppendLine("    $prev = if ($tokens.Count -ge 3) { $tokens[-2] } else { '' }");
