@@ -144,7 +144,7 @@ internal sealed class StartCommand : ICommandHandler
                     AnsiConsole.MarkupLine($"  [green]✓[/] {r.DatabaseName.ToUpper()} started on port {r.Port}" + (r.ProcessId > 0 ? $" (PID {r.ProcessId})" : ""));
                 else
                 {
-                    AnsiConsole.MarkupLine($"  [red]✗[/] {r.DatabaseName.ToUpper()}: {r.ErrorMessage}");
+                    AnsiConsole.MarkupLine($"  [red]✗[/] {r.DatabaseName.ToUpper()}: {Markup.Escape(r.ErrorMessage ?? "")}");
                     anyFailed = true;
                 }
             }
@@ -219,7 +219,7 @@ internal sealed class StartCommand : ICommandHandler
                     else if (sqlResult.Success)
                         AnsiConsole.MarkupLine($"[green]✓ {dbName} SQL started on port {sqlResult.Port} (PID {sqlResult.ProcessId})[/]");
                     else
-                        { AnsiConsole.MarkupLine($"[red]✗ {dbName} SQL: {sqlResult.ErrorMessage}[/]"); anyFailed = true; }
+                        { AnsiConsole.MarkupLine($"[red]✗ {dbName} SQL: {Markup.Escape(sqlResult.ErrorMessage ?? "")}[/]"); anyFailed = true; }
                 }
             }
             else if (primary.Success)
@@ -239,7 +239,7 @@ internal sealed class StartCommand : ICommandHandler
                     else if (sqlResult.Success)
                         AnsiConsole.MarkupLine($"[green]✓ {dbName} SQL started on port {sqlResult.Port} (PID {sqlResult.ProcessId})[/]");
                     else
-                        { AnsiConsole.MarkupLine($"[red]✗ {dbName} SQL: {sqlResult.ErrorMessage}[/]"); anyFailed = true; }
+                        { AnsiConsole.MarkupLine($"[red]✗ {dbName} SQL: {Markup.Escape(sqlResult.ErrorMessage ?? "")}[/]"); anyFailed = true; }
                 }
                 else
                 {
@@ -248,7 +248,7 @@ internal sealed class StartCommand : ICommandHandler
             }
             else
             {
-                AnsiConsole.MarkupLine($"[red]✗ {dbName}: {primary.ErrorMessage}[/]");
+                AnsiConsole.MarkupLine($"[red]✗ {dbName}: {Markup.Escape(primary.ErrorMessage ?? "")}[/]");
                 anyFailed = true;
             }
         }
