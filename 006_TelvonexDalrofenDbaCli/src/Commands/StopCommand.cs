@@ -81,7 +81,7 @@ internal sealed class StopCommand : ICommandHandler
             foreach (var r in results)
             {
                 var icon = r.Success ? "[green]✓[/]" : "[red]✗[/]";
-                AnsiConsole.MarkupLine($"  {icon} {r.DatabaseName}: {(r.Success ? "stopped" : r.ErrorMessage)}");
+                AnsiConsole.MarkupLine($"  {icon} {r.DatabaseName.EscapeMarkup()}: {(r.Success ? "stopped" : r.ErrorMessage).EscapeMarkup()}");
             }
 
             // Any failed stop makes the command return 1 after all results are listed, and warns
@@ -104,7 +104,7 @@ internal sealed class StopCommand : ICommandHandler
                 AnsiConsole.MarkupLine($"[green]✓ {dbName} stopped[/]");
             else
             {
-                AnsiConsole.MarkupLine($"[red]✗ {dbName}: {result.ErrorMessage}[/]");
+                AnsiConsole.MarkupLine($"[red]✗ {dbName.EscapeMarkup()}: {result.ErrorMessage.EscapeMarkup()}[/]");
                 return 1;
             }
         }
