@@ -35,6 +35,7 @@ public sealed class SecurityJobTests : IDisposable
         Assert.Contains("created + 4GL login verified", add.Out);
         Assert.Contains(_user, _site.Run("users", "list", "--db", Dbs).Out);
         Assert.Contains("already present", _site.Run("users", "add", "--user", _user, "--password", "pw-1", "--db", "inc", "--execute").Out);
+        Assert.Equal(1, _site.Run("users", "add", "--db", "inc", "--execute").Exit);   // no --user: nothing done
 
         var grant = _site.Run("users", "grant-dba", "--user", _user, "--password", "pw-1", "--dba-password", SysPw, "--db", Dbs, "--execute");
         Assert.True(grant.Exit == 0, grant.All);

@@ -50,9 +50,9 @@ internal sealed class UsersCommand : ICommandHandler
                              + "[cyan]sysprogress[/] is one by name, any other account needs [cyan]--sql-dba[/] / "
                              + "[cyan]grant-dba[/]. Ungranted accounts ('[cyan]user[/]' included) hang the "
                              + "SQL server at login on 10.2B.[/]");
-        // Usage returns 0 when reached for an unknown subcommand, but callers that reach it for a
-        // missing --user return its 0 as well.
-        return 0;
+        // Usage returns 1 when reached for an unknown subcommand, and callers that reach it for a
+        // missing --user return its 1 as well.
+        return 1;
     }
 
     /// <summary>
