@@ -352,7 +352,7 @@ partial class Program
             // On failure this stays empty, and nothing is recorded or stamped for that database.
             string outputPath = success ? ComputeChecksum(plan.ApplyPath) : "";
             var tables = selectedTables.Length > 0 ? $" ({plan.Matched!.Count} table(s))" : "";
-            var stop = success && output.Length > 0 ? $" [grey]— {output}[/]" : "";
+            var stop = success && output.Length > 0 ? $" [grey]— {Markup.Escape(output)}[/]" : "";
 
             if (success)
             {
@@ -386,7 +386,7 @@ partial class Program
             .AddColumn("Database")
             .AddColumn("Status");
         foreach (var (db, ok, detail) in results)
-            applyTable.AddRow(db, ok ? $"[green]✓ {detail}[/]" : $"[red]✗ {detail}[/]");
+            applyTable.AddRow(db, ok ? $"[green]✓ {Markup.Escape(detail)}[/]" : $"[red]✗ {Markup.Escape(detail)}[/]");
         AnsiConsole.Write(applyTable);
 
         var appliedOk = results.Count(r => r.Success);
