@@ -100,7 +100,7 @@ internal partial class Program
                 {
                     var pName = CommandHelpers.ParseFlag(args, "--name", "-n");
                     var pHost = CommandHelpers.ParseFlag(args, "--host");
-                    var pUsers = CommandHelpers.ParseFlag(args, "--users", "-u") ?? "30";
+                    var pUsers = CommandHelpers.ParseFlag(args, "--users", "-u");
                     if (string.IsNullOrWhiteSpace(pName))
                     {
                         AnsiConsole.MarkupLine("[red]Profile name is required: dalrofen-dba profile add --name <name>[/]");
@@ -115,7 +115,8 @@ internal partial class Program
                         prof.Host = pHost;
                     // A --users value that is not an integer falls back to 30 rather than failing,
                     // so a typo silently resets the count on an existing profile.
-                    prof.UserCount = int.TryParse(pUsers, out var u) ? u : 30;
+                    if (existingP == null || pUsers != null)
+                        prof.UserCount = int.TryParse(pUsers, out var u) ? u : 30;
                     // This is recomputed on every add, so updating an existing profile without
                     // --no-secondary turns the secondary broker back on.
                     prof.SecondaryBroker = !args.Any(x => x == "--no-secondary");
