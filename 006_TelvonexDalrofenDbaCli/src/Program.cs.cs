@@ -366,7 +366,7 @@ internal partial class Program
             if (result.Success)
                 AnsiConsole.MarkupLine($"[green]✓ {dbName}: {result.Tables.Count} tables ({result.Method})[/]");
             else
-                AnsiConsole.MarkupLine($"[red]✗ {dbName}: {result.Error}[/]");
+                AnsiConsole.MarkupLine($"[red]✗ {dbName}: {result.Error?.EscapeMarkup()}[/]");
         }
         else
         {
@@ -380,7 +380,7 @@ internal partial class Program
                 if (r.Success)
                     AnsiConsole.MarkupLine($"  [green]✓[/] {r.DatabaseName}: {r.Tables.Count} tables ({r.Method})");
                 else
-                    AnsiConsole.MarkupLine($"  [red]✗[/] {r.DatabaseName}: {r.Error}");
+                    AnsiConsole.MarkupLine($"  [red]✗[/] {r.DatabaseName}: {r.Error?.EscapeMarkup()}");
             }
         }
 
