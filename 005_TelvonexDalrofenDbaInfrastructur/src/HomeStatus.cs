@@ -158,13 +158,12 @@ public static class HomeStatusBuilder
                 age > snap.BackupStaleAfterDays));
         }
 
-        // Despite the name, this picks the volume with the least free share, so the row shows the
-        // fullest disk.
-        var roomiest = snap.Volumes.Where(v => v.TotalBytes > 0).OrderBy(v => v.PercentFree).FirstOrDefault();
-        if (roomiest != null)
+        // The volume with the least free share, so the row shows the fullest disk.
+        var fullest = snap.Volumes.Where(v => v.TotalBytes > 0).OrderBy(v => v.PercentFree).FirstOrDefault();
+        if (fullest != null)
         {
-            rows.Add(new StatusRow("Disk space", FormatBytes(roomiest.FreeBytes) + " free of " + FormatBytes(roomiest.TotalBytes),
-                roomiest.PercentFree < LowDiskPercent));
+            rows.Add(new StatusRow("Disk space", FormatBytes(fullest.FreeBytes) + " free of " + FormatBytes(fullest.TotalBytes),
+                fullest.PercentFree < LowDiskPercent));
         }
 
         rows.Add(RecoveryLogRow(snap));

@@ -591,11 +591,11 @@ public class BackupService
                 // always brought back up. Unlike the offline backup, the primary and (where one is
                 // configured) the SQL broker are started even if only one was running before; the
                 // start results are not checked.
-                var progressStart = await _procMgr.StartPrimaryAsync(dbName);
+                await _procMgr.StartPrimaryAsync(dbName);
                 await Task.Delay(2000);
                 if (_cluster.Databases.GetValueOrDefault(dbName)?.SqlBrokerConfig is not null)
                 {
-                    var sqlStart = await _procMgr.StartSqlAsync(dbName);
+                    await _procMgr.StartSqlAsync(dbName);
                 }
             }
         }

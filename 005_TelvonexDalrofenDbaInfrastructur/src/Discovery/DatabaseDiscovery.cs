@@ -133,7 +133,7 @@ public static class DatabaseDiscovery
         foreach (var db in candidates)
         {
             int? port = null, sqlPort = null;
-            string? host = null, primary = null, ext = null;
+            string? host = null, primary = null, source = null;
             int? users = null, maxBroker = null, maxClient = null;
             var notes = new List<string>(db.Notes);
 
@@ -142,23 +142,23 @@ public static class DatabaseDiscovery
             // Only a broker *of the right kind* counts:
             //   4GL  -> plain broker that is not a server process
             //   SQL  -> SQL broker
-            var runn = running.FirstOrDefault(b =>
+            var running4GL = running.FirstOrDefault(b =>
                 !b.IsSqlBroker && b.Port > 0 && !b.IsServerProcess &&
                 string.Equals(b.DatabaseName, db.Name, StringComparison.OrdinalIgnoreCase));
             // The running 4GL broker supplies every field at once, so its host, user and server
             // limits never mix with values from the script or log.
-            if (runn != null)
+            if (running4GL != null)
             {
-                port = runn.Port; host = runn.Host; users = runn.MaxUsers;
-                maxBroker = runn.MaxBrokerServers; maxClient = runn.MaxClientsPerServer;
-                primary = runn.ServerType; ext = "running broker";
+                port = running4GL.Port; host = running4GL.Host; users = running4GL.MaxUsers;
+                maxBroker = running4GL.MaxBrokerServers; maxClient = running4GL.MaxClientsPerServer;
+                primary = running4GL.ServerType; source = "running broker";
             }
             var runSql = running.FirstOrDefault(b =>
                 b.IsSqlBroker && b.Port > 0 &&
                 string.Equals(b.DatabaseName, db.Name, StringComparison.OrdinalIgnoreCase));
             // A running SQL broker may set Source even when the 4GL port later comes from the
             // script or log, in which case the later source overwrites it.
-            if (runSql != null) { sqlPort = runSql.Port; ext = "running broker"; }
+            if (runSql != null) { sqlPort = runSql.Port; source = "running broker"; }
 
             // Legacy start script
             if (port is null)
@@ -170,7 +170,7 @@ public static class DatabaseDiscovery
                 {
                     // A startdb call gives only ports, so host, users and limits stay null on this
                     // path; a running SQL port is kept in preference to the script's.
-                    port = s.Port; sqlPort ??= s.SqlPort; ext = "start script";
+                    port = s.Port; sqlPort ??= s.SqlPort; source = "start script";
                 }
                 else
                 {
@@ -179,7 +179,7 @@ public static class DatabaseDiscovery
                     if (b != null)
                     {
                         port = b.Port; host = b.Host; users = b.MaxUsers; maxBroker = b.MaxBrokerServers;
-                        maxClient = b.MaxClientsPerServer; primary = b.ServerType; ext = "start script";
+                        maxClient = b.MaxClientsPerServer; primary = b.ServerType; source = "start script";
                     }
                 }
             }
@@ -189,7 +189,7 @@ public static class DatabaseDiscovery
                     c.IsSqlBroker && c.Port > 0 && string.Equals(c.DatabaseName, db.Name, StringComparison.OrdinalIgnoreCase));
                 // ??= keeps an earlier Source, so a database whose 4GL port came from a running
                 // broker is not relabelled by a script SQL port.
-                if (b != null) { sqlPort = b.Port; ext ??= "start script"; }
+                if (b != null) { sqlPort = b.Port; source ??= "start script"; }
             }
 
             // Database's own log - a record of how it was started
@@ -199,8 +199,8 @@ public static class DatabaseDiscovery
                 {
                     // Only the first 60 lines are read, because the launch parameters sit in the
                     // log header and logs can be large.
-                    var firstKb = File.ReadLines(db.DbPath + ".lg").Take(60);
-                    var header = LegacyStartScript.ParseBrokerLogHeader(string.Join('\n', firstKb));
+                    var headerLines = File.ReadLines(db.DbPath + ".lg").Take(60);
+                    var header = LegacyStartScript.ParseBrokerLogHeader(string.Join('\n', headerLines));
                     // A header with no -S, or -S 0, leaves everything unset so the missing-port
                     // note is added below.
                     if (header.Port is > 0)
@@ -211,7 +211,7 @@ public static class DatabaseDiscovery
                         host ??= header.Host;
                         users ??= header.MaxUsers;
                         primary ??= header.ServerType;
-                        ext = "broker log";
+                        source = "broker log";
                     }
                 }
                 catch { }
@@ -231,7 +231,7 @@ public static class DatabaseDiscovery
                 PrimaryServerType = primary,
                 MaxBrokerServers = maxBroker,
                 MaxClientsPerServer = maxClient,
-                Source = ext,
+                Source = source,
                 Notes = notes,
             });
         }

@@ -89,7 +89,7 @@ public class OeProcessManager
             return BrokerStartResult.Skipped(dbName, db.FourGLPort);
         }
 
-        // Guard (L9): never start a broker while somebody is in the database in
+        // Guard: never start a broker while somebody is in the database in
         // single-user. The holder probe distinguishes "no one there",
         // "in use — DO NOT disturb it", and "a 4GL broker owns it".
         var holder = await GetHolderStateAsync(dbName);
@@ -123,7 +123,7 @@ public class OeProcessManager
 
             case DbHolderState.Unknown:
                 // The probe tool itself is unavailable, so the guard has no evidence to act
-                // on. Fall back to the port check, but never silently (L9).
+                // on. Fall back to the port check, but never silently.
                 _logger.LogWarning("proutil is not available for {Db} ({Detail}) — falling back to the port check",
                     dbName, holder.Detail);
                 break;
@@ -314,7 +314,7 @@ public class OeProcessManager
                   : brokerType == Core.Models.BrokerType.SQL ? "SQL broker"
                   : "4GL broker";
 
-        // STEP 1 — the shutdown itself (L9). Always attempted, and any failure is recorded
+        // STEP 1 — the shutdown itself. Always attempted, and any failure is recorded
         // rather than swallowed.
         try
         {
@@ -358,7 +358,7 @@ public class OeProcessManager
             failures.Add(ex.Message);
         }
 
-        // STEP 2 — for a full stop, verify with the holder probe (L9) that the database
+        // STEP 2 — for a full stop, verify with the holder probe that the database
         // really closed.
         if (!fullStop)
         {
@@ -412,7 +412,7 @@ public class OeProcessManager
                 dbName);
         }
 
-        // The probe tool itself is unavailable, so there is no evidence either way (L9).
+        // The probe tool itself is unavailable, so there is no evidence either way.
         _logger.LogWarning("Could not verify {Db} closed ({Detail})", dbName, probe.Detail);
         // With no probe tool there is no evidence either way, so the outcome falls back to
         // whatever _mprshut reported in step 1.
@@ -453,7 +453,7 @@ public class OeProcessManager
         var stop = await StopAsync(dbName);
         if (!stop.Success)
         {
-            // L9: a failed or unverifiable stop must NOT be followed by a start —
+            // A failed or unverifiable stop must NOT be followed by a start —
             // both "in use" and "could not verify" mean the old broker may still hold
             // the database, and stacking a fresh one on top locks every user out.
             return new List<BrokerStartResult>
@@ -501,7 +501,6 @@ public class OeProcessManager
     public async Task<List<PortStatus>> GetAllPortStatusAsync()
     {
         var timeout = TimeSpan.FromSeconds(2);
-        var host = LocalCheckHost;
 
         // A SQL port is checked only when a SQL config exists and the port is positive. Otherwise
         // only the 4GL port appears.
@@ -513,14 +512,13 @@ public class OeProcessManager
 
         var tasks = checks.Select(async t =>
         {
-            var status = new PortStatus
+            return new PortStatus
             {
                 DatabaseName = t.Item1,
                 Port = t.Item2,
                 BrokerType = t.Item3,
-                IsOpen = await IsPortOpenAsync(host, t.Item2, timeout),
+                IsOpen = await IsPortOpenAsync(LocalCheckHost, t.Item2, timeout),
             };
-            return status;
         });
 
         // The checks run concurrently, so the whole scan takes about one 2 s timeout rather than

@@ -168,25 +168,25 @@ public sealed class OfflineSchemaApply
                 try   { loaded = await _ports.Load(request.Db, request.ApplyPath); }
                 catch (Exception ex) { loaded = new DfLoader.Result(false, ex.Message, [], [], ex.Message, null, ""); }
                 // On failure the first rejected entries name what was refused.
-                var rejected = loaded.Success || loaded.Rejected.Count == 0
+                var loadDetail = loaded.Success || loaded.Rejected.Count == 0
                     ? loaded.Detail
                     : $"{loaded.Detail}: {string.Join(" | ", loaded.Rejected.Take(3).Select(x => x.ToString()))}";
-                steps.Add(new Step("Load", loaded.Success, rejected));
+                steps.Add(new Step("Load", loaded.Success, loadDetail));
                 isLoaded = loaded.Success;
 
                 // This continue still runs the finally block. Brokers stopped for a failed load
                 // are restarted, and the outcome is recorded with Loaded false.
                 if (!loaded.Success) continue;
 
-                (bool stamped, string stampd) stamp;
+                (bool ok, string detail) stamp;
                 // The version is stamped only after a successful load, so a recorded version never
                 // names a change that was refused.
                 try   { stamp = await _ports.Stamp(request.Db, request.Version, request.Checksum, request.AppliedBy); }
                 catch (Exception ex) { stamp = (false, ex.Message); }
-                steps.Add(new Step("Stamp", stamp.stamped, stamp.stampd));
+                steps.Add(new Step("Stamp", stamp.ok, stamp.detail));
                 // When the stamp fails after a good load, Applied stays false and Loaded is true.
                 // Summary then points to a manual schema record.
-                applied = stamp.stamped;
+                applied = stamp.ok;
             }
             finally
             {

@@ -22,8 +22,7 @@ public class ShellShortcutWriter
     /// <summary>Write the .lnk to outputDir/relative path. Returns the written path and null, or null with the error message.</summary>
     public (string? Path, string? Error) Write(ShortcutDefinition shortcut, string outputDir) {
         try {
-            var fileName = shortcut.RelativePath;
-            var dest = Path.Combine(outputDir, fileName);
+            var dest = Path.Combine(outputDir, shortcut.RelativePath);
             // Path.GetDirectoryName returns null only for a root path, so falling back to
             // outputDir keeps CreateDirectory from getting null.
             Directory.CreateDirectory(Path.GetDirectoryName(dest) ?? outputDir);

@@ -124,7 +124,7 @@ public static class ExtentPlanner
         // are quoted.
         var quoted = path.Contains(' ') ? "\"" + path + "\"" : path;
         // No size means variable-length, so the " f <blocks>" suffix is left off.
-        var acl = sizeBlocks is null
+        var stLine = sizeBlocks is null
             ? $"d {last.AreaSpec} {quoted}"
             : $"d {last.AreaSpec} {quoted} f {sizeBlocks.Value}";
 
@@ -134,7 +134,7 @@ public static class ExtentPlanner
             last.AreaSpec!,
             path,
             sizeBlocks,
-            acl + Environment.NewLine,
+            stLine + Environment.NewLine,
             warnings), null);
     }
 

@@ -80,18 +80,18 @@ public static class StructureFileParser
             rest = rest[specMatch.Length..].TrimStart();
         }
 
-        var (path, isDirectoryOnly, sizeBlocks) = ExtractPath(rest);
+        var (path, isFixed, sizeBlocks) = ExtractPath(rest);
         if (string.IsNullOrWhiteSpace(path))
             return null;
 
-        return new StructureExtent(type, areaName, path, isDirectoryOnly, rawLine, lineNumber, areaSpec, sizeBlocks);
+        return new StructureExtent(type, areaName, path, isFixed, rawLine, lineNumber, areaSpec, sizeBlocks);
     }
 
     /// <summary>
     /// Split an extent's tail into its path and, when fixed, its size in blocks.
     /// A quoted path may contain spaces; an unquoted one runs to the first space.
     /// </summary>
-    private static (string Path, bool IsDirectoryOnly, long? SizeBlocks) ExtractPath(string rest)
+    private static (string Path, bool IsFixed, long? SizeBlocks) ExtractPath(string rest)
     {
         rest = rest.Trim();
         if (rest.Length == 0)

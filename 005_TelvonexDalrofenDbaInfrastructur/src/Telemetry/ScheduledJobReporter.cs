@@ -212,13 +212,11 @@ public sealed class ScheduledJobReporter : IDisposable
                 {
                     if (error is null)
                     {
-                        // The object casts make sure these bind to the params object[] overload as
-                        // separate template arguments.
-                        _logger.LogInformation(LogTemplate, (object)run.JobKind, (object)outcome, seconds);
+                        _logger.LogInformation(LogTemplate, run.JobKind, outcome, seconds);
                     }
                     else
                     {
-                        _logger.LogError(exception, FailureLogTemplate, (object)run.JobKind, (object)outcome, seconds, error);
+                        _logger.LogError(exception, FailureLogTemplate, run.JobKind, outcome, seconds, error);
                     }
                 }
             });
