@@ -206,9 +206,9 @@ public class ConfigManager
             // Seed the host from what the machine auto-selected so the file is complete and
             // editable.
             Host: string.IsNullOrWhiteSpace(Config.Cluster?.Host) ? MachineInfo.BestAddress : null,
-            SecondaryMpb: offerSizing ? 5 : null,
-            SecondaryReserve: offerSizing ? 15 : null,
-            SecondaryMa: offerSizing ? 3 : null);
+            SecondaryMpb: offerSizing ? ServerCalculator.NewSiteSecondaryMpb : null,
+            SecondaryReserve: offerSizing ? ServerCalculator.NewSiteSecondaryReserve : null,
+            SecondaryMa: offerSizing ? ServerCalculator.NewSiteSecondaryMa : null);
         return offer.IsEmpty ? null : offer;
     }
 
@@ -378,7 +378,7 @@ public class ConfigManager
             var primary = !string.IsNullOrWhiteSpace(dbConfig?.PrimaryServerType)
                 ? ParseServerType(dbConfig.PrimaryServerType) : primaryDefault;
             // A per-database user count overrides the cluster-wide one, which defaults to 30.
-            var num = dbConfig?.Users ?? clusterUsers;
+            var userCount = dbConfig?.Users ?? clusterUsers;
             var dbPath = dbConfig?.DbPath ?? Path.Combine(dbDataPath, name);
             cluster.Databases[name] = new DatabaseInstance
             {
@@ -391,7 +391,7 @@ public class ConfigManager
                 LogFilePath = dbPath + ".lg",
                 Order = order,
                 BrokerConfig = BuildBrokerConfig(
-                    dbConfig?.Broker, fourGL, primary, num,
+                    dbConfig?.Broker, fourGL, primary, userCount,
                     hasSecondary, secondaryReserve, dbConfig?.SqlBroker?.MaxBrokerServers ?? secondaryMpb, 1),
                 SqlBrokerConfig = (!hasSecondary || sql <= 0) ? null : BuildBrokerConfig(
                     dbConfig?.SqlBroker, sql, BrokerType.SQL, null,

@@ -1,7 +1,7 @@
 namespace Telvonex.Dalrofen.Dba.Core;
 
 /// <summary>
-/// Reading the verb from the command line of <c>dba-firebird-backup.sh</c>.
+/// Reading the verb from the command line of <c>dalrofen-dba backup</c>.
 ///
 /// <para>These helpers only read arguments. They do not start a process, open a
 /// file, or touch a database — they are safe to call from tests.</para>
@@ -23,8 +23,7 @@ public static class BackupCommandLine
     {
         // A leading flag means no verb, even when a verb follows it.
         if (args.Length == 0 || args[0].StartsWith('-')) return null;
-        var v = args[0].ToLowerInvariant();
-        return v;
+        return args[0].ToLowerInvariant();
     }
 
     /// <summary>

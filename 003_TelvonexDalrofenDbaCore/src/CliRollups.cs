@@ -84,10 +84,10 @@ public static class DashboardRollups
         {
             // The first entry is the newest, because BackupsPerDb sorts each group by WhenUtc
             // descending.
-            IReadOnlyList<BackupFile> files = all[db];
-            return files is null || files.Count == 0
+            IReadOnlyList<BackupFile> backups = all[db];
+            return backups is null || backups.Count == 0
                 ? new BackupFreshness(db, false, null, 0L)
-                : new BackupFreshness(db, true, files[0].WhenUtc, files[0].Bytes);
+                : new BackupFreshness(db, true, backups[0].WhenUtc, backups[0].Bytes);
         }).ToList();
     }
 
@@ -118,7 +118,7 @@ public static class DashboardRollups
             // longer configured database name that also matches the stem.
             foreach (var db in dbs)
             {
-                var when = (DateTime?)null;
+                DateTime? when = null;
 
                 if (stem.Equals(db, StringComparison.OrdinalIgnoreCase))
                 {

@@ -34,10 +34,10 @@ public static class HostConfirmationPolicy
 
         // Only the first label counts, so "db01.corp" matches "DB01"; two hosts sharing a first
         // label also match.
-        var wants = Short(named);
-        var isHere = Short(thisHost);
+        var namedShort = Short(named);
+        var thisShort = Short(thisHost);
 
-        return wants.Equals(isHere, StringComparison.OrdinalIgnoreCase)
+        return namedShort.Equals(thisShort, StringComparison.OrdinalIgnoreCase)
             ? new(HostConfirmationVerdict.Confirmed, thisHost, named)
             : new(HostConfirmationVerdict.WrongHost, thisHost, named);
     }

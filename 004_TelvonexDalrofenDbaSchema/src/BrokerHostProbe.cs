@@ -2,7 +2,7 @@ namespace Telvonex.Dalrofen.Dba.Schema;
 
 /// <summary>
 /// Resuelve el host donde el broker PDW/proacl acepta conexiones TCP, cuando
-/// <c>mpro</c> no llega a conectar ni da pistas (ISSUE-0001).
+/// <c>mpro</c> no llega a conectar ni da pistas.
 /// </summary>
 /// <remarks>
 /// En la máquina “monolítica” (broker y defs-server en el mismo PC) las

@@ -70,10 +70,10 @@ public static class ConnectedSessions
     {
         // Sessions in a transaction sort first because a schema change must wait on them; ties go
         // by usr, and at most 8 are named.
-        var shallow = sessions.OrderByDescending(s => s.InTransaction).ThenBy(s => s.Usr).Take(8).ToArray();
+        var named = sessions.OrderByDescending(s => s.InTransaction).ThenBy(s => s.Usr).Take(8).ToArray();
         var prefix = $"{sessions.Count} other session(s): ";
         // For example, 11 sessions name 8 and end with "; +3 more".
-        return prefix + string.Join("; ", shallow.Select(s => s.ToString())) + (sessions.Count > 8 ? $"; +{sessions.Count - 8} more" : "");
+        return prefix + string.Join("; ", named.Select(s => s.ToString())) + (sessions.Count > 8 ? $"; +{sessions.Count - 8} more" : "");
     }
 
     /// <summary>Type is the upper-cased `_Connect-Type` (REMC/SELF/BTCH); InTransaction = open

@@ -39,14 +39,14 @@ public static class DfLoader
 
     // The directory is keyed by database name, so loads into different databases never share a .e
     // file; two loads into the same database would share one.
-    string discardDir = Path.Combine(Path.GetTempPath(), "telvonex-dalrofen-schema", "load", target.DatabaseName);
-    Directory.CreateDirectory(discardDir);
+    string loadDir = Path.Combine(Path.GetTempPath(), "telvonex-dalrofen-schema", "load", target.DatabaseName);
+    Directory.CreateDirectory(loadDir);
 
     // load_df.p writes its object-level error report to <dbname>.e in the
     // working directory. That is the file to read, not a sink to discard.
     // It is cleared first so a previous run's report is never read as this
     // run's.
-    string errorPath = Path.Combine(discardDir, target.DatabaseName + ".e");
+    string errorPath = Path.Combine(loadDir, target.DatabaseName + ".e");
     // A failed delete is ignored. If a stale report survives, it is read as this run's report.
     try { if (File.Exists(errorPath)) File.Delete(errorPath); } catch { /* best effort */ }
 
@@ -54,7 +54,7 @@ public static class DfLoader
     var run = await ProgresSession.RunAsync(target,
       "RUN prodict/load_df.p (INPUT SESSION:PARAMETER).\nQUIT.\n",
       param: source,
-      workingDirectory: discardDir,
+      workingDirectory: loadDir,
       timeout: TimeSpan.FromSeconds(singleUser ? 120 : 60),
       singleUser: singleUser,
       ct: ct);

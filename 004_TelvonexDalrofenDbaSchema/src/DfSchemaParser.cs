@@ -28,8 +28,7 @@ public class DfSchemaParser
 
         foreach (var dfFile in dfFiles)
         {
-            var tables = await ParseDfFileAsync(dfFile);
-            allTables.AddRange(tables);
+            allTables.AddRange(await ParseDfFileAsync(dfFile));
         }
 
         return allTables;

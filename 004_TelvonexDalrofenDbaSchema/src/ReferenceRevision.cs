@@ -121,12 +121,12 @@ public sealed class ReferenceRevision
             return StatusOf(database, null, null);
         // AppliedAt is compared as an ordinal string, so "newest" is only correct when stamps use
         // a sortable format such as ISO 8601.
-        var configured = entries
+        var newest = entries
             .Where(e => TryParseStampVersion(e.Version, out _, out _))
             .OrderByDescending(e => e.AppliedAt, StringComparer.Ordinal)
             .FirstOrDefault();
-        configured ??= entries.OrderByDescending(e => e.AppliedAt, StringComparer.Ordinal).First();
-        return StatusOf(database, configured.Version, configured.Checksum);
+        newest ??= entries.OrderByDescending(e => e.AppliedAt, StringComparer.Ordinal).First();
+        return StatusOf(database, newest.Version, newest.Checksum);
     }
 
     public RevisionStatus StatusOf(string database, string? stampedVersion, string? stampedChecksum)

@@ -304,8 +304,7 @@ public class SchemaLoader
                     try
                     {
                         var content = await File.ReadAllTextAsync(dfFile);
-                        var parsed = DfSchemaParser.ParseDfContent(content);
-                        tables.AddRange(parsed);
+                        tables.AddRange(DfSchemaParser.ParseDfContent(content));
                     }
                     catch (Exception ex)
                     {

@@ -78,25 +78,23 @@ public static class ScopedSchemaCheck
         var comparer = new SchemaComparer(SchemaCompareOptions.SqlCatalog);
         // Both sides are wrapped under the same single database key, so the multi-database
         // comparer sees exactly one database.
-        var perDb = new Dictionary<string, List<TableDefinition>>(StringComparer.OrdinalIgnoreCase) { [databaseName] = refTables };
+        var referenceDb = new Dictionary<string, List<TableDefinition>>(StringComparer.OrdinalIgnoreCase) { [databaseName] = refTables };
         var liveDb = new Dictionary<string, List<TableDefinition>>(StringComparer.OrdinalIgnoreCase) { [databaseName] = liveTables };
-        var result = comparer.Compare(perDb, liveDb);
+        var result = comparer.Compare(referenceDb, liveDb);
         // A database with no differences may have no entry, which is read as an empty list.
         var diffs = result.DiffsByDatabase.GetValueOrDefault(databaseName) ?? [];
 
         // 4. Version stamp: a database that was never stamped reads as null, which the
         //    revision status treats as "unknown version" rather than an error.
-        var ctReferenceRev = await ReferenceRevision.CurrentAsync("v6-multicurrency");
+        var referenceRevision = await ReferenceRevision.CurrentAsync("v6-multicurrency");
         // Returns null when the stamp table cannot be read; StatusOf receives that as-is.
-        var stampAlreadyAt = SchemaVersionStamp.ReadOverSql(connection);
+        var stampEntries = SchemaVersionStamp.ReadOverSql(connection);
 
-        var revisionResult = new ScopedSchemaResult(databaseName, requested, diffs, refTables, rawForDb, notInReference, catalog.Strategy)
+        return new ScopedSchemaResult(databaseName, requested, diffs, refTables, rawForDb, notInReference, catalog.Strategy)
         {
-            ReferenceRevision = ctReferenceRev.Number,
-            Revision = ctReferenceRev.StatusOf(databaseName, stampAlreadyAt)
+            ReferenceRevision = referenceRevision.Number,
+            Revision = referenceRevision.StatusOf(databaseName, stampEntries)
         };
-
-        return revisionResult;
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ public sealed class ScopedSchemaResult
     public string Strategy { get; }
     /// <summary>The reference's revision number.</summary>
     public int ReferenceRevision { get; init; }
-    /// <summary>What this database's version stamp (if any) implies about this comparison — see <see cref="Telvonex.Dalrofen.Dba.Core.Models.RevisionStatus"/>.</summary>
+    /// <summary>What this database's version stamp (if any) implies about this comparison — see <see cref="RevisionStatus"/>.</summary>
     public RevisionStatus Revision { get; init; }
 
     /// <summary>Every <see cref="SchemaDiff"/> that generates an apply step or needs manual attention.</summary>

@@ -311,7 +311,7 @@ WHERE ""_Owner"" = 'PUB'";
 
                 var fields    = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var widths    = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                var foundType = false;
+                var foundWidths = false;
 
                 if (table is not null)
                 {
@@ -337,13 +337,13 @@ WHERE ""_Owner"" = 'PUB'";
                     }
 
                     // A table with fields but no reported sizes gets no ColumnWidths entry at all.
-                    if (widths.Count > 0) foundType = true;
+                    if (widths.Count > 0) foundWidths = true;
                 }
 
                 // Lower-cased to match the key form used by the catalog strategy.
                 var key = tableName.ToLowerInvariant();
                 result.Tables[key] = fields;
-                if (foundType)
+                if (foundWidths)
                 {
                     result.ColumnWidths[key] = widths;
                 }

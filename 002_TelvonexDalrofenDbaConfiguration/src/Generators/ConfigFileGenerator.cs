@@ -187,29 +187,29 @@ public class ConfigFileGenerator
     /// </summary>
     private sealed record ClientPfProfile(
         int SessionStack,
-        int DbCache,
-        int? LockTimeout,
+        int DirectorySize,
+        int? LockTableEntries,
         int NumSep,
         bool IncludeConnections);
 
     /// <summary>
-    /// The standard client profile omits -L and uses a large -D buffer count.
+    /// The standard client profile omits -L and uses a large -D directory size.
     /// </summary>
     private static readonly ClientPfProfile ProdevProfile =
-        new(SessionStack: 1000, DbCache: 500, LockTimeout: null, NumSep: 44, IncludeConnections: true);
+        new(SessionStack: 1000, DirectorySize: 500, LockTableEntries: null, NumSep: 44, IncludeConnections: true);
 
     /// <summary>
     /// Universal differs from prodev only by a smaller -D and an explicit -L 3000.
     /// </summary>
     private static readonly ClientPfProfile UniversalProfile =
-        new(SessionStack: 1000, DbCache: 50, LockTimeout: 3000, NumSep: 44, IncludeConnections: true);
+        new(SessionStack: 1000, DirectorySize: 50, LockTableEntries: 3000, NumSep: 44, IncludeConnections: true);
 
     /// <summary>
     /// Minimal has no -db lines, so dalrofen.pf connects nothing and only sets session options;
     /// -numsep 32 differs from the other profiles' 44.
     /// </summary>
     private static readonly ClientPfProfile MinimalProfile =
-        new(SessionStack: 20000, DbCache: 50, LockTimeout: 20000, NumSep: 32, IncludeConnections: false);
+        new(SessionStack: 20000, DirectorySize: 50, LockTableEntries: 20000, NumSep: 32, IncludeConnections: false);
 
     /// <summary>
     /// Generates the standard per-site client PF file.
@@ -241,10 +241,10 @@ public class ConfigFileGenerator
         sb.AppendLine("# --- Client Memory & Architecture ---");
         sb.AppendLine($"-s {profile.SessionStack}");
         sb.AppendLine("-e 200");
-        // -L is written only when the profile sets a value; a null timeout leaves the client
+        // -L is written only when the profile sets a value; a null value leaves the client
         // default in force.
-        if (profile.LockTimeout is int leaseSeconds) sb.AppendLine($"-L {leaseSeconds}");
-        sb.AppendLine($"-D {profile.DbCache}");
+        if (profile.LockTableEntries is int lockTableEntries) sb.AppendLine($"-L {lockTableEntries}");
+        sb.AppendLine($"-D {profile.DirectorySize}");
         sb.AppendLine("-h 10");
         sb.AppendLine();
 
@@ -394,35 +394,35 @@ public class ConfigFileGenerator
         
         // Without a DBA path the application folders are omitted and PROPATH holds only DLC
         // entries.
-        string? prp = _env.DbaPath;
+        string? dbaPath = _env.DbaPath;
 
         var pathDirs = new List<string>();
         string[] serverAppFolders = new[] { "dalrofen", "vc", "mun", "mh", "lr", "isc", "igl", "hrs", "far", "csh", "crd", "cr" };
-        if (!string.IsNullOrWhiteSpace(prp))
+        if (!string.IsNullOrWhiteSpace(dbaPath))
         {
             // Each application contributes gui, bl and chr in that order; PROPATH order decides
             // which copy of a procedure is found first.
             foreach (var app in serverAppFolders)
             {
-                pathDirs.Add(Path.Combine(prp, app, "gui"));
-                pathDirs.Add(Path.Combine(prp, app, "bl"));
-                pathDirs.Add(Path.Combine(prp, app, "chr"));
+                pathDirs.Add(Path.Combine(dbaPath, app, "gui"));
+                pathDirs.Add(Path.Combine(dbaPath, app, "bl"));
+                pathDirs.Add(Path.Combine(dbaPath, app, "chr"));
             }
-            pathDirs.Add(Path.Combine(prp, "cem", "gui"));
-            pathDirs.Add(Path.Combine(prp, "cem", "chr"));
-            pathDirs.Add(Path.Combine(prp, "cem", "bl"));
-            pathDirs.Add(Path.Combine(prp, "gui", "images", "gwe"));
-            pathDirs.Add(Path.Combine(prp, "gui", "images"));
-            pathDirs.Add(Path.Combine(prp, "gui", "template"));
-            pathDirs.Add(Path.Combine(prp, "gui", "fonts"));
+            pathDirs.Add(Path.Combine(dbaPath, "cem", "gui"));
+            pathDirs.Add(Path.Combine(dbaPath, "cem", "chr"));
+            pathDirs.Add(Path.Combine(dbaPath, "cem", "bl"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "images", "gwe"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "images"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "template"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "fonts"));
             // The results folder is taken from DalrofenRoot rather than the DBA path.
             pathDirs.Add(Path.Combine(_env.DalrofenRoot, "results"));
-            pathDirs.Add(Path.Combine(prp, "gui", "icons"));
-            pathDirs.Add(Path.Combine(prp, "gui", "wrx"));
-            pathDirs.Add(Path.Combine(prp, "gui", "ocx"));
-            pathDirs.Add(Path.Combine(prp, "gui", "dll"));
-            pathDirs.Add(Path.Combine(prp, "objgui"));
-            pathDirs.Add(Path.Combine(prp, "objchr"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "icons"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "wrx"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "ocx"));
+            pathDirs.Add(Path.Combine(dbaPath, "gui", "dll"));
+            pathDirs.Add(Path.Combine(dbaPath, "objgui"));
+            pathDirs.Add(Path.Combine(dbaPath, "objchr"));
         }
 
         string? dlc = _env.DlcPath?.TrimEnd('\\');

@@ -12,7 +12,7 @@ namespace Telvonex.Dalrofen.Dba.Configuration.Generators;
 /// <para>
 /// <b>Folder layout</b>: shortcuts are grouped into three named subdirectories
 /// rather than dumped into one flat folder, so the operator's working set is easy to navigate.
-/// They are recorded on <see cref="ShortcutDefinition.Folder"/>:
+/// They are recorded on <see cref="ShortcutDefinition.SubFolder"/>:
 /// </para>
 /// <list type="bullet">
 ///   <item>
@@ -140,7 +140,7 @@ public class ShortcutPlanner
         // All four candidates are probed whatever the source is. The switch below only reorders
         // them, so every call checks the file system up to four times.
         var setup = Candidate(_env.SetupPath);
-        var site = Candidate(_assetsDir);
+        var assets = Candidate(_assetsDir);
         var published = Candidate(_publishedDir);
         var legacy = Candidate(_legacyPublishedDir);
 
@@ -148,9 +148,9 @@ public class ShortcutPlanner
         // otherwise the setup dir comes first. The secondary published dir is always last.
         var ordered = source switch
         {
-            IconSource.Published => new[] { published, site, setup, legacy },
-            IconSource.Shipped => new[] { site, published, setup, legacy },
-            _ => new[] { setup, published, site, legacy },
+            IconSource.Published => new[] { published, assets, setup, legacy },
+            IconSource.Shipped => new[] { assets, published, setup, legacy },
+            _ => new[] { setup, published, assets, legacy },
         };
 
         // Local candidates win over network ones even when the network path comes earlier in the

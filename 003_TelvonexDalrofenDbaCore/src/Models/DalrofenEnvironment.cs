@@ -62,11 +62,11 @@ public class DalrofenEnvironment
     }
 
     /// <summary>
-    /// Where the OpenEdge DLC location came from (see DalrofenPaths.DiscoverDlc).
+    /// Where the OpenEdge DLC location came from (see DalrofenDiscoveryService.DiscoverAsync).
     /// </summary>
     public DiscoverySource DlcDiscoverySource { get; set; }
 
-    /// <summary>Where the Dalrofen root came from (see DalrofenPaths.DiscoverDalrofen).</summary>
+    /// <summary>Where the Dalrofen root came from (see DalrofenDiscoveryService.DiscoverAsync).</summary>
     public DiscoverySource DalrofenRootDiscoverySource { get; set; }
 
     /// <summary>True when all required paths are set.</summary>

@@ -80,13 +80,13 @@ public partial class DbaOverview
     // ── Per-database cell fragments ──
 
     private static RenderFragment Pill(string text, Telvonex.Axiom.Components.Layout.Badge.BadgeVariant variant) =>
-        __b =>
+        builder =>
         {
-            __b.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
-            __b.AddAttribute(1, "Size", Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Small);
-            __b.AddAttribute(2, "Variant", variant);
-            __b.AddAttribute(3, "ChildContent", (RenderFragment)(bc => bc.AddContent(0, text)));
-            __b.CloseComponent();
+            builder.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
+            builder.AddAttribute(1, "Size", Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Small);
+            builder.AddAttribute(2, "Variant", variant);
+            builder.AddAttribute(3, "ChildContent", (RenderFragment)(bc => bc.AddContent(0, text)));
+            builder.CloseComponent();
         };
 
     private static RenderFragment RunningBadge(DashboardSnapshot s, string db)
