@@ -63,10 +63,9 @@ partial class Program
             dbs = cluster.StartupOrder().Select(d => d.Name).ToArray();   // every db
 
         // --tables picks specific tables out of the (possibly cumulative) apply.df.
-        var tablesArg = CommandHelpers.ParseFlag(args, "--tables", "-t");
-        var selectedTables = string.IsNullOrWhiteSpace(tablesArg)
+        var selectedTables = string.IsNullOrWhiteSpace(tablesValue)
             ? Array.Empty<string>()
-            : SplitList(tablesArg);
+            : SplitList(tablesValue);
 
         // Track which versions are applied — skip ones that are already there.
         var tracker = services.GetRequiredService<SchemaVersionTracker>();
@@ -205,7 +204,7 @@ partial class Program
             AnsiConsole.MarkupLine($"[yellow]⚠ {missing.Count} database(s) have no apply.df: {string.Join(", ", missing.Select(m => m.Db))}[/]");
 
         // Why each skipped database passes over. "Changed since" and "applied,
-        // content not captured" both claim 'already applied' (audit F3) — the
+        // content not captured" both claim 'already applied' — the
         // verbs must say which state they are in, and --force must read as a
         // deliberate re-apply, not a repair the flag cannot perform.
         foreach (var s in skipped)
@@ -244,8 +243,8 @@ partial class Program
                     AnsiConsole.MarkupLine($"    [yellow]changed since '{version}' was applied — would load the difference[/]");
                 if (plan.Freshness == ApplyFreshness.Current)
                     AnsiConsole.MarkupLine($"    [yellow]already applied — would re-apply because --force was given[/]");
-                foreach (var missing2 in plan.NotFound ?? [])
-                    AnsiConsole.MarkupLine($"    [yellow]⚠ table not in apply.df: {Markup.Escape(missing2)}[/]");
+                foreach (var notFoundTable in plan.NotFound ?? [])
+                    AnsiConsole.MarkupLine($"    [yellow]⚠ table not in apply.df: {Markup.Escape(notFoundTable)}[/]");
             }
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine($"[yellow]Would apply to {ready.Count} database(s)[/]");
@@ -350,13 +349,13 @@ partial class Program
             var (success, output) = await ApplyDfAsync(
                 cluster, plan.Db, env, applyUser, applyPassword, plan.ApplyPath);
             // On failure this stays empty, and nothing is recorded or stamped for that database.
-            string outputPath = success ? ComputeChecksum(plan.ApplyPath) : "";
+            string checksum = success ? ComputeChecksum(plan.ApplyPath) : "";
             var tables = selectedTables.Length > 0 ? $" ({plan.Matched!.Count} table(s))" : "";
-            var stop = success && output.Length > 0 ? $" [grey]— {Markup.Escape(output)}[/]" : "";
+            var outputNote = success && output.Length > 0 ? $" [grey]— {Markup.Escape(output)}[/]" : "";
 
             if (success)
             {
-                await tracker.RecordAsync(plan.Db, version, outputPath);
+                await tracker.RecordAsync(plan.Db, version, checksum);
 
                 // Record the version in the database itself as well; a failed
                 // stamp is reported, not hidden.
@@ -365,11 +364,11 @@ partial class Program
                 // to the success line and does not turn the result into a failure.
                 var (stamped, stampOut) = await SchemaVersionStamp.RecordAsync(
                     TargetFor(env, plan.Db, dbInst.FourGLPort, applyUser, applyPassword),
-                    version, outputPath,
+                    version, checksum,
                     $"dalrofen-dba {Environment.UserName}@{Environment.MachineName}");
 
                 var stampNote = stamped ? "" : $" [yellow]— not stamped in DB: {Markup.Escape(stampOut)}[/]";
-                AnsiConsole.MarkupLine($"  [green]✓ {plan.Db} — version '{version}' recorded{tables}[/]{stop}{stampNote}");
+                AnsiConsole.MarkupLine($"  [green]✓ {plan.Db} — version '{version}' recorded{tables}[/]{outputNote}{stampNote}");
             }
             else
             {

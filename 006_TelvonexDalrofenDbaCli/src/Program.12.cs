@@ -21,10 +21,10 @@ namespace Telvonex.Dalrofen.Dba.Cli;
 /// </summary>
 partial class Program
 {
-    // ── Option #89: maintenance-window command handlers ───────────
+    // ── Maintenance-window command handlers ───────────
 
     /// <summary>
-    /// End a managed maintenance window (Option #89): start what
+    /// End a managed maintenance window: start what
     /// <c>maintenance start</c> stopped, restart the services it stopped, and
     /// only then clear the marker — so the bridge never resumes against
     /// databases that are not back, and the probes never go dark early.
@@ -132,7 +132,7 @@ partial class Program
         {
             // The window stays open: clearing the marker now would tell every
             // consumer the window is over while databases or services are still
-            // down — exactly the false "connected" state #89 exists to stop.
+            // down — exactly the false "connected" state the window exists to stop.
             AnsiConsole.MarkupLine("[bold red]⚠ The window is STILL OPEN — some brokers or services did not start.[/]");
             foreach (var f in failures)
                 AnsiConsole.MarkupLine("  [red]•[/] " + Markup.Escape(f));
@@ -159,8 +159,8 @@ partial class Program
     }
 
     /// <summary>
-    /// Abort a managed maintenance window without bringing anything back up
-    /// (Option #89): clear the marker and leave the databases as they were.
+    /// Abort a managed maintenance window without bringing anything back up:
+    /// clear the marker and leave the databases as they were.
     /// Destructive enough to require <c>--yes</c> — its whole job is to turn a
     /// self-reported outage back into a reported one.
     /// </summary>
@@ -230,7 +230,7 @@ partial class Program
     }
 
     /// <summary>
-    /// Renew the lease on an OPEN window (Option #149, #150). An unattended job
+    /// Renew the lease on an OPEN window. An unattended job
     /// should renew on every pass, so the default duration becomes a watchdog
     /// period rather than a ceiling. An already expired lease is not renewed,
     /// so a lapsed window is never hidden after the fact.

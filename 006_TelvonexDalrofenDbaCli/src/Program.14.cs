@@ -255,20 +255,20 @@ internal partial class Program
         var databasesWithWork = plan.DatabasesWithWork;
 
         // 7. What will be stopped and restarted, and for how long the site is down.
-        var installed = new List<string>();
+        var runningServices = new List<string>();
         // Only services that exist and are running are listed as stopped. The full serviceNames
         // list, not this one, is what gets passed to the update.
         foreach (var svc in serviceNames)
         {
             var state = await WindowsServiceManager.QueryAsync(svc);
-            if (state is { Exists: true, Running: true }) installed.Add(svc);
+            if (state is { Exists: true, Running: true }) runningServices.Add(svc);
         }
 
         AnsiConsole.MarkupLine("[bold]What the update does:[/]");
         AnsiConsole.MarkupLine($"  [grey]1.[/] Back up {string.Join(", ", databasesWithWork)} — if the backup fails, it stops here and nothing changes.");
         AnsiConsole.MarkupLine("  [grey]2.[/] Open a maintenance window, so other Corvane services report planned maintenance.");
-        AnsiConsole.MarkupLine(installed.Count > 0
-            ? $"  [grey]3.[/] Stop {string.Join(", ", installed)} — payments and syncing pause until step 6."
+        AnsiConsole.MarkupLine(runningServices.Count > 0
+            ? $"  [grey]3.[/] Stop {string.Join(", ", runningServices)} — payments and syncing pause until step 6."
             : "  [grey]3.[/] No Corvane services running here to stop.");
         AnsiConsole.MarkupLine("  [grey]4.[/] For each database in turn: disconnect everyone, load the changes, start it again (about a minute each).");
         AnsiConsole.MarkupLine(disconnect

@@ -13,7 +13,7 @@ partial class Program
 {
     // Stamp the reference revision's hands — the applied_from_revision column
     // and the per-database hash — without applying anything. This is the path
-    // data-comparison iteration 2 ("pull the target to the reference") needs
+    // data comparison ("pull the target to the reference") needs
     // once that pull becomes selection-scoped rather than a blind second
     // update: the schema a database gets handed becomes a fact this tool can
     // attest to instead of a hope.
@@ -24,7 +24,6 @@ partial class Program
     //
     // Returns (ok, summary). Refuses rather than guesses when the revision has
     // no per-database hash for a database.
-    // @spec S16
     static async Task<(bool Success, string Summary)> StampRevisionAsync(
         DalrofenEnvironment env,
         DatabaseCluster cluster,
@@ -67,7 +66,7 @@ partial class Program
     {
         var migrationsDir = Path.Combine(env.WorkRoot, "migrations");
 
-        // CLU-7: delete every selected database's existing apply.df BEFORE the
+        // Delete every selected database's existing apply.df BEFORE the
         // snapshots are read and before anything is regenerated. The generator only
         // writes a scope's apply.df when there is a difference, and a scope whose
         // hash already matches the reference is reported as not-needed and skipped —
@@ -78,9 +77,8 @@ partial class Program
         // would have been snapshotted as though it were the live apply.df.
         //
         // The wipe is scoped to the selected databases — a selection of one never
-        // touches another database's scope. Failure aborts the pass (CLU-7 option
-        // (i)): proceeding would stamp ancestry against a file that cannot be trusted.
-        // @spec S15
+        // touches another database's scope. Failure aborts the pass: proceeding
+        // would stamp ancestry against a file that cannot be trusted.
         try
         {
             MigrationRefreshScope.DeleteSelectedApplyFiles(migrationsDir, selected.ToArray());
@@ -92,11 +90,11 @@ partial class Program
             return false;
         }
 
-        // S10: snapshot the selected databases' CURRENT command files before
+        // Snapshot the selected databases' CURRENT command files before
         // anything is regenerated or pulled. The generator leaves a scope's
         // existing apply.df untouched when the hash already matches the
         // reference — which is exactly what a data pull does — so those
-        // snapshots are the only way a file-level undo can exist (BKP-16 (B)).
+        // snapshots are the only way a file-level undo can exist.
         var snapshots = (await services.GetRequiredService<SchemaLoader>().LoadRawTableDfAsync(version))
             .Where(kv => selected.Contains(kv.Key, StringComparer.OrdinalIgnoreCase))
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
@@ -108,9 +106,9 @@ partial class Program
         // Record provenance for the scopes actually written, so a later compare/update
         // can distinguish the generated file from a database-first artefact. Only scopes
         // whose apply.df exists are recorded (a hash-matched scope writes no file — which
-        // is exactly the stale-file case CLU-7 decision 2 guards against). dalrofen-dba owns
+        // is exactly the stale-file case the wipe above guards against). dalrofen-dba owns
         // and writes apply.df; this write is in-process, never a network round-trip to the
-        // target (SCHEMA-4).
+        // target.
         var tracker = services.GetRequiredService<SchemaVersionTracker>();
         // Checksums are recorded only after generation finishes, and only for selected databases,
         // so provenance never names an unselected scope.

@@ -316,10 +316,10 @@ internal partial class Program
     {
         // The packaged appsettings.json is located relative to the executable's directory, not the
         // working directory.
-        var base64 = AppContext.BaseDirectory;
+        var baseDir = AppContext.BaseDirectory;
         var configs = new List<string>
         {
-            Path.Combine(base64, "config", "appsettings.json"),
+            Path.Combine(baseDir, "config", "appsettings.json"),
             SiteStatePaths.LocalOverlayPath(),
             SiteStatePaths.ProfilesPath(),
         };

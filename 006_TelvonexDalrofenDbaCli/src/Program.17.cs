@@ -25,7 +25,7 @@ internal partial class Program
 
     /// <summary>
     /// Builds the telemetry host when central export is enabled, or returns null when it is not — in
-    /// which case the run stays on the empty ambient tracer and the plain local <see cref="DeploymentLog"/>
+    /// which case the run stays on the empty ambient tracer and the plain local run log
     /// file. On a successful build the returned host must be disposed by the caller (after flush), and
     /// the resolved status line is written to <paramref name="status"/>. A failure anywhere in the build
     /// degrades to local-only too.
@@ -238,7 +238,7 @@ internal partial class Program
         ["completion"] = new CompletionCommand(),
     };
 
-    // Host-only verbs gated by RequireAdministrator. A null sub-command gates every run of the command.
+    // Host-only verbs gated by RequiresDbHost. A null sub-command gates every run of the command.
     private static readonly (string Command, string? Sub)[] _hostOnly =
     [
         ("start", null), ("stop", null), ("restart", null), ("start-db", null), ("stop-db", null), ("restart-db", null),
@@ -256,7 +256,7 @@ internal partial class Program
     /// </summary>
     private static readonly string[] MaintenanceSubcommands = ["start", "begin", "end", "finish", "abort", "cancel", "renew", "watchdog", "status"];
 
-    // Ceiling default for the update wizard.
+    // Ceiling default for restore --all --max-spread.
     private static readonly TimeSpan DefaultMaxSpread = TimeSpan.FromHours(12);
 
     // How long the best-effort telemetry export may hold the prompt after the command's exit code is
@@ -264,7 +264,7 @@ internal partial class Program
     private static readonly TimeSpan TelemetryFlushBudget = TimeSpan.FromSeconds(8);
 
     // Parses an `int` flag value that must be at least `min`; invalid → null with `error` set.
-    internal static int? ParsePreview(string flag, string raw, int min, ref string error)
+    internal static int? ParseIntAtLeast(string flag, string raw, int min, ref string error)
     {
         error = "";
         // A parse failure and a value below min give the same message; for example "0" with min 1
@@ -314,8 +314,7 @@ internal partial class Program
 
     internal static void WizardNotice(string msg) => AnsiConsole.MarkupLine("[grey]" + Markup.Escape(msg) + "[/]");
 
-    // The apply plan `discover --json` emits per parseable file row that has an apply.df companion
-    // (DiscoveredApplyPlan). Fields beyond these are ignored by the wizard (forward-compatible).
+    // The apply plan SchemaApplyAsync builds per database from its apply.df.
     private sealed record SchemaApplyPlan(
         string Db,
         string ApplyPath,
@@ -327,7 +326,7 @@ internal partial class Program
         string Checksum = "")
     {
         /// <summary>
-        /// Null lists from the JSON become empty lists, so callers can enumerate them without null
+        /// Null lists become empty lists, so callers can enumerate them without null
         /// checks.
         /// </summary>
         public IReadOnlyList<string> Matched { get; init; } = Matched ?? Array.Empty<string>();

@@ -400,7 +400,7 @@ partial class Program
             }
 
             // A command inside an open maintenance window contradicts the announcement — block-with-
-            // --force, the same verdict as the menu's mutation door (decision 5). Offline reads of
+            // --force, the same verdict as the menu's mutation door. Offline reads of
             // the single source of truth; --force is the override shared by every gate.
             if (BlocksOnMaintenanceWindow(command, subCommand) &&
                 !args.Any(a => a == "--force") &&
@@ -497,8 +497,8 @@ partial class Program
     }
 
     /// <summary>
-    /// Commands the maintenance gate answers — the ones that exist to come and go (decision 41's
-    /// list, plus <c>start</c>/<c>restart</c>: an announced window whose databases still refuse
+    /// Commands the maintenance gate answers — the ones that exist to come and go (the
+    /// window's own, plus <c>start</c>/<c>restart</c>: an announced window whose databases still refuse
     /// connections is exactly what the window is for). Reads pass by design; <c>backup</c>'s
     /// read-half verbs (verify/cleanup/config/schema) pass because none of them move data.
     /// The verb is the first word of the joined subcommand phrase ("verify x" → "verify").
@@ -541,8 +541,8 @@ partial class Program
     /// The <c>dashboard</c> command: the calm 5-Minute Look (readiness + verdict + change window +
     /// signals + next step) over the same <see cref="HomeStatusBuilder"/> the menu and
     /// <c>support dashboard --status</c> use — and because it builds the shared
-    /// <see cref="DashboardSnapshot"/>, the shared next step too. Exit code is the verdict's severity
-    /// (decision 29). The live broker query (queue depth) only runs when <c>--live</c> is passed.
+    /// <see cref="DashboardSnapshot"/>, the shared next step too. Exit code is the verdict's severity.
+    /// The live broker query (queue depth) only runs when <c>--live</c> is passed.
     /// </summary>
     private static async Task<int> RunDashboardAsync(IServiceProvider services, string[] args)
     {

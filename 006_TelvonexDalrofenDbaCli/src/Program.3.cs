@@ -162,17 +162,17 @@ internal partial class Program
         AnsiConsole.Write(table);
 
         // The verdicts, spelled out underneath.
-        foreach (var reachable in results.Where(r => r.Reachable))
+        foreach (var db in results.Where(r => r.Reachable))
         {
             // The per-area verdicts are only walked for reachable databases. An unreachable one
             // has already had its error printed in the table.
-            foreach (var add in reachable.AreasOfConcern)
+            foreach (var area in db.AreasOfConcern)
             {
-                AnsiConsole.MarkupLine(add.IsCritical
-                    ? $"  [red]✗ {reachable.DatabaseName} / {add.Name.EscapeMarkup()} is {add.PercentUsed:0.0}% full " +
-                      $"({CommandHelpers.FormatBytes(add.UsedBytes)} of {CommandHelpers.FormatBytes(add.TotalBytes)}) — add an extent[/]"
-                    : $"  [yellow]⚠ {reachable.DatabaseName} / {add.Name.EscapeMarkup()} is {add.PercentUsed:0.0}% full " +
-                      $"({CommandHelpers.FormatBytes(add.UsedBytes)} of {CommandHelpers.FormatBytes(add.TotalBytes)})[/]");
+                AnsiConsole.MarkupLine(area.IsCritical
+                    ? $"  [red]✗ {db.DatabaseName} / {area.Name.EscapeMarkup()} is {area.PercentUsed:0.0}% full " +
+                      $"({CommandHelpers.FormatBytes(area.UsedBytes)} of {CommandHelpers.FormatBytes(area.TotalBytes)}) — add an extent[/]"
+                    : $"  [yellow]⚠ {db.DatabaseName} / {area.Name.EscapeMarkup()} is {area.PercentUsed:0.0}% full " +
+                      $"({CommandHelpers.FormatBytes(area.UsedBytes)} of {CommandHelpers.FormatBytes(area.TotalBytes)})[/]");
             }
         }
 
@@ -479,7 +479,7 @@ internal partial class Program
             {
                 var raw = AnsiConsole.Ask("Licensed concurrent users", current.ToString());
                 var error = "";
-                var users = ParsePreview("--users", raw, 1, ref error);
+                var users = ParseIntAtLeast("--users", raw, 1, ref error);
                 if (users is > ServerCalculator.MaxTotalUsers)
                     error = $"--users {users} is above the licensed maximum of {ServerCalculator.MaxTotalUsers}.";
                 if (error.Length == 0) { sizing.AddRange(["--users", users!.Value.ToString()]); break; }
@@ -600,7 +600,7 @@ internal partial class Program
         {
             var raw = Value(flag, shortFlag);
             if (raw is null) return error.Length == 0;
-            var parsed = ParsePreview(flag, raw, min, ref error);
+            var parsed = ParseIntAtLeast(flag, raw, min, ref error);
             if (parsed is null) return false;
             cluster[key] = parsed.Value;
             return true;

@@ -149,15 +149,15 @@ internal partial class Program
         {
             AnsiConsole.Write(new Rule("[bold yellow]Restore — Dry Run[/]").RuleStyle("yellow"));
             CommandHelpers.ShowDryRunBanner($"restore {dbName} --file {backupFile}");
-            var brk = Path.Combine(env.BinPath, "_mprshut.exe");
-            var srv = Path.Combine(env.BinPath, "_mprosrv.exe");
+            var shutdownExe = Path.Combine(env.BinPath, "_mprshut.exe");
+            var brokerExe = Path.Combine(env.BinPath, "_mprosrv.exe");
             var dbPath = Path.Combine(env.DbDataPath, dbName);
             var cluster = CommandHelpers.ResolveCluster(services);
             var addr = MachineInfo.BestAddress;
             AnsiConsole.MarkupLine("[bold yellow]Would execute:[/]");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("  [bold]Step 1: Stop database[/]");
-            AnsiConsole.MarkupLine($"    [grey]{brk.EscapeMarkup()} -db {dbPath.EscapeMarkup()} -by[/]");
+            AnsiConsole.MarkupLine($"    [grey]{shutdownExe.EscapeMarkup()} -db {dbPath.EscapeMarkup()} -by[/]");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("  [bold]Step 2: Restore from backup[/]");
             // The extension alone picks the restore tool shown: ".bkp" in any case previews
@@ -179,11 +179,11 @@ internal partial class Program
             if (inst is not null)
             {
                 var brokerArgs = BrokerArgsBuilder.BuildPrimaryArgs(inst, dbPath, addr);
-                AnsiConsole.MarkupLine($"    [grey]{srv.EscapeMarkup()} {brokerArgs.EscapeMarkup()}[/]");
+                AnsiConsole.MarkupLine($"    [grey]{brokerExe.EscapeMarkup()} {brokerArgs.EscapeMarkup()}[/]");
             }
             else
             {
-                AnsiConsole.MarkupLine($"    [grey]{srv.EscapeMarkup()} -db {dbPath.EscapeMarkup()} (unknown database — no broker config)[/]");
+                AnsiConsole.MarkupLine($"    [grey]{brokerExe.EscapeMarkup()} -db {dbPath.EscapeMarkup()} (unknown database — no broker config)[/]");
             }
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine($"[yellow]Would restore [bold]{dbName}[/] from [bold]{backupFile.EscapeMarkup()}[/][/]");

@@ -32,7 +32,7 @@ internal partial class Program
             case "add":
             {
                 var taskName = CommandHelpers.ParseFlag(args, "--name", "-n");
-                var backupType = CommandHelpers.ParseFlag(args, "--type", "-t") ?? "online";
+                var jobType = CommandHelpers.ParseFlag(args, "--type", "-t") ?? "online";
                 var startTime = CommandHelpers.ParseFlag(args, "--at", "-a") ?? "02:00";
                 var daysStr = CommandHelpers.ParseFlag(args, "--days", "-d") ?? "MON,TUE,WED,THU,FRI,SAT,SUN";
                 var scheduleType = CommandHelpers.ParseFlag(args, "--schedule", "-s") ?? "daily";
@@ -41,10 +41,10 @@ internal partial class Program
 
                 // Resolve the job up front — an unknown type fails with a reason
                 // rather than scheduling something the operator did not ask for.
-                var job = ScheduledJobs.Find(backupType);
+                var job = ScheduledJobs.Find(jobType);
                 if (job is null)
                 {
-                    AnsiConsole.MarkupLine($"[red]Unknown --type '{Markup.Escape(backupType)}'.[/]");
+                    AnsiConsole.MarkupLine($"[red]Unknown --type '{Markup.Escape(jobType)}'.[/]");
                     foreach (var known in ScheduledJobs.All)
                         AnsiConsole.MarkupLine($"  [cyan]{known.Type.PadRight(10)}[/] [grey]{Markup.Escape(known.Description)}[/]");
                     return 1;
@@ -123,10 +123,10 @@ internal partial class Program
                     // enabled later.
                     if (!args.Any(a => a == "--force"))
                     {
-                        var sites = await services.GetRequiredService<AfterImageService>().GetAllStatusAsync();
+                        var aiStatuses = await services.GetRequiredService<AfterImageService>().GetAllStatusAsync();
                         // Only databases that report Enabled count as covered. A database that
                         // could not be reached is neither counted nor flagged as absent.
-                        var enabled = sites.Where(a => a.Enabled).Select(a => a.DatabaseName).ToList();
+                        var enabled = aiStatuses.Where(a => a.Enabled).Select(a => a.DatabaseName).ToList();
 
                         // The job is refused only when no database at all has after-imaging. If
                         // some are enabled and some are off, it is scheduled with the warning
@@ -143,7 +143,7 @@ internal partial class Program
                         // Only databases that were reachable and reported as disabled are named.
                         // An unreachable database is left out so that the warning does not claim
                         // after-imaging is off when its state is unknown.
-                        var absent = sites.Where(a => a.Reachable && !a.Enabled).Select(a => a.DatabaseName).ToList();
+                        var absent = aiStatuses.Where(a => a.Reachable && !a.Enabled).Select(a => a.DatabaseName).ToList();
                         if (absent.Count > 0)
                             AnsiConsole.MarkupLine($"[yellow]⚠ After-imaging is off for {Markup.Escape(string.Join(", ", absent))} — this job only covers {Markup.Escape(string.Join(", ", enabled))}.[/]");
                     }
@@ -151,7 +151,7 @@ internal partial class Program
 
                 // A scheduled CLI has no operator, so a schema job without a stored
                 // credential is refused instead of being scheduled to fail.
-                if (backupType == "schema"
+                if (jobType == "schema"
                     || job == ScheduledJobs.SchemaApply || job == ScheduledJobs.SchemaUpdate)
                 {
                     if (!args.Any(a => a == "--force"))

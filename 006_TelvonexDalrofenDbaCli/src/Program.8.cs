@@ -53,17 +53,17 @@ partial class Program
     /// </summary>
     private static string[] SelectedDatabaseNames(IServiceProvider services, string[] args)
     {
-        var selected = CommandHelpers.ResolveCluster(services);
+        var cluster = CommandHelpers.ResolveCluster(services);
         var dbScope = CommandHelpers.ParseFlag(args, "--db", "-d");
         if (string.IsNullOrWhiteSpace(dbScope))
         {
             // With no scope, every cluster database is returned in startup order.
-            return selected.StartupOrder().Select(d => d.Name).ToArray();
+            return cluster.StartupOrder().Select(d => d.Name).ToArray();
         }
         // Unknown names are dropped before lowering, so a name is kept only if it matches a
         // cluster key as typed, with the comparer that dictionary uses.
         return SplitList(dbScope)
-            .Where(d => selected.Databases.ContainsKey(d))
+            .Where(d => cluster.Databases.ContainsKey(d))
             .Select(d => d.ToLowerInvariant())
             .ToArray();
     }

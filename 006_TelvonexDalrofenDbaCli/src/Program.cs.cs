@@ -139,7 +139,6 @@ internal partial class Program
             {
                 var dbshutExe = Path.Combine(env.BinPath, "_mprshut.exe");
                 var dbsrvExe = Path.Combine(env.BinPath, "_mprosrv.exe");
-                _ = Path.Combine(env.BinPath, "procopy.bat");
                 var brokerAddr = MachineInfo.BestAddress;
 
                 AnsiConsole.MarkupLine("  [bold]Step 1: Stop databases[/]");
@@ -153,9 +152,9 @@ internal partial class Program
                 AnsiConsole.MarkupLine("  [bold]Step 2: Copy databases[/]");
                 foreach (var db in databases)
                 {
-                    var tempPath = Path.Combine(env.DbDataPath, db);
+                    var dbPath = Path.Combine(env.DbDataPath, db);
                     var destPath = Path.Combine(backupDir, db);
-                    AnsiConsole.MarkupLine($"    [grey]procopy {tempPath.EscapeMarkup()} → {destPath.EscapeMarkup()}[/]");
+                    AnsiConsole.MarkupLine($"    [grey]procopy {dbPath.EscapeMarkup()} → {destPath.EscapeMarkup()}[/]");
                 }
 
                 AnsiConsole.WriteLine();
@@ -301,12 +300,11 @@ internal partial class Program
         var positional = args
             .Where(a => !a.StartsWith('-'))
             .ToList();
-        var outputValue = CommandHelpers.ParseFlag(args, "--output", "-o");
         // ParseFlag returns only the value after --output, and that value does not start with '-',
         // so it is removed from the positional tokens to keep it from being taken for a database
         // name.
         var candidateTokens = positional
-            .Where(a => !string.Equals(a, outputValue, StringComparison.OrdinalIgnoreCase))
+            .Where(a => !string.Equals(a, output, StringComparison.OrdinalIgnoreCase))
             .ToList();
         // Names are matched with the dictionary's own key comparer. The first token that matches
         // is used; others are ignored.

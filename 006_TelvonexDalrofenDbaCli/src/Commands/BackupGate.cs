@@ -53,9 +53,9 @@ internal static class BackupGate
         // every database as unbacked.
         var standing = Standing(env?.BackupPath, databases);
 
-        // 24 is the age limit in hours; a backup taken 30 hours ago counts as stale and opens the
+        // The age limit is 24 hours; a backup taken 30 hours ago counts as stale and opens the
         // prompt.
-        var decision = BackupPrecondition.Decide(command, sub, standing, 24d);
+        var decision = BackupPrecondition.Decide(command, sub, standing, BackupPrecondition.DefaultMaxAgeHours);
         if (decision.Verdict == BackupVerdict.Satisfied)
         {
             AnsiConsole.MarkupLine("[green]✓[/] [grey]Backed up " + Markup.Escape(BackupPrecondition.DescribeAge(decision.WorstAgeHours)) + " — a copy of the current data exists.[/]");

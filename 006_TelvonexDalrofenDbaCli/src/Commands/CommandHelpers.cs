@@ -328,10 +328,8 @@ internal static class CommandHelpers
         IServiceProvider services, string? siteId = null, string command = "this command", bool offerToConfigure = true, bool requireCredentials = true)
     {
         CredentialResolver resolver = services.GetRequiredService<CredentialResolver>();
-        // Both branches make the same call; null means no specific site.
-        var (user, password) = siteId is null
-            ? await resolver.ResolveAsync(null)
-            : await resolver.ResolveAsync(siteId);
+        // Null means no specific site.
+        var (user, password) = await resolver.ResolveAsync(siteId);
 
         // Only the password decides whether stored credentials are usable; a stored user with a
         // blank password still leads to the prompt.

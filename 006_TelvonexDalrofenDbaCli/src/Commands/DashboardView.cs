@@ -82,14 +82,14 @@ internal static class DashboardView
         {
             // The key hint offers at most keys 1–8, so with 12 groups it reads "1–8". Zero or
             // fewer groups drops the hint.
-            var hasGroup = groupCount switch
+            var groupKeyHint = groupCount switch
             {
                 <= 0 => "",
                 1 => "[white]1[/] opens the group · ",
                 _ => $"[white]1–{Math.Min(groupCount, 8)}[/] open a group · "
             };
             AnsiConsole.WriteLine();
-            AnsiConsole.MarkupLine("[grey]Keys: " + hasGroup +
+            AnsiConsole.MarkupLine("[grey]Keys: " + groupKeyHint +
                                    "[white]H[/] live metrics · [white]R[/] refresh · [white]Q[/] back to the menu[/]");
         }
     }

@@ -13,7 +13,7 @@ internal sealed class DiscoverCommand : ICommandHandler
 {
     public async Task<int> ExecuteAsync(IServiceProvider services, string[] args)
     {
-        var ossService = services.GetRequiredService<OeDiscoveryService>();
+        var oeService = services.GetRequiredService<OeDiscoveryService>();
         var dalrofenService = services.GetRequiredService<DalrofenDiscoveryService>();
         var configManager = services.GetRequiredService<ConfigManager>();
 
@@ -41,7 +41,7 @@ internal sealed class DiscoverCommand : ICommandHandler
             .Spinner(Spinner.Known.Dots)
             .StartAsync("Searching for OpenEdge installation...", async _ => await Task.Delay(300));
 
-        var ossResult = await ossService.DiscoverAsync();
+        var oeResult = await oeService.DiscoverAsync();
         var configuredDlc = configManager.Config.Environment?.DlcPath;
         // Pinning needs both a non-blank configured path and a valid install there. A stale or
         // mistyped environment.dlcPath falls back to the ranked best candidate instead of pinning
@@ -52,16 +52,16 @@ internal sealed class DiscoverCommand : ICommandHandler
         // configuration pins one, display that authoritative choice instead of
         // the candidate ranking, which may deliberately report a newer ignored
         // installation elsewhere on the machine.
-        var bestDlc = pinned ? configuredDlc! : ossResult.BestDlcPath;
+        var bestDlc = pinned ? configuredDlc! : oeResult.BestDlcPath;
 
-        var ossTable = new Table()
+        var oeTable = new Table()
             .Title("[bold]OpenEdge Installation[/]")
             .AddColumn("Source")
             .AddColumn("Path")
             .AddColumn("Version")
             .AddColumn("Use");
 
-        var displayedCandidates = ossResult.Candidates
+        var displayedCandidates = oeResult.Candidates
             .Select(c => (c.Source.ToString(), c.DlcPath))
             .ToList();
 
@@ -78,7 +78,7 @@ internal sealed class DiscoverCommand : ICommandHandler
 
         if (displayedCandidates.Count == 0)
         {
-            ossTable.AddRow("[red]Not found[/]", "[red]—[/]", "—", "[red]✗[/]");
+            oeTable.AddRow("[red]Not found[/]", "[red]—[/]", "—", "[red]✗[/]");
         }
         else
         {
@@ -96,16 +96,15 @@ internal sealed class DiscoverCommand : ICommandHandler
                 // A row is active only when its path equals the pinned or best-ranked path,
                 // compared case-insensitively, so a configured path that differs only in case
                 // still shows as active.
-                var isActive = isBest;
-                var state = isActive ? "[green]● active[/]" : "[grey]ignored[/]";
-                if (isActive)
-                    ossTable.AddRow(
+                var state = isBest ? "[green]● active[/]" : "[grey]ignored[/]";
+                if (isBest)
+                    oeTable.AddRow(
                         $"[green]{sourceLabel}[/]",
                         $"[green]{Markup.Escape(dlcPath)}[/]",
                         version,
                         state);
                 else
-                    ossTable.AddRow(
+                    oeTable.AddRow(
                         $"[grey]{sourceLabel}[/]",
                         $"[grey]{Markup.Escape(dlcPath)}[/]",
                         $"[grey]{version}[/]",
@@ -113,7 +112,7 @@ internal sealed class DiscoverCommand : ICommandHandler
             }
         }
 
-        AnsiConsole.Write(ossTable);
+        AnsiConsole.Write(oeTable);
 
         if (pinned)
             AnsiConsole.MarkupLine(
@@ -152,7 +151,7 @@ internal sealed class DiscoverCommand : ICommandHandler
         // labelled Configuration even when the ranking also found it under another source.
         env.DlcDiscoverySource = pinned
             ? DiscoverySource.Configured
-            : ossResult.BestCandidate?.Source ?? DiscoverySource.Unknown;
+            : oeResult.BestCandidate?.Source ?? DiscoverySource.Unknown;
 
         var dalrofenTable = new Table()
             .Title("[bold]Dalrofen Environment[/]")
@@ -223,7 +222,7 @@ internal sealed class DiscoverCommand : ICommandHandler
     }
 
     /// <summary>
-    /// <c>discover databases</c>: find Dalrofen databases on disk and yaml-ize them.
+    /// <c>discover databases</c>: find Dalrofen databases on disk and write them into the JSON overlay.
     /// <list type="bullet">
     ///   <item>Scans the given folders (--path / -p, comma-separated) or
     ///     <c>environment.dbDataPath</c> plus, when [cluster] is already
@@ -233,9 +232,9 @@ internal sealed class DiscoverCommand : ICommandHandler
     ///     with any start-all script and the broker log as corroboration.</item>
     ///   <item>Prints what it found; with --save writes
     ///     <c>cluster.databases.&lt;name&gt;</c> / <c>cluster.host</c> /
-    ///     <c>environment.dbDataPath</c> into dalrofen-dba.local.yaml so the
+    ///     <c>environment.dbDataPath</c> into appsettings.local.json so the
     ///     gitignored overlay keeps per-host paths and ports off the shared,
-    ///     committed dalrofen-dba.yaml (connection/auth stays central).</item>
+    ///     committed config/appsettings.json (connection/auth stays central).</item>
     /// </list>
     /// </summary>
     private static async Task<int> DiscoverDatabasesAsync(
@@ -345,7 +344,7 @@ internal sealed class DiscoverCommand : ICommandHandler
             return 0;
 
         var databases = new JsonObject();
-        var environment = configManager.Config.Environment?.DbDataPath;
+        var dbDataPath = configManager.Config.Environment?.DbDataPath;
         foreach (var d in toAdd)
         {
             var entry = new JsonObject
@@ -358,7 +357,7 @@ internal sealed class DiscoverCommand : ICommandHandler
             // Databases in that folder inherit it, which keeps the overlay minimal.
             var dir = Path.GetDirectoryName(d.DbPath);
             if (!string.IsNullOrWhiteSpace(dir) &&
-                !string.Equals(dir, environment, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(dir, dbDataPath, StringComparison.OrdinalIgnoreCase))
                 entry["dbPath"] = d.DbPath;
             if (d.Users is > 0)
                 entry["users"] = d.Users.Value;
@@ -578,16 +577,16 @@ internal sealed class DiscoverCommand : ICommandHandler
     private static List<string> DefaultScanFolders(ConfigManager configManager)
     {
         var folders = new List<string>();
-        var environment = configManager.Config.Environment?.DbDataPath;
-        if (!string.IsNullOrWhiteSpace(environment))
-            folders.Add(environment);
+        var dbDataPath = configManager.Config.Environment?.DbDataPath;
+        if (!string.IsNullOrWhiteSpace(dbDataPath))
+            folders.Add(dbDataPath);
         // A configured database without its own DbPath contributes the data path again. The
         // Distinct below removes such repeats, case-insensitively, and keeps first-seen order.
         foreach (var (_, db) in configManager.Config.Cluster?.Databases
                                   ?? new Dictionary<string, DatabaseConfig>())
         {
             var dir = string.IsNullOrWhiteSpace(db.DbPath)
-                ? environment
+                ? dbDataPath
                 : Path.GetDirectoryName(db.DbPath);
             if (!string.IsNullOrWhiteSpace(dir))
                 folders.Add(dir!);

@@ -58,7 +58,7 @@ internal sealed class StartCommand : ICommandHandler
         if (env is null) return 1;
 
         var cluster = CommandHelpers.ResolveCluster(services);
-        var mongodExe = Path.Combine(env.BinPath, "_mprosrv.exe");
+        var brokerExe = Path.Combine(env.BinPath, "_mprosrv.exe");
 
         // This runs before both the dry-run and the real start, so a preview shows reservation
         // conflicts too. It only prints and never stops the run.
@@ -85,21 +85,21 @@ internal sealed class StartCommand : ICommandHandler
             foreach (var db in dbs)
             {
                 var dbPath = db.DbPath;
-                var mybroker = MachineInfo.BestAddress;
+                var brokerHost = MachineInfo.BestAddress;
                 // Primary broker
-                var primaryArgs = BrokerArgsBuilder.BuildPrimaryArgs(db, dbPath, mybroker);
+                var primaryArgs = BrokerArgsBuilder.BuildPrimaryArgs(db, dbPath, brokerHost);
 
                 AnsiConsole.MarkupLine($"  [cyan]Primary broker ({db.BrokerConfig.ServerType.ToServerTypeArg()}) for {db.Name}[/]");
-                AnsiConsole.MarkupLine($"    [grey]{Markup.Escape(mongodExe)} {Markup.Escape(primaryArgs)}[/]");
+                AnsiConsole.MarkupLine($"    [grey]{Markup.Escape(brokerExe)} {Markup.Escape(primaryArgs)}[/]");
                 AnsiConsole.MarkupLine($"    → port [green]{db.FourGLPort}[/]");
                 AnsiConsole.WriteLine();
 
                 // Secondary SQL broker
                 if (db.SqlBrokerConfig is not null)
                 {
-                    var sqlArgs = BrokerArgsBuilder.BuildSqlArgs(db, dbPath, mybroker);
+                    var sqlArgs = BrokerArgsBuilder.BuildSqlArgs(db, dbPath, brokerHost);
                     AnsiConsole.MarkupLine($"  [cyan]SQL broker for {db.Name}[/]");
-                    AnsiConsole.MarkupLine($"    [grey]{Markup.Escape(mongodExe)} {Markup.Escape(sqlArgs)}[/]");
+                    AnsiConsole.MarkupLine($"    [grey]{Markup.Escape(brokerExe)} {Markup.Escape(sqlArgs)}[/]");
                     AnsiConsole.MarkupLine($"    → port [green]{db.SqlPort}[/]");
                     AnsiConsole.WriteLine();
                 }

@@ -22,7 +22,7 @@ internal sealed class StopCommand : ICommandHandler
         if (env is null) return 1;
 
         var cluster = CommandHelpers.ResolveCluster(services);
-        var binPath = Path.Combine(env.BinPath, "_mprshut.exe");
+        var shutdownExe = Path.Combine(env.BinPath, "_mprshut.exe");
 
         // ── Dry Run ─────────────────────────────────
         if (dryRun)
@@ -54,7 +54,7 @@ internal sealed class StopCommand : ICommandHandler
                 AnsiConsole.MarkupLine($"  [cyan]{db.Name}[/]");
                 // The preview shows the same binary path and "-db <path> -by" form for each
                 // database. Paths are escaped because they may contain '[' characters.
-                AnsiConsole.MarkupLine($"    [grey]{binPath.EscapeMarkup()} -db {dbPath.EscapeMarkup()} -by[/]");
+                AnsiConsole.MarkupLine($"    [grey]{shutdownExe.EscapeMarkup()} -db {dbPath.EscapeMarkup()} -by[/]");
                 AnsiConsole.WriteLine();
             }
 

@@ -328,8 +328,8 @@ internal sealed class UsersCommand : ICommandHandler
 
     private static async Task<int> RemoveAsync(IServiceProvider services, string[] args)
     {
-        var target = CommandHelpers.ParseFlag(args, "--user", "-u");
-        if (string.IsNullOrWhiteSpace(target))
+        var account = CommandHelpers.ParseFlag(args, "--user", "-u");
+        if (string.IsNullOrWhiteSpace(account))
         {
             AnsiConsole.MarkupLine("[red]--user is required.[/]");
             return Usage();
@@ -342,9 +342,9 @@ internal sealed class UsersCommand : ICommandHandler
         if (CommandHelpers.IsDryRun(args))
         {
             AnsiConsole.Write(new Rule("[bold yellow]Remove database account — Dry Run[/]").RuleStyle("yellow"));
-            CommandHelpers.ShowDryRunBanner($"users remove --user {target}");
+            CommandHelpers.ShowDryRunBanner($"users remove --user {account}");
             foreach (var db in targets)
-                AnsiConsole.MarkupLine($"   [grey]{db.EscapeMarkup()}: DELETE _User \"{target.EscapeMarkup()}\" "
+                AnsiConsole.MarkupLine($"   [grey]{db.EscapeMarkup()}: DELETE _User \"{account.EscapeMarkup()}\" "
                                        + "(refused if it is the last account or the one this tool logs in with)[/]");
             AnsiConsole.MarkupLine("[grey]Add --execute to apply.[/]");
             return 0;
@@ -354,7 +354,7 @@ internal sealed class UsersCommand : ICommandHandler
 
         var svc = services.GetRequiredService<UserAdminService>();
         var results = await AnsiConsole.Status().Spinner(Spinner.Known.Dots)
-            .StartAsync("Removing…", _ => svc.RemoveAsync(targets, adminUser, adminPassword, target));
+            .StartAsync("Removing…", _ => svc.RemoveAsync(targets, adminUser, adminPassword, account));
 
         var table = new Table().AddColumn("Database").AddColumn("Result");
         foreach (var result in results)
