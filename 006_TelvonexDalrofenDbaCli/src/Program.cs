@@ -1,555 +1,582 @@
+using System.Text.Json;
+using System.Security.Principal;
+using Telvonex.Dalrofen.Dba.Configuration;
 using Telvonex.Dalrofen.Dba.Cli.Commands;
-using Telvonex.Dalrofen.Dba.Infrastructure.AfterImage;
-using Telvonex.Dalrofen.Dba.Infrastructure.Backup;
-using Telvonex.Dalrofen.Dba.Infrastructure.Processes;
+using Telvonex.Dalrofen.Dba.Core;
+using Telvonex.Dalrofen.Dba.Core.Models;
+using Telvonex.Dalrofen.Dba.Core.Workflows;
+using Telvonex.Dalrofen.Dba.Infrastructure;
+using Telvonex.Dalrofen.Dba.Infrastructure.Maintenance;
+using Telvonex.Dalrofen.Dba.Schema;
+using Microsoft.Extensions.Configuration;
+using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Spectre.Console;
 
 namespace Telvonex.Dalrofen.Dba.Cli;
 
 partial class Program
 {
-    const string LiveExtractionFailedHint =
-        "[grey]If the brokers are down, start them ([cyan]dalrofen-dba start --execute[/]). " +
-        "If they are running, the database login was refused — set the right credential with " +
-        "[cyan]dalrofen-dba creds set[/] ([cyan]creds status[/] shows the account in use).[/]";
-
-    static string? _updateSummary;
-
-    // ------------------------------------------------------------------
-    //  after-image: ai <status|enable|switch|archive>
-    //
-    //  After-imaging is what makes ROLL-FORWARD possible. A backup is a picture
-    //  of one moment; an after-image log is every change since, which the
-    //  database can replay up to any second. Without it a restore can only go
-    //  back to the backup — everything since is gone.
-    //
-    //  It has an operational consequence the other DBA commands do not: when all
-    //  the extents fill, OpenEdge cannot switch and the DATABASE STOPS. So this
-    //  is not a one-off operation. Enabling after-imaging is a commitment to a
-    //  schedule of switch + archive, and `status` is what tells you whether
-    //  that schedule is being kept.
-    // ------------------------------------------------------------------
-    static async Task<int> RunAfterImageAsync(IServiceProvider services, string[] args)
-    {
-        // The first argument not starting with '-' picks the subcommand, and with none the help
-        // text is shown. Each handler gets the arguments after the first one, so in those arrays
-        // the first non-flag argument is a database name.
-        var sub = args.FirstOrDefault(a => !a.StartsWith('-'))?.ToLowerInvariant() ?? "help";
-
-        // "list", "begin" and "new" are accepted as synonyms. Any unknown word falls through to
-        // the help text, which returns 0 rather than an error code.
-        return sub switch
-        {
-            "status" or "list" => await AiStatusAsync(services, args.Skip(1).ToArray()),
-            "enable" or "begin" => await AiEnableAsync(services, args.Skip(1).ToArray()),
-            "switch" or "new" => await AiSwitchAsync(services, args.Skip(1).ToArray()),
-            "archive" => await AiArchiveAsync(services, args.Skip(1).ToArray()),
-            _ => ShowAiHelp()
-        };
-    }
-
-    static int ShowAiHelp()
-    {
-        // Doubled brackets are Spectre.Console's escape for a literal '[' or ']'. A single bracket
-        // here would be read as a style tag.
-        AnsiConsole.MarkupLine("[bold]Usage: dalrofen-dba ai <status|enable|switch|archive> [[options]][/]");
-        AnsiConsole.MarkupLine("  [cyan]status[/]   Show after-imaging state and how many empty extents remain");
-        AnsiConsole.MarkupLine("  [cyan]enable[/]   Add AI extents and begin after-imaging  [[needs a full backup first]]");
-        AnsiConsole.MarkupLine("  [cyan]switch[/]   Switch to the next extent (rfutil aimage new)");
-        AnsiConsole.MarkupLine("  [cyan]archive[/]  Copy full extents to a destination and mark them empty");
-        AnsiConsole.WriteLine();
-        AnsiConsole.MarkupLine("[grey]Without after-imaging a restore can only go back to the last full backup.[/]");
-        AnsiConsole.MarkupLine("[yellow]Enabling it is an ongoing commitment: extents fill, and when none is empty[/]");
-        AnsiConsole.MarkupLine("[yellow]OpenEdge cannot switch and the database STOPS. Schedule switch + archive.[/]");
-        return 0;
-    }
-
     /// <summary>
-    /// Works out which databases a subcommand acts on, in order of precedence. --db wins and takes
-    /// a comma-separated list, so "--db Sales, hr," gives ["sales", "hr"] with blanks dropped.
-    /// Otherwise the first positional argument names one database. With no positional argument, or
-    /// the literal "all", every database the service knows is used.
+    /// Map an <c>apply.df</c> file to the database it migrates, by its conventional file name.
     /// </summary>
-    static string[] AiTargets(string[] args, AfterImageService svc)
+    /// <remarks>
+    /// The first known database name that the file name starts with (followed by <c>_</c>), or that
+    /// the file name equals, is returned.
+    /// </remarks>
+    private static string? GuessDatabaseFromFileName(string path, IEnumerable<string> knownDatabases)
     {
-        var db = CommandHelpers.ParseFlag(args, "--db", "-d");
-        if (!string.IsNullOrWhiteSpace(db))
-            return db.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(d => d.ToLowerInvariant()).ToArray();
-
-        // The values of the ai flags are skipped, so "--to <dir>" or "--extents 4" never name a database.
-        var first = CommandHelpers.FirstPositional(args, "--extents", "-e", "--size", "-s", "--dir", "--to", "-t");
-        if (!string.IsNullOrWhiteSpace(first) && first != "all")
-            return [first.ToLowerInvariant()];
-
-        return svc.Databases.ToArray();
+        var name = Path.GetFileNameWithoutExtension(path);
+        return knownDatabases.FirstOrDefault(db =>
+            name.StartsWith(db + "_", StringComparison.OrdinalIgnoreCase) ||
+            name.Equals(db, StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>
-    /// Exits 1 only when some database has no empty extent. Databases with after-imaging off, or
-    /// that could not be read, are reported in the table but still let the command exit 0.
-    /// </summary>
-    static async Task<int> AiStatusAsync(IServiceProvider services, string[] args)
+    static async Task<int> Main(string[] args)
     {
-        if (await CommandHelpers.ResolveEnvironmentAsync(services) is null)   // live metadata needs the environment
-            return 1;
-        var svc = services.GetRequiredService<AfterImageService>();
+        // Snapshot exactly what was typed, for dry-run history / audit (DryRunRecordStore).
+        CommandHelpers.OriginalArgs = args;
 
-        AnsiConsole.Write(new Rule("[bold cyan]After-Imaging[/]").RuleStyle("grey"));
-
-        var table = new Table()
-            .AddColumn("Database").AddColumn("AI").AddColumn("Extents")
-            .AddColumn("Empty").AddColumn("Full").AddColumn("Current seq").AddColumn("State");
-
-        int disabled = 0, critical = 0;
-
-        foreach (var db in AiTargets(args, svc))
+        // Mirror all console output into a rolling log file. This is what makes a scheduled run
+        // (the \\server task) leave a transcript a human can read afterwards — interactive users
+        // scrolling back in a console window already have one, so this is primarily for --quiet
+        // jobs and the EventLog stack-trace record. Default location is next to the other run
+        // state under %ProgramData%\Telvonex Solutions\Dalrofen\dba\logs; --log-file overrides, --no-log disables.
+        CommandHelpers.PromptsSuppressed = args.Any(a => a is "--quiet" or "-q" or "--silent" or "--json" or "-j");
+        var logDisabled = args.Any(a => a == "--no-log");
+        var explicitLogFile = CommandHelpers.ParseFlag(args, "--log-file");
+        // An explicit --log-file wins over the default directory; --no-log beats both, even when
+        // --log-file is also given.
+        var logPath = logDisabled ? null : explicitLogFile ?? SiteStatePaths.LogsDir();
+        var tee = string.IsNullOrWhiteSpace(logPath) ? null : TeeTextWriter.Create(logPath);
+        // Only an explicitly requested file earns a warning. A default location that cannot be
+        // opened stays silent, so scheduled runs are not cluttered.
+        if (explicitLogFile is not null && tee is null)
         {
-            var st = await svc.GetStatusAsync(db);
-            // An unreadable database goes into neither counter, so on its own it never changes the
-            // exit code.
-            if (!st.Reachable)
-            {
-                // The error text is escaped because it may contain brackets, which Spectre would
-                // otherwise parse as markup.
-                table.AddRow(db, "[red]?[/]", "—", "—", "—", "—",
-                    $"[red]{Markup.Escape(st.Error ?? "unreadable")}[/]");
-                continue;
-            }
-
-            if (!st.Enabled)
-            {
-                disabled++;
-                table.AddRow(db, "[yellow]off[/]",
-                    "—", "—", "—", "—",
-                    "[yellow]no roll-forward — recovery stops at the last backup[/]");
-                continue;
-            }
-
-            // Critical is checked before low, so a database with no empty extent is never shown as
-            // merely low.
-            var health = st.IsCritical ? "[red]NO EMPTY EXTENT — next switch fails[/]"
-                       : st.IsLow      ? "[yellow]one spare left — archive now[/]"
-                       :                 "[green]ok[/]";
-            if (st.IsCritical) critical++;
-
-            table.AddRow(db,
-                "[green]on[/]",
-                st.Extents.Count.ToString(),
-                st.EmptyCount.ToString(),
-                st.FullCount > 0 ? $"[yellow]{st.FullCount}[/]" : "0",
-                (st.Busy?.Sequence ?? 0).ToString(),
-                health);
+            Console.Error.WriteLine($"Could not open log file '{explicitLogFile}' — continuing without file logging.");
         }
+        // Attaching before anything else prints means the first-run prompt, the menu and command
+        // output all reach the file.
+        tee?.Attach();
 
-        AnsiConsole.Write(table);
+        // Strip the logging flags so command handlers don't see them as operation args.
+        args = CommandHelpers.StripFlag(args, "--log-file", null);
+        args = args.Where(a => a != "--no-log").ToArray();
 
-        if (disabled > 0)
+        // Scheduled Tasks entries mark themselves with --scheduled-job; the run identity is detected
+        // from what was typed and the flag is stripped before dispatch.
+        var scheduledRun = ScheduledRun.Detect(CommandHelpers.OriginalArgs);
+        args = CommandHelpers.StripFlag(args, "--scheduled-job");
+        try
         {
-            AnsiConsole.WriteLine();
-            AnsiConsole.MarkupLine($"[yellow]⚠ After-imaging is off on {disabled} database(s).[/]");
-            AnsiConsole.MarkupLine("[grey]A restore can only return to the last full backup — everything since is lost.[/]");
-            AnsiConsole.MarkupLine("[grey]Enable with: backup online --execute, then ai enable --execute[/]");
-        }
-
-        if (critical > 0)
+        int exitCode;
+        if (args.Length == 0)
         {
-            AnsiConsole.MarkupLine($"[red]✗ {critical} database(s) have no empty AI extent — the next switch will fail and the database will stop.[/]");
-            AnsiConsole.MarkupLine("[grey]Run 'ai archive --to <dir> --execute' now.[/]");
-            return 1;
-        }
-
-        return 0;
-    }
-
-    /// <summary>
-    /// The dry run only reads status and needs no outage. The real run requires the brokers to be
-    /// stopped and, unless --yes, -y or --force is given, an explicit confirmation.
-    /// </summary>
-    static async Task<int> AiEnableAsync(IServiceProvider services, string[] args)
-    {
-        if (await CommandHelpers.ResolveEnvironmentAsync(services) is null)
-            return 1;
-        var svc = services.GetRequiredService<AfterImageService>();
-        bool isDryRun = CommandHelpers.IsDryRun(args);
-
-        // A missing or non-numeric --extents falls back to 4 extents, and the same applies to
-        // --size with 8192 blocks. Parsed values are used as given, with no range check.
-        int count = int.TryParse(CommandHelpers.ParseFlag(args, "--extents", "-e"), out var c) ? c : 4;
-        int blocks = int.TryParse(CommandHelpers.ParseFlag(args, "--size", "-s"), out var s) ? s : 8192;
-        var dir = CommandHelpers.ParseFlag(args, "--dir");
-
-        var targets = AiTargets(args, svc);
-
-        AnsiConsole.Write(
-            new Rule(isDryRun ? "[bold yellow]Enable After-Imaging — Dry Run[/]"
-                              : "[bold cyan]Enable After-Imaging[/]")
-                .RuleStyle(isDryRun ? "yellow" : "grey"));
-
-        AnsiConsole.MarkupLine("[yellow]After-imaging is an ongoing commitment, not a one-off setting.[/]");
-        AnsiConsole.MarkupLine("[grey]Extents fill as the database is used. When none is empty OpenEdge cannot switch[/]");
-        AnsiConsole.MarkupLine("[grey](\"Failed to switch to next after-image extent\") and the DATABASE STOPS.[/]");
-        AnsiConsole.MarkupLine("[grey]Before enabling, plan the cycle: schedule 'ai switch' and 'ai archive'.[/]");
-        AnsiConsole.WriteLine();
-
-        // The dry run returns before the brokers check. This lets it be run against a live
-        // installation to preview what would change.
-        if (isDryRun)
-        {
-            CommandHelpers.ShowDryRunBanner("ai enable");
-            foreach (var db in targets)
+            // A brand-new host (no site / profiles / stored credential) gets the setup wizard first
+            // instead of a menu that can only dead-end at "credential ... not found". The wizard runs
+            // through the same dispatcher, so its config writes and profile saves share one committed
+            // host — the menu then loads that just-committed state.
+            if (AnsiConsole.Profile.Capabilities.Interactive && await IsFirstRunAsync())
             {
-                var st = await svc.GetStatusAsync(db);
-                if (st.Enabled)
+                AnsiConsole.MarkupLine("[yellow]This looks like a new host — no site config, profiles, or stored credential yet.[/]");
+                if (AnsiConsole.Confirm("Run the setup wizard now? [grey](recommended)[/]"))
                 {
-                    AnsiConsole.MarkupLine($"  [grey]{db}: already enabled — no change[/]");
-                    continue;
+                    await RunCommandAsync(new[] { "setup", "wizard" });
                 }
-                AnsiConsole.MarkupLine($"  [cyan]{db}[/]");
-                AnsiConsole.MarkupLine($"     add {count} fixed AI extent(s) of {blocks} blocks");
-                AnsiConsole.MarkupLine($"     prostrct add, then rfutil -C aimage begin");
+                AnsiConsole.WriteLine();
             }
-            AnsiConsole.MarkupLine("[grey]A full backup is required first — OpenEdge refuses otherwise.[/]");
-            AnsiConsole.MarkupLine("[grey]Add --execute to enable.[/]");
-            return 0;
-        }
-
-        // This check runs before the confirmation prompt, so the user is never asked to confirm a
-        // change that cannot run yet.
-        if (!await EnsureBrokersDownAsync(services, "ai enable"))
-            return 1;
-
-        if (!args.Any(a => a is "--yes" or "-y" or "--force"))
-        {
-            // The default answer is no. Declining exits 0, because nothing was attempted and
-            // nothing failed.
-            if (!AnsiConsole.Confirm(
-                    $"Enable after-imaging on {targets.Length} database(s), and commit to scheduling switch + archive?",
-                    defaultValue: false))
-                return 0;
-        }
-
-        int failed = 0;
-        foreach (var db in targets)
-        {
-            var r = await svc.EnableAsync(db, dir, count, blocks);
-            AnsiConsole.MarkupLine(r.Success
-                ? $"  [green]✓[/] {r.DatabaseName} — {Markup.Escape(r.Detail)}"
-                : $"  [red]✗ {r.DatabaseName} — {Markup.Escape(r.Detail)}[/]");
-            if (!r.Success) failed++;
-        }
-
-        // The scheduling reminder is printed only when every database succeeded. After a partial
-        // failure the output ends with the failures.
-        if (failed == 0)
-        {
-            AnsiConsole.WriteLine();
-            AnsiConsole.MarkupLine("[yellow]Now schedule the cycle, or the database will stop when the extents fill:[/]");
-            AnsiConsole.MarkupLine("  [cyan]dalrofen-dba ai switch --execute[/]   [grey](e.g. hourly)[/]");
-            AnsiConsole.MarkupLine("  [cyan]dalrofen-dba ai archive --to <dir> --execute[/]   [grey](after each switch)[/]");
-        }
-
-        return failed == 0 ? 0 : 1;
-    }
-
-    static async Task<int> AiSwitchAsync(IServiceProvider services, string[] args)
-    {
-        if (await CommandHelpers.ResolveEnvironmentAsync(services) is null)
-            return 1;
-        var svc = services.GetRequiredService<AfterImageService>();
-        bool isDryRun = CommandHelpers.IsDryRun(args);
-        var targets = AiTargets(args, svc);
-
-        AnsiConsole.Write(
-            new Rule(isDryRun ? "[bold yellow]AI Switch — Dry Run[/]" : "[bold cyan]AI Switch[/]")
-                .RuleStyle(isDryRun ? "yellow" : "grey"));
-
-        if (isDryRun)
-        {
-            CommandHelpers.ShowDryRunBanner("ai switch");
-            foreach (var db in targets)
-            {
-                var st = await svc.GetStatusAsync(db);
-                // In the dry run, status decides the message: off, would fail with no empty
-                // extent, or which switch would happen. No switch is attempted.
-                AnsiConsole.MarkupLine(!st.Enabled
-                    ? $"  [grey]{db}: after-imaging off — nothing to switch[/]"
-                    : st.EmptyCount == 0
-                      ? $"  [red]{db}: no empty extent — the switch would FAIL[/]"
-                      : $"  {db}: switch to the next of {st.EmptyCount} empty extent(s)");
-            }
-            AnsiConsole.MarkupLine("[grey]Add --execute to switch.[/]");
-            return 0;
-        }
-
-        int failed = 0;
-        foreach (var db in targets)
-        {
-            var st = await svc.GetStatusAsync(db);
-            // A database with after-imaging off is skipped without counting as a failure, so "ai
-            // switch" over all databases still exits 0 when some have it off.
-            if (!st.Enabled)
-            {
-                AnsiConsole.MarkupLine($"  [grey]{db}: after-imaging off — skipped[/]");
-                continue;
-            }
-            var r = await svc.SwitchAsync(db);
-            AnsiConsole.MarkupLine(r.Success
-                ? $"  [green]✓[/] {r.DatabaseName} — {Markup.Escape(r.Detail)}"
-                : $"  [red]✗ {r.DatabaseName} — {Markup.Escape(r.Detail)}[/]");
-            if (!r.Success) failed++;
-        }
-
-        return failed == 0 ? 0 : 1;
-    }
-
-    static async Task<int> AiArchiveAsync(IServiceProvider services, string[] args)
-    {
-        var env = await CommandHelpers.ResolveEnvironmentAsync(services);
-        if (env is null)
-            return 1;
-        var svc = services.GetRequiredService<AfterImageService>();
-        bool isDryRun = CommandHelpers.IsDryRun(args);
-
-        // Without --to, extents are archived to an "ai" folder under the environment's backup
-        // path.
-        var to = CommandHelpers.ParseFlag(args, "--to", "-t")
-                 ?? System.IO.Path.Combine(env.BackupPath, "ai");
-        var targets = AiTargets(args, svc);
-
-        AnsiConsole.Write(
-            new Rule(isDryRun ? "[bold yellow]AI Archive — Dry Run[/]" : "[bold cyan]AI Archive[/]")
-                .RuleStyle(isDryRun ? "yellow" : "grey"));
-
-        AnsiConsole.MarkupLine($"[grey]Archive to:[/] [cyan]{Markup.Escape(to)}[/]");
-
-        if (isDryRun)
-        {
-            CommandHelpers.ShowDryRunBanner("ai archive");
-            foreach (var db in targets)
-            {
-                var st = await svc.GetStatusAsync(db);
-                if (!st.Enabled)
-                {
-                    AnsiConsole.MarkupLine($"  [grey]{db}: after-imaging off[/]");
-                    continue;
-                }
-                // The dry run lists only the extents the service reports as awaiting archive.
-                // These are the ones a real run would copy and then mark empty.
-                var full = st.AwaitingArchive.ToList();
-                AnsiConsole.MarkupLine(full.Count == 0
-                    ? $"  [grey]{db}: no full extents[/]"
-                    : $"  [cyan]{db}[/]: {full.Count} full extent(s) would be copied then emptied");
-                foreach (var e in full)
-                    AnsiConsole.MarkupLine($"     [grey]extent {e.Number} (seq {e.Sequence}) — {Markup.Escape(e.Path)}[/]");
-            }
-            AnsiConsole.MarkupLine("[grey]Add --execute to archive.[/]");
-            return 0;
-        }
-
-        int failed = 0;
-        foreach (var db in targets)
-        {
-            // ArchiveAsync returns one result per extent. Each failed extent adds to the count, so
-            // one database can contribute several failures.
-            var results = await svc.ArchiveAsync(db, to);
-            foreach (var r in results)
-            {
-                AnsiConsole.MarkupLine(r.Success
-                    ? $"  [green]✓[/] {r.DatabaseName} — {Markup.Escape(r.Detail)}"
-                    : $"  [red]✗ {r.DatabaseName} — {Markup.Escape(r.Detail)}[/]");
-                if (!r.Success) failed++;
-            }
-        }
-
-        return failed == 0 ? 0 : 1;
-    }
-
-    /// <summary>
-    /// Verify that backup files actually read back.
-    ///
-    /// A backup is not a backup until it has been restored — the only honest
-    /// test is running the OpenEdge backup-verification path (`prorest -vf`)
-    /// against it, which reads the whole file and checks its internal
-    /// consistency without writing any database. A backup that never gets
-    /// tested is a hope, not a recovery option.
-    /// </summary>
-    static async Task<int> RunBackupVerifyAsync(IServiceProvider services, string[] args)
-    {
-        // Exit codes: 0 means every target verified, 1 means a failure or nothing to check, and 2
-        // means running brokers blocked the check or some results were inconclusive. Scripts can
-        // use these to tell "broken" apart from "try again later".
-        var env = await CommandHelpers.ResolveEnvironmentAsync(services);
-        if (env is null)
-            return 1;
-        var cluster = CommandHelpers.ResolveCluster(services);
-        var backupSvc = services.GetRequiredService<BackupService>();
-
-        var file = CommandHelpers.ParseFlag(args, "--file", "-f");
-        var dbFlag = CommandHelpers.ParseFlag(args, "--db", "-d");
-        var searchDir = CommandHelpers.ParseFlag(args, "--output", "-o") ?? env.BackupPath;
-
-        AnsiConsole.Write(new Rule("[bold cyan]Verify Backup[/]").RuleStyle("grey"));
-
-        // ── The database must not be running ──
-        //     prorest -vf verifies a backup against the database it was taken
-        //     from, and refuses to touch one that is in multi-user mode.
-        var ports = await services.GetRequiredService<OeProcessManager>().GetAllPortStatusAsync();
-        var openPorts = ports.Where(p => p.IsOpen).ToList();
-
-        // --force carries on with ports open. In that case every result is expected to come back
-        // inconclusive rather than failed.
-        if (openPorts.Count > 0 && !args.Any(a => a == "--force"))
-        {
-            AnsiConsole.MarkupLine($"[yellow]⚠ {openPorts.Count} broker port(s) are listening.[/]");
-            AnsiConsole.MarkupLine("[grey]prorest -vf verifies a backup against its own database and cannot do so while[/]");
-            AnsiConsole.MarkupLine("[grey]that database is running — it refuses with \"in use in multi-user mode\".[/]");
-            AnsiConsole.MarkupLine("[grey]Verification therefore needs a maintenance window:[/]");
-            AnsiConsole.MarkupLine("  [cyan]dalrofen-dba stop --execute[/]");
-            AnsiConsole.MarkupLine("  [cyan]dalrofen-dba backup verify[/]");
-            AnsiConsole.MarkupLine("  [cyan]dalrofen-dba start --execute[/]");
-            AnsiConsole.MarkupLine("[grey]--force runs anyway (every database will report inconclusive).[/]");
-            return 2;
-        }
-
-        // ── Resolve the files to test ──
-        var targets = new List<(string DbName, string Path)>();
-
-        if (!string.IsNullOrWhiteSpace(file))
-        {
-            // With --file, a --db value is used as-is. Without it, the database is guessed from
-            // the file name among the configured databases, and the command stops if no guess is
-            // possible.
-            var dbName = dbFlag ?? GuessDatabaseFromFileName(file, cluster.Databases.Keys);
-            if (dbName == null)
-            {
-                AnsiConsole.MarkupLine("[red]Could not tell which database that backup belongs to — pass --db.[/]");
-                return 1;
-            }
-            targets.Add((dbName, file));
+            exitCode = await InteractiveMenu.RunAsync(RunCommandAsync, ListApplyTablesAsync,
+                includeLive => CollectDashboardAsync(includeLive), ResolveDatabaseNamesAsync);
         }
         else
         {
-            var dbNames = string.IsNullOrWhiteSpace(dbFlag)
-                ? cluster.Databases.Keys.ToArray()
-                : dbFlag.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            // A scheduled run gets the tee so the job runner can use the same transcript. Command
+            // dispatch is passed as a delegate so the job wrapper decides when it runs.
+            exitCode = scheduledRun is null
+                ? await RunCommandAsync(args)
+                : await RunScheduledJobAsync(scheduledRun, args, tee, () => RunCommandAsync(args));
 
-            // The directory is checked only when searching. An explicit --file skips this and is
-            // checked for existence later.
-            if (!Directory.Exists(searchDir))
+            // Help invocations are not workflow steps — never append hints to them.
+            if (HelpRequest.Detect(args) is null)
             {
-                AnsiConsole.MarkupLine($"[red]Backup directory not found: {Markup.Escape(searchDir)}[/]");
+                ShowNextSteps(args, exitCode);
+            }
+        }
+
+        // A failure's full record also lands in the Windows Application log (source: TelvonexDalrofenDba) —
+        // where an operator checks a background / scheduled run. Interactive sessions already saw it.
+        if (exitCode != 0)
+        {
+            // With no arguments this records the menu's exit code, which LogFailureToEventLog
+            // reports as "(interactive menu)".
+            LogFailureToEventLog(args, exitCode);
+        }
+
+        return exitCode;
+        }
+        finally
+        {
+            // Flush + close the log file on every exit path (scheduled jobs, hints, failures).
+            tee?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Writes a non-success invocation to the Windows Application event log. Best effort only:
+    /// a missing source (elevation needed to create one), old Windows, or a stripped server core
+    /// must never turn a log call into a second failure.
+    /// </summary>
+    private static void LogFailureToEventLog(string[] args, int exitCode)
+    {
+        try
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                return;
+            }
+            // Interactive single-operator sessions already show the failure on screen; the event
+            // log is for unattended runs (scheduled tasks, EventLogOnly actions).
+            if (AnsiConsole.Profile.Capabilities.Interactive &&
+                !Console.IsOutputRedirected && !Console.IsInputRedirected)
+            {
+                return;
+            }
+
+            // Setting Source on an unregistered source can throw when elevation is missing; the
+            // catch below absorbs that.
+            using var log = new System.Diagnostics.EventLog("Application")
+            {
+                Source = "TelvonexDalrofenDba",
+            };
+            var what = args.Length == 0 ? "(interactive menu)" : "dalrofen-dba " + string.Join(' ', args);
+            log.WriteEntry(
+                $"{what} failed with exit code {exitCode}. " +
+                @"See the run logs under %ProgramData%\Telvonex Solutions\Dalrofen\dba\logs\.",
+                EventLogEntryType.Error);
+        }
+        catch
+        {
+            // No diagnosis in a logging path — the command output already carried it.
+        }
+    }
+
+    /// <summary>
+    /// After a command, point at the steps that usually follow (never after --help).
+    /// Output is suppressed when stdout is piped, so scripted chains keep parsing.
+    /// </summary>
+    private static void ShowNextSteps(string[] args, int exitCode)
+    {
+        // Checked before WorkflowMap so piped output never gets extra trailing lines.
+        if (Console.IsOutputRedirected)
+        {
+            return;
+        }
+
+        var steps = WorkflowMap.SuggestNext(args, exitCode);
+        if (steps.Count == 0)
+        {
+            return;
+        }
+
+        AnsiConsole.WriteLine();
+        AnsiConsole.MarkupLine("[bold]Next:[/]");
+        foreach (var step in steps)
+        {
+            AnsiConsole.MarkupLine("  [cyan]" + Markup.Escape(step.CommandLine) + "[/]");
+            AnsiConsole.MarkupLine("    [grey]" + Markup.Escape(step.Why) + "[/]");
+        }
+    }
+
+    /// <summary>
+    /// True when this machine is the Dalrofen database host. The test is deliberately cheap and offline:
+    /// the host's data directory — <c>environment.dbDataPath</c> in the loaded config — either exists
+    /// here or the folder of any database configured with an explicit <c>dbPath</c> does. Two checks
+    /// because <c>DataDirectory</c> assumes <c>dbDataPath</c> holds the database folders — it doesn't
+    /// once the folders are configured individually. True when nothing is set, which preserves the
+    /// pre-gate behaviour exactly on a fresh or un-deployed install (the wizard still has to run locally).
+    /// </summary>
+    private static bool IsDatabaseHost(ConfigManager configManager)
+    {
+        var dataRoot = configManager.Config.Environment?.DbDataPath;
+        // With nothing configured, every command is allowed here, so setup can still run before
+        // the data path exists.
+        if (string.IsNullOrWhiteSpace(dataRoot))
+        {
+            return true;
+        }
+        if (Directory.Exists(dataRoot))
+        {
+            return true;
+        }
+
+        // No profile resolved yet (brand-new client folder), so the root may not be right — but a
+        // database the user has already wired up with an explicit dbPath still grounds the check.
+        var explicitDbRoots = (configManager.Config.Cluster?.Databases?.Values ?? Enumerable.Empty<Telvonex.Dalrofen.Dba.Configuration.DatabaseConfig>())
+            .Select(d => d.DbPath)
+            .Where(p => !string.IsNullOrWhiteSpace(p))
+            .Select(p => Path.GetDirectoryName(p))
+            .Where(d => !string.IsNullOrWhiteSpace(d))
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+        // Empty when no database sets dbPath, so a configured but absent data root with no
+        // explicit paths returns false.
+        return explicitDbRoots.Any(Directory.Exists);
+    }
+
+    /// <summary>
+    /// The wizard's precondition: nothing configured and nothing stored yet, *and* this is actually a
+    /// database host. Building the host reads the config (pure file reads, no SQL), the local overlay
+    /// path, the profile store and the protected secret store.
+    /// A construction failure is treated as "not first run" to respect the frozen startup failure
+    /// contract.
+    /// </summary>
+    private static async Task<bool> IsFirstRunAsync()
+    {
+        try
+        {
+            // An empty argument list keeps the caller's command-line words out of host
+            // configuration for this probe.
+            using var host = CreateHostBuilder(Array.Empty<string>()).Build();
+            var configManager = host.Services.GetRequiredService<ConfigManager>();
+            await configManager.LoadAsync();
+
+            // Fast, file-only check first: a workstation whose db_data_path holds no databases is never
+            // the host, regardless of what else is configured.
+            if (!IsDatabaseHost(configManager))
+            {
+                return false;
+            }
+
+            // Any local overlay file means someone already configured this host, even if nothing
+            // else is set.
+            if (ConfigManager.ResolveLocalOverlayPath(Path.Combine(AppContext.BaseDirectory, "config", "appsettings.json")) !=
+                null)
+            {
+                return false;
+            }
+
+            var profiles = host.Services.GetRequiredService<ProfileStore>();
+            await profiles.LoadAsync();
+            if (profiles.Profiles.Count > 0)
+            {
+                return false;
+            }
+
+            var store = host.Services.GetRequiredService<IProtectedSecretStore>();
+            // Reached only when the host check passes and there is no overlay and no profiles;
+            // stored site credentials are the last thing that can rule out a first run.
+            return store.Sites.Count == 0;
+        }
+        catch
+        {
+            // A probe that throws means no wizard prompt. The menu then starts as usual and
+            // surfaces the real failure itself.
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The tables this client's migration <c>apply.df</c> actually ships — what
+    /// <c>restore</c> considers "real Dalrofen data". Zero means the file isn't one to seed from.
+    /// Empty on any resolve/parse trouble — never a reason to stop.
+    /// </summary>
+    private static async Task<IReadOnlyList<string>> ListApplyTablesAsync(string db)
+    {
+        try
+        {
+            using var host = CreateHostBuilder([]).Build();
+            await host.Services.GetRequiredService<ConfigManager>().LoadAsync();
+            // A null discovery means the environment could not be resolved, so there is no work
+            // root to look under.
+            var discovery = await CommandHelpers.ResolveEnvironmentAsync(host.Services);
+            if (discovery is null)
+            {
+                return [];
+            }
+            // The path follows the layout <WorkRoot>\migrations\<db>\apply.df, so the db name must
+            // be a folder name.
+            var path = Path.Combine(discovery.WorkRoot, "migrations", db, "apply.df");
+            return File.Exists(path) ? DfTableFilter.ListTables(await File.ReadAllTextAsync(path)) : [];
+        }
+        catch
+        {
+            return [];
+        }
+    }
+
+    /// <summary>The 5-Minute Look snapshot for the menu home, built on the same services as the
+    /// dashboard command. A host that cannot even construct still gets an honest "could not observe"
+    /// snapshot rather than an empty screen.</summary>
+    private static async Task<DashboardSnapshot> CollectDashboardAsync(bool includeLive)
+    {
+        try
+        {
+            using var host = CreateHostBuilder(Array.Empty<string>()).Build();
+            return await CollectDashboardSnapshotAsync(host.Services, includeLive);
+        }
+        catch (Exception ex)
+        {
+            // Only construction or collection failures land here; the message is shown as the
+            // reason nothing was observed.
+            return DashboardSnapshot.Failed(Environment.MachineName, ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Database names of this environment's cluster, in its startup order: the interactive
+    /// menu's add/restore/database-scope selections. Unresolvable environment ⇒ built-in names.
+    /// </summary>
+    private static async Task<IReadOnlyList<string>> ResolveDatabaseNamesAsync()
+    {
+        try
+        {
+            using var host = CreateHostBuilder([]).Build();
+            await host.Services.GetRequiredService<ConfigManager>().LoadAsync();
+            // If the environment cannot resolve, the fallback names still let the menu offer
+            // database choices.
+            return CommandHelpers.ResolveCluster(host.Services).StartupOrder().Select(d => d.Name).ToList();
+        }
+        catch
+        {
+            // Returns the built-in list as is. Callers should not assume it matches this site's
+            // configuration.
+            return DatabaseCluster.CanonicalNames;
+        }
+    }
+
+    private static async Task<int> RunCommandAsync(string[] args)
+    {
+        // `X --help` is "describe X", not "run X" — mutating commands must not execute, banners must
+        // not print, and a host that can't resolve an environment still gets help. Answered before
+        // any construction, whatever command the words parse to (`setup wizard --help` included).
+        var help = HelpRequest.Detect(args);
+        if (help is not null)
+        {
+            return ShowCommandHelp(help);
+        }
+
+        var command = args.FirstOrDefault()?.ToLowerInvariant() ?? "help";
+        // Every non-dash word after the command joins into one lowercase phrase, so "backup verify
+        // --db x" yields "verify x". The gates below match on this phrase, which is why host-only
+        // checks use StartsWith rather than equality.
+        var subCommand = string.Join(' ', args.Skip(1).Where(a => !a.StartsWith('-'))).ToLowerInvariant();
+        if (string.IsNullOrWhiteSpace(subCommand))
+        {
+            subCommand = null;
+        }
+
+        // These words are answered without building a host, so they still work where configuration
+        // cannot load. A handler is used if registered, otherwise general help prints.
+        if (command is "version" or "--version" or "-v" or "-h" or "-?" or "help" or "--help")
+        {
+            // The handler receives null services, so any handler registered under these names must
+            // not need the container.
+            return _commands.TryGetValue(command, out var version)
+                ? await version.ExecuteAsync(null, args.Skip(1).ToArray())
+                : ShowHelp();
+        }
+
+        // The full argument list goes to the host builder, so the default builder can also read it
+        // as configuration.
+        using var host = CreateHostBuilder(args).Build();
+        var logger = host.Services.GetRequiredService<ILogger<Program>>();
+        var configManager = host.Services.GetRequiredService<ConfigManager>();
+        await configManager.LoadAsync();
+
+        try
+        {
+            // Host-only commands would otherwise die halfway — a browser download or a successful
+            // import into the wrong machine's file set, printed as success. Point at the fix.
+            if (RequiresDbHost(command, subCommand) && !IsDatabaseHost(configManager))
+            {
+                var commandName = subCommand is null ? command : $"{command} {subCommand}";
+                var dataRoot = configManager.Config.Environment?.DbDataPath ?? "(unconfigured)";
+                AnsiConsole.MarkupLine($"[red]✗ '{commandName}' must run on the Dalrofen database host.[/]");
+                AnsiConsole.MarkupLine(
+                    $"[grey]This machine has no database files at [yellow]{Markup.Escape(dataRoot)}[/] — " +
+                    "dalrofen-dba's broker, backup and credential commands act on the server's local databases. Run it on the DB host.[/]");
                 return 1;
             }
 
-            foreach (var dbName in dbNames)
+            // A command inside an open maintenance window contradicts the announcement — block-with-
+            // --force, the same verdict as the menu's mutation door. Offline reads of
+            // the single source of truth; --force is the override shared by every gate.
+            if (BlocksOnMaintenanceWindow(command, subCommand) &&
+                !args.Any(a => a == "--force") &&
+                MaintenanceWindowStore.Read() is { } lease &&
+                !MaintenanceWindowStore.IsStale(lease))
             {
-                // For each database, the newest "{db}_*.bkp" file by last write time is taken. A
-                // database with no match gets a warning and is left out, not counted as failed.
-                var newest = Directory.GetFiles(searchDir, $"{dbName}_*.bkp")
-                    .Select(f => new FileInfo(f))
-                    .OrderByDescending(f => f.LastWriteTimeUtc)
-                    .FirstOrDefault();
+                AnsiConsole.MarkupLine(
+                    $"[red]✗ A maintenance window is open[/] — {Markup.Escape(lease.Reason)} by {Markup.Escape(lease.Owner)} until {lease.ExpiresUtc.ToLocalTime():yyyy-MM-dd HH:mm}.");
+                AnsiConsole.MarkupLine("[grey]The window owns the databases while it is open. Finish it with 'dalrofen-dba maintenance end', or pass --force if you really mean to interfere.[/]");
+                return 1;
+            }
 
-                if (newest == null)
+            int result;
+            // Registered handlers take precedence, so a name added to _commands shadows the
+            // matching switch case below.
+            if (_commands.TryGetValue(command, out var handler))
+            {
+                result = await handler.ExecuteAsync(
+                    host.Services,
+                    args.Skip(1).ToArray());
+            }
+            else
+            {
+                switch (command)
                 {
-                    AnsiConsole.MarkupLine($"  [yellow]⚠ {dbName}: no .bkp found in {Markup.Escape(searchDir)}[/]");
-                    continue;
+                    case "setup":
+                        result = await RunSetupAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "backup":
+                        result = await RunBackupAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    // "backup-db" is an alias for "backup" at dispatch. The maintenance gate only
+                    // checks the word "backup", so this alias is not blocked by an open window.
+                    case "backup-db":
+                        result = await RunBackupAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "restore":
+                        result = await RunRestoreAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "schedule":
+                        result = await RunScheduleAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "schema":
+                        result = await RunSchemaAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "struct":
+                    // "struct" and "structure" are aliases, as are "ai" and "afterimage" below.
+                    // The gates list only some alias spellings, so adding an alias means checking
+                    // both gate lists.
+                    case "structure":
+                        result = await RunStructureAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "health":
+                        result = await RunHealthAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "ai":
+                    case "afterimage":
+                        result = await RunAfterImageAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "config":
+                        result = await RunConfigAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "profile":
+                        result = await RunProfileAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "dashboard":
+                        result = await RunDashboardAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "support":
+                        result = await RunSupportAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    case "maintenance":
+                        result = await RunMaintenanceAsync(host.Services, args.Skip(1).ToArray());
+                        break;
+                    default:
+                        AnsiConsole.MarkupLine($"[red]Unknown command: {command}[/]");
+                        ShowHelp();
+                        // Returns directly, skipping the result variable. This still passes
+                        // through the catch's scope, but help output is not logged as an error.
+                        return 1;
                 }
-                targets.Add((dbName, newest.FullName));
-            }
-        }
-
-        // This is reached when no database had a .bkp file. Offline backups are directories, so
-        // they never match the search pattern.
-        if (targets.Count == 0)
-        {
-            AnsiConsole.MarkupLine("[yellow]Nothing to verify.[/]");
-            AnsiConsole.MarkupLine("[grey]An online backup writes {db}_{timestamp}.bkp; an offline backup is a[/]");
-            AnsiConsole.MarkupLine("[grey]directory of extents and is not verifiable this way.[/]");
-            return 1;
-        }
-
-        // ── Run the verification ──
-        var table = new Table()
-            .AddColumn("Database").AddColumn("Backup").AddColumn("Size")
-            .AddColumn("Age").AddColumn("Result");
-
-        int failed = 0, inconclusive = 0;
-
-        foreach (var t in targets)
-        {
-            // A file given by --file, or one deleted since the search, counts as a failed
-            // verification.
-            if (!File.Exists(t.Path))
-            {
-                table.AddRow(t.DbName, Markup.Escape(t.Path), "—", "—", "[red]not found[/]");
-                failed++;
-                continue;
             }
 
-            var info = new FileInfo(t.Path);
-            var age = DateTime.UtcNow - info.LastWriteTimeUtc;
-            var ageDays = age.TotalDays;
-            // Age is cut to whole days, so 6.9 days shows as "6d". The yellow warning applies
-            // above 7 days, so 7.5 days shows as a yellow "7d".
-            var ageText = ageDays < 1 ? "today" : $"{(int)ageDays}d";
-            // The timeout is only quoted in the spinner text here. It grows with the backup's
-            // size.
-            var limit = BackupService.VerifyTimeoutFor(info.Length);
-
-            var result = await AnsiConsole.Status()
-                .Spinner(Spinner.Known.Dots)
-                .StartAsync(
-                    $"Verifying {t.DbName} ({CommandHelpers.FormatBytes(info.Length)}, up to {limit.TotalMinutes:0} min)…",
-                    _ => backupSvc.VerifyAsync(t.DbName, t.Path));
-
-            // Any state other than Verified or Failed is shown as inconclusive. Only the
-            // Inconclusive state itself is counted toward the exit code 2 case.
-            var mark = result.State switch
-            {
-                BackupService.VerifyState.Verified => "[green]✓ verified[/]",
-                BackupService.VerifyState.Failed => "[red]✗ FAILED[/]",
-                _ => "[yellow]? inconclusive[/]"
-            };
-
-            if (result.State == BackupService.VerifyState.Failed) failed++;
-            else if (result.State == BackupService.VerifyState.Inconclusive) inconclusive++;
-
-            table.AddRow(
-                t.DbName,
-                Markup.Escape(Path.GetFileName(t.Path)),
-                CommandHelpers.FormatBytes(info.Length),
-                ageDays > 7 ? $"[yellow]{ageText}[/]" : ageText,
-                mark);
-
-            if (!string.IsNullOrWhiteSpace(result.Detail))
-                AnsiConsole.MarkupLine($"     [grey]{t.DbName}: {Markup.Escape(result.Detail)}[/]");
+            return result;
         }
-
-        AnsiConsole.Write(table);
-
-        // Failures take precedence over inconclusive results, so a mix of the two exits 1.
-        if (failed > 0)
+        catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]✗ {failed} of {targets.Count} backup(s) did not verify.[/]");
-            AnsiConsole.MarkupLine("[grey]A backup that fails prorest -vf will not restore. Take a fresh one and[/]");
-            AnsiConsole.MarkupLine("[grey]investigate before relying on it.[/]");
+            // The logger runs at Warning by default; Error passes, so the exception reaches the
+            // console logger and the Spectre rendering below.
+            logger.LogError(ex, "Unhandled exception");
+            AnsiConsole.WriteException(ex, ExceptionFormats.ShortenEverything);
             return 1;
         }
-
-        if (inconclusive > 0)
-        {
-            AnsiConsole.MarkupLine($"[yellow]? {inconclusive} of {targets.Count} backup(s) could not be checked.[/]");
-            AnsiConsole.MarkupLine("[grey]This is not a failed verification — prorest didn't finish or wasn't available.[/]");
-            AnsiConsole.MarkupLine("[grey]Re-run when the volume is quieter; large backups take a while to read.[/]");
-            return 2;
-        }
-
-        AnsiConsole.MarkupLine($"[bold green]{targets.Count}/{targets.Count} backup(s) verified[/]");
-        AnsiConsole.MarkupLine("[grey]prorest -vf confirms the backup reads and is internally consistent. It does[/]");
-        AnsiConsole.MarkupLine("[grey]not prove the data is current — check the age column for that.[/]");
-        return 0;
     }
+
+    /// <summary>
+    /// Commands the maintenance gate answers — the ones that exist to come and go (the
+    /// window's own, plus <c>start</c>/<c>restart</c>: an announced window whose databases still refuse
+    /// connections is exactly what the window is for). Reads pass by design; <c>backup</c>'s
+    /// read-half verbs (verify/cleanup/config/schema) pass because none of them move data.
+    /// The verb is the first word of the joined subcommand phrase ("verify x" → "verify").
+    /// </summary>
+    private static bool BlocksOnMaintenanceWindow(string command, string? subCommand) => command switch
+    {
+        "start" or "start-db" or "restart" or "restore" or "restart-db" => true,
+        "backup" => subCommand?.Split(' ')[0] is not ("verify" or "cleanup" or "config" or "schema"),
+        "ai" => subCommand?.Split(' ')[0] is "enable" or "switch" or "archive",
+        _ => false,
+    };
+
+    /// <summary>
+    /// Exact, case-sensitive match on the command word; a null Sub covers every subcommand of that
+    /// command. For a listed Sub the joined subcommand phrase only has to start with it, so extra
+    /// positional words still match.
+    /// </summary>
+    private static bool RequiresDbHost(string command, string? subCommand) =>
+        _hostOnly.Any(h => h.Command == command && (h.Sub is null || (subCommand?.StartsWith(h.Sub, StringComparison.Ordinal) ?? false)));
+
+    private static IHostBuilder CreateHostBuilder(string[] args) =>
+        Host.CreateDefaultBuilder(args)
+            .ConfigureServices((context, services) =>
+            {
+                services.AddLogging(builder =>
+                {
+                    builder.AddConsole();
+
+                    // Default to Warning so the commands' own output dominates. Increasing verbosity is an
+                    // *ops* switch (DOTNET_LOGGING__CONSOLE__MINIMUMLEVEL=Information), deliberately not a
+                    // positional option the operator could put in front of their next command.
+                    builder.SetMinimumLevel(LogLevel.Warning);
+                });
+
+                services.AddDalrofenDbaServices();
+                services.AddSingleton<IFirstRunConfirmation, SpectreFirstRunConfirmation>();
+            });
+
+    /// <summary>
+    /// The <c>dashboard</c> command: the calm 5-Minute Look (readiness + verdict + change window +
+    /// signals + next step) over the same <see cref="HomeStatusBuilder"/> the menu and
+    /// <c>support dashboard --status</c> use — and because it builds the shared
+    /// <see cref="DashboardSnapshot"/>, the shared next step too. Exit code is the verdict's severity.
+    /// The live broker query (queue depth) only runs when <c>--live</c> is passed.
+    /// </summary>
+    private static async Task<int> RunDashboardAsync(IServiceProvider services, string[] args)
+    {
+        var includeLive = args.Any(a => a == "--live");
+        var snapshot = await CollectDashboardSnapshotAsync(services, includeLive);
+        // Both calls read the clock separately, so verdict and exit code can in principle straddle
+        // a time boundary.
+        DashboardView.RenderVerdict(HomeStatusBuilder.Build(snapshot, DateTime.UtcNow), showPaths: false);
+        DashboardView.Render(snapshot, showKeys: false, 0);
+        // The exit code comes from the snapshot's verdict, so a non-zero dashboard also triggers
+        // the event-log record for unattended runs.
+        return snapshot.SuggestedExitCode(DateTime.UtcNow);
+    }
+
+    /// <summary>
+    /// Shared by dashboard and menu startup. Non-live by default so a curious operator cannot
+    /// accidentally run the live broker query just by opening the dashboard.
+    /// </summary>
+    internal static async Task<DashboardSnapshot> CollectDashboardSnapshotAsync(
+        IServiceProvider services,
+        bool includeLive = false)
+    {
+        var discovery = await CommandHelpers.ResolveEnvironmentAsync(services);
+        if (discovery is null)
+        {
+            // Discovery failure becomes a Failed snapshot rather than an exception, so both the
+            // dashboard and the menu render it the same way.
+            return DashboardSnapshot.Failed(
+                Environment.MachineName,
+                "Environment not fully discovered. Run 'dalrofen-dba discover' first.");
+        }
+
+        return await services.GetRequiredService<DashboardCollector>()
+            .CollectAsync(includeLive, discovery);
+    }
+
 }

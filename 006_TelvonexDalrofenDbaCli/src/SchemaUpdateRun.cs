@@ -9,7 +9,7 @@ internal partial class Program
 {
     /// <summary>
     /// What one <c>schema update --execute</c> works with, as <see cref="SchemaUpdateCoreAsync"/>
-    /// resolved it. Its methods (Program.18.cs) are the ports <see cref="SchemaUpdate"/> drives.
+    /// resolved it. Its methods (Program.SchemaUpdatePorts.cs) are the ports <see cref="SchemaUpdate"/> drives.
     /// </summary>
     private sealed partial class SchemaUpdateRun
     {
