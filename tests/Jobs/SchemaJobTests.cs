@@ -8,7 +8,7 @@ namespace Telvonex.Dalrofen.Dba.Tests.Jobs;
 public sealed class SchemaJobTests
 {
     private static readonly string Reference =
-        Path.Combine(StandInSite.RepoRoot, "004_TelvonexDalrofenDbaSchema", "schemas", "v6-multicurrency");
+        Path.Combine(StandInSite.RepoRoot, "Telvonex.Dalrofen.Dba.Schema", "schemas", "v6-multicurrency");
     private static readonly string ReferenceDf = Path.Combine(Reference, "databases", "inc", "SchemaVersion.df");
 
     [Fact]
