@@ -216,6 +216,16 @@ public sealed class TaskListTests : IDisposable
         Assert.Equal(["/delete|/tn|\\Dalrofen DBA - Daily Backup|/f|", "/delete|/tn|\\Dalrofen DBA - AI Switch|/f|"], deletes);
         Assert.All(results, r => Assert.True(r.Success));
     }
+
+    [Fact]
+    public async Task A_task_started_at_boot_is_created_without_the_start_time_a_daily_task_gets()
+    {
+        Assert.True((await Service().CreateTaskAsync("Boot Start", "/opt/dba/dalrofen-dba", "start", "onstart")).Success);
+        Assert.True((await Service().CreateTaskAsync("Daily Backup", "/opt/dba/dalrofen-dba", "backup online", "daily")).Success);
+
+        var creates = File.ReadAllLines(Path.Combine(_dir, "calls.log")).Where(l => l.StartsWith("/create|")).ToList();
+        Assert.Equal([false, true], creates.Select(c => c.Contains("|/st|02:00|")));
+    }
 }
 
 /// <summary>Restores run against the OpenEdge stand-in (stubs/openedge).</summary>

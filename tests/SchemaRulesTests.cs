@@ -48,6 +48,18 @@ public class SchemaRulesTests
         var second = t.Indexes.Single(i => i.Name == "NameNum");
         Assert.False(second.Primary || second.Unique);
         Assert.Equal(["Name", "CustNum"], second.Fields);
+
+        // A table with no LABEL or DESCRIPTION of its own takes none of its field's; a hyphenated
+        // data type is read whole.
+        var ev = Assert.Single(DfSchemaParser.ParseDfContent("""
+            ADD TABLE "Event"
+              AREA "Data Area"
+
+            ADD FIELD "Stamp" OF "Event" AS datetime-tz
+              LABEL "When"
+              DESCRIPTION "Moment it happened"
+            """));
+        Assert.Equal(("", "", "datetime-tz"), (ev.Label, ev.Description, ev.Fields[0].DataType));
     }
 
     [Fact]

@@ -175,20 +175,23 @@ public class DfSchemaParser
             Name = tableNameMatch.Groups[1].Value
         };
 
+        // The table's own statement runs up to its first ADD FIELD or ADD INDEX, so a table
+        // without a LABEL, AREA or DESCRIPTION never takes one of its fields' or indexes'.
+        var firstMember = Regex.Match(block, @"ADD\s+(FIELD|INDEX)\s+""", RegexOptions.IgnoreCase);
+        var tableStatement = firstMember.Success ? block[..firstMember.Index] : block;
+
         // Extract label
-        var labelMatch = Regex.Match(block, @"LABEL\s+""([^""]*)""", RegexOptions.IgnoreCase);
-        // This is the first LABEL anywhere in the block, so when the table has no LABEL, the LABEL
-        // of its first field is taken.
+        var labelMatch = Regex.Match(tableStatement, @"LABEL\s+""([^""]*)""", RegexOptions.IgnoreCase);
         if (labelMatch.Success)
             table.Label = labelMatch.Groups[1].Value;
 
         // Extract area
-        var areaMatch = Regex.Match(block, @"AREA\s+""([^""]*)""", RegexOptions.IgnoreCase);
+        var areaMatch = Regex.Match(tableStatement, @"AREA\s+""([^""]*)""", RegexOptions.IgnoreCase);
         if (areaMatch.Success)
             table.Area = areaMatch.Groups[1].Value;
 
         // Extract description
-        var descMatch = Regex.Match(block, @"DESCRIPTION\s+""([^""]*)""", RegexOptions.IgnoreCase);
+        var descMatch = Regex.Match(tableStatement, @"DESCRIPTION\s+""([^""]*)""", RegexOptions.IgnoreCase);
         if (descMatch.Success)
             table.Description = descMatch.Groups[1].Value;
 
@@ -207,9 +210,8 @@ public class DfSchemaParser
         // null matches fields of any owning table; otherwise the match is anchored to
         // the given table (which also avoids a field name spanning two different owners' blocks).
         string owned = owner == null ? @"[^""]+" : Regex.Escape(owner);
-        // The data type is captured with \w+, so a type like datetime-tz gives back only
-        // "datetime".
-        var fieldPattern = $@"ADD\s+FIELD\s+""([^""]+)""\s+OF\s+""{owned}""\s+AS\s+(\w+)";
+        // The data type may hold a hyphen, as datetime-tz does.
+        var fieldPattern = $@"ADD\s+FIELD\s+""([^""]+)""\s+OF\s+""{owned}""\s+AS\s+([\w-]+)";
 
         var matches = Regex.Matches(block, fieldPattern, RegexOptions.IgnoreCase);
 

@@ -72,9 +72,10 @@ public class TaskSchedulerService
         await RunSchTasksAsync($"/delete /tn {QuoteArgument(fullName)} /f");
 
         // /f overwrites without prompting, and /rl HIGHEST runs the task elevated whatever the
-        // account.
+        // account. onstart and onlogon tasks have no start time, and schtasks refuses /st for them.
+        string startSwitch = scheduleType.ToLowerInvariant() is "onstart" or "onlogon" ? "" : $"/st {QuoteArgument(startTime)} ";
         string args = $"/create /tn {QuoteArgument(fullName)} /tr {QuoteTaskRun(programPath, arguments)} " +
-                      $"/sc {QuoteArgument(scheduleType)} /st {QuoteArgument(startTime)} /ru {QuoteArgument(runAs)} /rl HIGHEST /f";
+                      $"/sc {QuoteArgument(scheduleType)} {startSwitch}/ru {QuoteArgument(runAs)} /rl HIGHEST /f";
         // Only appended when given; SYSTEM needs no password.
         if (!string.IsNullOrEmpty(password))
             args += $" /rp {QuoteArgument(password)}";
